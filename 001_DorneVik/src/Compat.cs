@@ -4,4 +4,18 @@ namespace DorneVik;
 
 internal static class Compat
 {
+    extension(TimeSpan span)
+    {
+        public double TotalMicroseconds => span.Ticks / 10.0;
+    }
+
+    extension(Array)
+    {
+        public static void Clear(Array array) => Array.Clear(array, 0, array.Length);
+    }
+
+    extension(double)
+    {
+        public static bool IsFinite(double value) => !double.IsNaN(value) && !double.IsInfinity(value);
+    }
 }

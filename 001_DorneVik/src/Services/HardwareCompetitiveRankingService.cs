@@ -134,10 +134,10 @@ public sealed class HardwareCompetitiveRankingService
         if (freePercent >= 35) score += 2;
         else if (freePercent >= 20) score++;
 
-        // The health text is matched case-insensitively as a substring. When bestDevice is null,
-        // the comparison with true is false, so no bonus is given.
-        if (bestDevice?.HealthStatus.Contains("ok", StringComparison.OrdinalIgnoreCase) == true ||
-            bestDevice?.HealthStatus.Contains("healthy", StringComparison.OrdinalIgnoreCase) == true)
+        // The health text must be "OK" or "Healthy", ignoring case, so "Unhealthy" earns nothing.
+        // When bestDevice is null, the comparison with true is false, so no bonus is given.
+        if (bestDevice?.HealthStatus.Equals("ok", StringComparison.OrdinalIgnoreCase) == true ||
+            bestDevice?.HealthStatus.Equals("healthy", StringComparison.OrdinalIgnoreCase) == true)
             score++;
 
         return Make(

@@ -183,8 +183,8 @@ public sealed class HardwareUpgradeAdvisorService
     private static void AddGpuRecommendations(HardwareUpgradePlan plan, HardwareInventory inventory, bool gpuBound, double maximumVramRatio)
     {
         // The rule runs when the GPU was the bound side, the VRAM peak reached 0.9, or installed
-        // VRAM is under 8 GB. An unknown VRAM value of 0 therefore also passes.
-        if (!gpuBound && maximumVramRatio < 0.9 && inventory.GpuVramGb >= 8) return;
+        // VRAM is known and under 8 GB. An unknown VRAM value of 0 alone does not pass.
+        if (!gpuBound && maximumVramRatio < 0.9 && (inventory.GpuVramGb >= 8 || inventory.GpuVramGb <= 0)) return;
         // A ratio of exactly 0.9 passes the gate above but fails the strict greater-than test
         // here, so it gets 65 confidence. For example, a 6 GB card at a 0.5 peak ratio that is not
         // GPU-bound gets priority 3 and confidence 65.
