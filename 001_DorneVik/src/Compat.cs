@@ -1,7 +1,98 @@
 // net48 lacks a few newer BCL members that the code calls and Polyfill does not supply.
 // Each is given here with the behaviour of the API it stands for, and nothing more.
+using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
+
 namespace DorneVik;
+
+/// <summary>How a request's HTTP version may be chosen (net48 speaks HTTP/1.x only).</summary>
+public enum HttpVersionPolicy { RequestVersionOrLower, RequestVersionOrHigher, RequestVersionExact }
 
 internal static class Compat
 {
+    private static readonly ConditionalWeakTable<HttpClient, Tuple<Version, HttpVersionPolicy>> HttpVersions = new();
+
+    extension(string text)
+    {
+        public string Replace(string oldValue, string? newValue, StringComparison comparisonType)
+        {
+            if (string.IsNullOrEmpty(oldValue)) throw new ArgumentException("The old value cannot be empty.", nameof(oldValue));
+            var result = new System.Text.StringBuilder(text.Length);
+            int start = 0;
+            for (int index = text.IndexOf(oldValue, comparisonType); index >= 0; index = text.IndexOf(oldValue, start, comparisonType))
+            {
+                result.Append(text, start, index - start).Append(newValue);
+                start = index + oldValue.Length;
+            }
+            return result.Append(text, start, text.Length - start).ToString();
+        }
+    }
+
+    extension(System.Net.HttpVersion)
+    {
+        public static Version Version20 => new(2, 0);
+    }
+
+    extension(HttpClient client)
+    {
+        public Version DefaultRequestVersion
+        {
+            get => HttpVersions.TryGetValue(client, out var value) ? value.Item1 : System.Net.HttpVersion.Version11;
+            set { HttpVersions.Remove(client); HttpVersions.Add(client, Tuple.Create(value, client.DefaultVersionPolicy)); }
+        }
+
+        public HttpVersionPolicy DefaultVersionPolicy
+        {
+            get => HttpVersions.TryGetValue(client, out var value) ? value.Item2 : HttpVersionPolicy.RequestVersionOrLower;
+            set { var version = client.DefaultRequestVersion; HttpVersions.Remove(client); HttpVersions.Add(client, Tuple.Create(version, value)); }
+        }
+    }
+
+    extension(RSA rsa)
+    {
+        /// <summary>Imports a PEM "PUBLIC KEY" (SubjectPublicKeyInfo) or "RSA PUBLIC KEY" (PKCS#1).</summary>
+        public void ImportFromPem(ReadOnlySpan<char> input)
+        {
+            string pem = input.ToString();
+            int begin = pem.IndexOf("-----BEGIN ", StringComparison.Ordinal);
+            int end = begin < 0 ? -1 : pem.IndexOf("-----END ", begin, StringComparison.Ordinal);
+            if (begin < 0 || end < 0) throw new ArgumentException("No supported PEM key was found.", nameof(input));
+            int bodyStart = pem.IndexOf("-----", begin + 11, StringComparison.Ordinal) + 5;
+            string label = pem.Substring(begin + 11, bodyStart - 5 - begin - 11);
+            byte[] der = Convert.FromBase64String(pem.Substring(bodyStart, end - bodyStart));
+            int position = 0;
+            if (label == "PUBLIC KEY")
+            {
+                ReadHeader(der, ref position, 0x30);
+                position += ReadHeader(der, ref position, 0x30); // AlgorithmIdentifier
+                ReadHeader(der, ref position, 0x03);
+                position++; // unused-bits byte of the BIT STRING
+            }
+            else if (label != "RSA PUBLIC KEY") throw new ArgumentException("No supported PEM key was found.", nameof(input));
+            ReadHeader(der, ref position, 0x30);
+            rsa.ImportParameters(new RSAParameters { Modulus = ReadInteger(der, ref position), Exponent = ReadInteger(der, ref position) });
+        }
+    }
+
+    private static int ReadHeader(byte[] der, ref int position, byte tag)
+    {
+        if (der[position++] != tag) throw new CryptographicException("The key is not valid DER.");
+        int length = der[position++];
+        if (length > 0x80)
+        {
+            int count = length & 0x7F;
+            length = 0;
+            while (count-- > 0) length = (length << 8) | der[position++];
+        }
+        return length;
+    }
+
+    private static byte[] ReadInteger(byte[] der, ref int position)
+    {
+        int length = ReadHeader(der, ref position, 0x02);
+        int skip = der[position] == 0 ? 1 : 0;
+        byte[] value = der.Skip(position + skip).Take(length - skip).ToArray();
+        position += length;
+        return value;
+    }
 }

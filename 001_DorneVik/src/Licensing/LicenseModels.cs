@@ -27,7 +27,7 @@ namespace DorneVik.Licensing
     {
         public static bool IsPaid(this LicenseTier tier) => tier != LicenseTier.Free;
 
-        public static LicenseTier Parse(string? tier) => string.Equals(tier, "elite", StringComparison.OrdinalIgnoreCase)
+        public static LicenseTier Parse(this string? tier) => string.Equals(tier, "elite", StringComparison.OrdinalIgnoreCase)
             ? LicenseTier.Elite
             : string.Equals(tier, "pro", StringComparison.OrdinalIgnoreCase)
                 ? LicenseTier.Pro

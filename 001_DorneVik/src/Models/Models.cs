@@ -74,6 +74,12 @@ public sealed class InstalledGameProfile
     public bool VerifiedThisScan { get; set; } = true;
     public List<string> ReviewCaptureDirectories { get; set; } = [];
     public List<InstalledGameSubgame> SubGames { get; set; } = [];
+    public string Genre { get; set; } = "";
+    public string InstallDirectory => InstallPath;
+    public string ExecutableFileVersion => Version;
+    public string? SteamAppId => string.IsNullOrEmpty(StoreAppId) ? null : StoreAppId;
+    public DateTime? LastPlayedUtc => MostRecentPlayAt?.ToUniversalTime();
+    public DateTimeOffset LastScannedUtc => LastSeenAt.ToUniversalTime();
 }
 
 public sealed class InstalledGameSubgame

@@ -4,7 +4,7 @@ namespace DorneVik.Services;
 
 public static class GameTroubleshootingCatalog
 {
-    private static readonly DateOnly Verified = new(2026, 12, 6);
+    private static readonly DateTime Verified = new(2026, 12, 6);
 
     public static IReadOnlyList<GameTroubleshootingRule> Rules { get; } =
     [

@@ -1,0 +1,3 @@
+namespace DorneVik.Licensing;
+
+public enum LicenseTier { Free, Pro, Elite }
