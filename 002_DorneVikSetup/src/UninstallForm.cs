@@ -163,7 +163,7 @@ public sealed class UninstallForm : Form
             // The helper runs from the temp folder under a unique name, because a running
             // executable inside the install folder could not be deleted.
             helper = Path.Combine(Path.GetTempPath(), "DorneVik-uninstall-" + Guid.NewGuid().ToString("N") + ".exe");
-            File.Copy(Environment.ProcessPath!, helper, true);
+            File.Copy(typeof(UninstallForm).Assembly.Location, helper, true);
             using var process = Process.Start(new ProcessStartInfo
             {
                 FileName = helper,
