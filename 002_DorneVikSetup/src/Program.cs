@@ -12,14 +12,14 @@ internal static class Program
     [STAThread]
     private static void Main(string[] args)
     {
-        if (args.Length == 4 && args[0] == "--cleanup")
+        if (args is ["--cleanup", var setupProcessId, var installDirectory, var keepData])
         {
-            Cleanup(int.Parse(args[1]), args[2], bool.Parse(args[3]));
+            Cleanup(int.Parse(setupProcessId), installDirectory, bool.Parse(keepData));
             return;
         }
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.Run(args.Contains("--repair") ? new RepairForm() : new UninstallForm());
+        Application.Run(args is ["--repair", ..] ? new RepairForm() : new UninstallForm());
     }
 
     /// <summary>
@@ -30,8 +30,9 @@ internal static class Program
     {
         try
         {
+            // Polled, because Mono's WaitForExit returns at once for a process it did not start.
             using var setup = Process.GetProcessById(setupProcessId);
-            setup.WaitForExit();
+            while (!setup.HasExited) Thread.Sleep(250);
         }
         catch (ArgumentException) { }   // it has already exited
         ResilientFileOps.DeleteDirectory(installDirectory);
