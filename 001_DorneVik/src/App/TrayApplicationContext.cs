@@ -712,9 +712,9 @@ public sealed class TrayApplicationContext : ApplicationContext
                 // A restore point must succeed before anything is applied. If it fails, the preset
                 // is abandoned and the backup message is shown.
                 var backup = _backup.CreateRestorePoint();
-                if (!backup.Success)
+                if (!backup.created)
                 {
-                    _trayIcon.ShowBalloonTip(7000, "DorneVik - backup required", backup.Message, ToolTipIcon.Warning);
+                    _trayIcon.ShowBalloonTip(7000, "DorneVik - backup required", backup.message, ToolTipIcon.Warning);
                     return;
                 }
 

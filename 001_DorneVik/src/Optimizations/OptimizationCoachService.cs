@@ -182,7 +182,7 @@ public sealed class OptimizationCoachService
         return new OptimizationPlan { Game = session.GameName, Reasons = reasons, Tweaks = tweaks };
     }
 
-    public (bool started, string message, List<string> warnings) StartExperiment(GameSession baseline)
+    public (bool Started, string Message, List<string> Failed) StartExperiment(GameSession baseline)
     {
         // Refused because one state object and one file hold the only baseline snapshot and tweak
         // ids.
@@ -352,6 +352,7 @@ public sealed class OptimizationCoachService
     /// NaN and infinite readings are dropped; an empty or all-invalid sequence averages to 0.
     /// </summary>
     private static double Average(IEnumerable<double> values) => values.Where(double.IsFinite).DefaultIfEmpty(0).Average();
+    private static double Average(IEnumerable<float> values) => Average(values.Select(v => (double)v));
 
     /// <summary>
     /// Uses a ±3% band for p95 frame time and ping. Stutter is reported only when it falls by 5% or

@@ -398,7 +398,7 @@ public sealed partial class MainForm : Form
             if (gameReports.Count > 15)
             {
                 reports.DropDownItems.Add(new ToolStripSeparator());
-                reports.DropDownItems.Add("Open all history", null, (_, _) => OpenExternalTarget(_reports.OutputDirectory));
+                reports.DropDownItems.Add("Open all history", null, (_, _) => OpenExternalTarget(_reports.ReportsDirectory));
             }
         }
         menu.Items.Add(reports);
@@ -420,7 +420,7 @@ public sealed partial class MainForm : Form
             _actionLog.Record("game-actions", "copied-results", game.GameName);
             Notify("Copied", $"{game.GameName} results were copied.");
         });
-        menu.Items.Add("Open full reports folder", null, (_, _) => OpenExternalTarget(_reports.OutputDirectory));
+        menu.Items.Add("Open full reports folder", null, (_, _) => OpenExternalTarget(_reports.ReportsDirectory));
         menu.Items.Add("Save current overlay layout...", null, (_, _) =>
         {
             // InputBox returns an empty string on Cancel, and the check below treats that as
