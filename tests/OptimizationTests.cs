@@ -105,16 +105,16 @@ public class OptimizationTests : IDisposable
     {
         File.WriteAllText(Path.Combine(_data, "applied-tweaks.json"), "[\"retired-tweak\"]");
         var engine = new OptimizationEngine(_data) { LicenseTier = LicenseTier.Pro };
-        foreach (var id in new[] { "hags-on", "ultimate-performance-plan", "usb-selective-suspend-off" })
+        var ids = new[] { "hags-on", "ultimate-performance-plan", "usb-selective-suspend-off", "dynamic-tick-off", "memory-compression-off" };
+        foreach (var id in ids)
             Assert.Null(engine.Apply(T(id)));
 
         var restarted = new OptimizationEngine(_data) { LicenseTier = LicenseTier.Pro };
         var (reverted, errors) = restarted.RestoreDefaults();
         Assert.Empty(errors);
-        Assert.Equal(3, reverted);
+        Assert.Equal(ids.Length, reverted);
         Assert.Null(Value(Registry.LocalMachine, HagsKey, "HwSchMode"));
-        Assert.Equal(TweakState.NotApplied, restarted.GetState(T("ultimate-performance-plan")));
-        Assert.Equal(TweakState.NotApplied, restarted.GetState(T("usb-selective-suspend-off")));
+        Assert.All(ids, id => Assert.Equal(TweakState.NotApplied, restarted.GetState(T(id))));
         Assert.Equal("[]", Journal.Trim());
     }
 
