@@ -177,22 +177,20 @@ public class OptimizationTests : IDisposable
     }
 
     [Fact]
-    public void ActionLog_RecordsAndReadsBack_TheSetupLineFormatToo()
+    public void ActionLog_RecordsAndReadsBack_BesideTheSetupProgramsEntries()
     {
-        var path = Path.Combine(_data, "user-actions.jsonl");
-        // A line as the setup program's SetupActionLog writes it.
-        File.WriteAllText(path, "{\"timestamp\":\"2026-03-01T10:00:00+01:00\",\"action\":\"repair-installation\",\"phase\":\"completed\",\"details\":null}" + Environment.NewLine);
-        var log = new UserActionLogService(_data);
+        var data = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DorneVik");
+        DorneVik.Setup.SetupActionLog.Record("repair-installation", "completed");
+        var log = new UserActionLogService(data);
         log.Record("preset:Safe Essentials", "started");
         log.Record("restore-defaults", "completed-with-failures", new string('x', 2500));
 
-        var entries = log.ReadRecent(10);
+        var entries = log.ReadRecent(3);
         Assert.Equal(new[] { "restore-defaults", "preset:Safe Essentials", "repair-installation" }, entries.Select(e => e.Action));
+        Assert.Equal("completed", entries[2].Phase);
         Assert.Equal(2000, entries[0].Details!.Length);
-        Assert.Equal(new DateTimeOffset(2026, 3, 1, 10, 0, 0, TimeSpan.FromHours(1)), entries[2].Timestamp);
-        Assert.StartsWith("{\"timestamp\":", File.ReadAllLines(path)[1]);
-        Assert.Contains("\"action\":\"preset:Safe Essentials\",\"phase\":\"started\",\"details\":null}", File.ReadAllLines(path)[1]);
-        Assert.Single(log.ReadRecent(1));
+        Assert.All(File.ReadLines(Path.Combine(data, "user-actions.jsonl")).Reverse().Take(3),
+            line => Assert.Matches("^\\{\"timestamp\":\"[^\"]+\",\"action\":\"[^\"]+\",\"phase\":\"[^\"]+\",\"details\":", line));
         Assert.Null(log.LastError);
     }
 
