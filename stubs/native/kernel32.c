@@ -6,13 +6,15 @@
  *
  * The handle is Process.Handle as Mono 6 hands it out: a pointer to the runtime's handle record
  * { int type, ref, signalled, in_use; mutex; condition; void *specific }, where type 4 is a
- * process and specific points at the process record, which starts with its pid.
+ * process and specific points at the process record, which starts with its pid. The Windows
+ * pseudo handle -1 is the calling process.
  */
 #include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <string.h>
 #include <sys/types.h>
+#include <unistd.h>
 
 typedef struct
 {
@@ -33,8 +35,11 @@ enum { MonoProcessHandle = 4 };
 int32_t GetProcessIoCounters(void *process, IO_COUNTERS *counters)
 {
     const MonoHandle *handle = process;
-    if (!handle || !counters || handle->type != MonoProcessHandle || !handle->specific) return 0;
-    pid_t pid = *(const pid_t *)handle->specific;
+    pid_t pid;
+    if ((intptr_t)process == -1) pid = getpid();
+    else if (!handle || handle->type != MonoProcessHandle || !handle->specific) return 0;
+    else pid = *(const pid_t *)handle->specific;
+    if (!counters) return 0;
     char path[64], key[32];
     unsigned long long value;
     snprintf(path, sizeof path, "/proc/%d/io", (int)pid);
