@@ -52,7 +52,7 @@ namespace DorneVik.Licensing
 
     public sealed class LicenseService
     {
-        private static readonly Uri DefaultApi = new("https://DorneVik.example/api/v1/licenses/");
+        private static readonly Uri DefaultApi = new(new Uri(Environment.GetEnvironmentVariable("DORNEVIK_API_ORIGIN") ?? "https://DorneVik.example"), "/api/v1/licenses/");
         private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
         private readonly HttpClient _http;
         private readonly LicenseStore _store;

@@ -18,7 +18,7 @@ namespace DorneVik.Services;
 /// </summary>
 public sealed class CoachingIntelligenceService
 {
-    private static readonly Uri BaseUri = new("https://coaching.example/");
+    private static readonly Uri BaseUri = new(new Uri(Environment.GetEnvironmentVariable("DORNEVIK_API_ORIGIN") ?? "https://coaching.example"), "/");
     private readonly string _dataDirectory;
     private readonly HttpClient _http;
 

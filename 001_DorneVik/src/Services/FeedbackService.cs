@@ -29,7 +29,7 @@ public sealed class FeedbackService {
     /// instance.
     /// </summary>
     private readonly bool _isDevelopmentDemo = new DemoAccessService().IsAvailable;
-    private static readonly Uri DefaultApi = new("https://feedback.example/api/v1/");
+    private static readonly Uri DefaultApi = new(new Uri(Environment.GetEnvironmentVariable("DORNEVIK_API_ORIGIN") ?? "https://feedback.example"), "/api/v1/");
     /// <summary>
     /// Web defaults give camelCase property names and case-insensitive reads, so queued files and
     /// request bodies share one shape.

@@ -21,7 +21,7 @@ namespace DorneVik.Services;
 /// </summary>
 public sealed class FleetIntelligenceService
 {
-    private static readonly Uri DefaultApi = new("https://benchmarks.example/api/v1/benchmarks/compare");
+    private static readonly Uri DefaultApi = new(new Uri(Environment.GetEnvironmentVariable("DORNEVIK_API_ORIGIN") ?? "https://benchmarks.example"), "/api/v1/");
     private readonly string _dataDirectory;
     private readonly string _identityPath;
     private readonly string _consentPath;
@@ -44,7 +44,7 @@ public sealed class FleetIntelligenceService
         _reports = reports;
         _identityPath = Path.Combine(dataDirectory, "anonymous-benchmark-id.txt");
         _consentPath = Path.Combine(dataDirectory, "benchmark-comparison-enabled.txt");
-        _http = httpClient ?? new HttpClient { BaseAddress = new Uri("https://benchmarks.example/api/v1/"), Timeout = TimeSpan.FromSeconds(20) };
+        _http = httpClient ?? new HttpClient { BaseAddress = DefaultApi, Timeout = TimeSpan.FromSeconds(20) };
     }
 
     public bool SetEnabled(bool enabled)
@@ -81,7 +81,7 @@ public sealed class FleetIntelligenceService
         var submission = BuildSubmission(session);
         try
         {
-            using var response = await _http.PostAsJsonAsync(DefaultApi, submission, cancellationToken);
+            using var response = await _http.PostAsJsonAsync("benchmarks/compare", submission, cancellationToken);
             response.EnsureSuccessStatusCode();
             LastError = null;
             return await response.Content.ReadFromJsonAsync<FleetComparison>(cancellationToken);
@@ -112,7 +112,7 @@ public sealed class FleetIntelligenceService
                 // An item that lacks a submission or a session cannot be retried, so it is deleted
                 // instead of blocking the queue.
                 if (queued?.Submission is null || queued.Session is null) { File.Delete(path); continue; }
-                using var response = await _http.PostAsJsonAsync(DefaultApi, queued.Submission, cancellationToken);
+                using var response = await _http.PostAsJsonAsync("benchmarks/compare", queued.Submission, cancellationToken);
                 response.EnsureSuccessStatusCode();
                 var comparison = await response.Content.ReadFromJsonAsync<FleetComparison>(cancellationToken) ?? throw new JsonException("The fleet service returned no comparison.");
                 queued.Session.FleetComparison = comparison;

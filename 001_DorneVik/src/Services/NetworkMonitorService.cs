@@ -16,7 +16,7 @@ public sealed class NetworkMonitorService : IDisposable
     public string Status { get; private set; } = "Not started";
     public string? LastError { get; private set; }
 
-    private static readonly string[] ProbeHosts = ["1.1.1.1", "8.8.8.8"];
+    private static readonly string[] ProbeHosts = Environment.GetEnvironmentVariable("DORNEVIK_PING_TARGETS")?.Split(',') ?? ["1.1.1.1", "8.8.8.8"];
     private readonly List<NetworkProbe> _probes = [];
     private readonly object _lock = new();
     private readonly CancellationTokenSource _cts = new();
