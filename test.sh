@@ -8,10 +8,11 @@ export HOME="$tmp/home" MONO_REGISTRY_PATH="$tmp/registry" MONO_IOMAP=all
 mkdir -p "$HOME" "$MONO_REGISTRY_PATH"
 export LD_LIBRARY_PATH="$root/stubs/native${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 export PATH="$root/stubs/bin:$PATH"
-# The stand-in server (stubs/StandInServer) on a free loopback port; the program's clients reach it through DORNEVIK_API_ORIGIN.
+# The stand-in server (stubs/StandInServer) on a free loopback port, releases from $HOME/releases;
+# the program's clients reach it through DORNEVIK_API_ORIGIN.
 port=$(python3 -c 'import socket; s=socket.socket(); s.bind(("127.0.0.1", 0)); print(s.getsockname()[1])' || echo 5080)
-mkdir -p "$tmp/releases"
-mono "$root/stubs/StandInServer/bin/Debug/StandInServer.exe" "$port" "$tmp/releases" >"$tmp/server.log" 2>&1 &
+mkdir -p "$HOME/releases"
+mono "$root/stubs/StandInServer/bin/Debug/StandInServer.exe" "$port" "$HOME/releases" >"$tmp/server.log" 2>&1 &
 server=$!
 trap 'kill $server 2>/dev/null || true' EXIT
 export DORNEVIK_API_ORIGIN="http://127.0.0.1:$port"

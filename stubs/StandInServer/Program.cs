@@ -17,8 +17,9 @@
  *   the submissions it holds for the same gameId.
  * Coaching: keeps each ingested summary per map_id; insights answer {"map_insight":{..}} built from
  *   them, 404 for a map with none.
- * Update feed (the shape UpdateService reads): GET <any path>/releases/latest answers the newest
- *   release in the release folder in the shape of a GitHub "latest release":
+ * Update feed (the shape UpdateService reads): GET <any path>/releases/latest (UpdateService asks
+ *   /api/v1/releases/latest) answers the newest release in the release folder in the shape of a
+ *   GitHub "latest release":
  *   {"tag_name":"v1.2.0","name":"DorneVik 1.2.0","published_at":"2026-12-18T03:00:00Z","body":"<notes>",
  *    "assets":[{"name":"DorneVikSetup.exe","size":123,"digest":"sha256:<64 lowercase hex>",
  *               "browser_download_url":"http://127.0.0.1:<port>/releases/download/v1.2.0/DorneVikSetup.exe"}]}
