@@ -58,7 +58,11 @@ public static class Program
         {
             var context = listener.GetContext();
             try { Handle(context); }
-            catch (Exception ex) { Send(context, 500, new JsonObject { ["message"] = ex.Message }); }
+            catch (Exception ex)
+            {
+                // A client that went away leaves nothing to answer.
+                try { Send(context, 500, new JsonObject { ["message"] = ex.Message }); } catch (Exception) { }
+            }
             Console.WriteLine($"{context.Request.HttpMethod} {context.Request.Url.PathAndQuery} -> {context.Response.StatusCode}");
         }
     }
