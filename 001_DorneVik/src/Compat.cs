@@ -10,7 +10,27 @@ public enum HttpVersionPolicy { RequestVersionOrLower, RequestVersionOrHigher, R
 
 internal static class Compat
 {
+    extension(TimeSpan span)
+    {
+        public double TotalMicroseconds => span.Ticks / 10.0;
+    }
+
+    extension(Array)
+    {
+        public static void Clear(Array array) => Array.Clear(array, 0, array.Length);
+    }
+
+    extension(double)
+    {
+        public static bool IsFinite(double value) => !double.IsNaN(value) && !double.IsInfinity(value);
+    }
+
     private static readonly ConditionalWeakTable<HttpClient, Tuple<Version, HttpVersionPolicy>> HttpVersions = new();
+
+    extension(double)
+    {
+        public static bool IsFinite(double d) => !double.IsNaN(d) && !double.IsInfinity(d);
+    }
 
     extension(string text)
     {
