@@ -27,11 +27,6 @@ internal static class Compat
 
     private static readonly ConditionalWeakTable<HttpClient, Tuple<Version, HttpVersionPolicy>> HttpVersions = new();
 
-    extension(double)
-    {
-        public static bool IsFinite(double d) => !double.IsNaN(d) && !double.IsInfinity(d);
-    }
-
     extension(string text)
     {
         public string Replace(string oldValue, string? newValue, StringComparison comparisonType)
