@@ -92,7 +92,7 @@ internal sealed class AppShellForm : System.Windows.Forms.Form
             return;
         }
         catch (Exception ex) when (ex is WebView2RuntimeNotFoundException
-            or InvalidOperationException or System.Runtime.InteropServices.COMException)
+            or InvalidOperationException or System.Runtime.InteropServices.COMException or DllNotFoundException)
         {
             if (IsDisposed || Disposing || _web.IsDisposed) return;
             Unavailable?.Invoke("The new app view needs the Microsoft Edge WebView2 Runtime. " + ex.Message);
