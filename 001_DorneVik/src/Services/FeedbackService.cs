@@ -55,7 +55,7 @@ public sealed class FeedbackService {
     /// Returns Ok both when the feedback is delivered and when it is only queued; the message tells
     /// them apart. Failure is returned only for invalid input or a permanent server refusal.
     /// </summary>
-    public async Task<FeedbackSubmitResult> SubmitAsync(string kind, string title, string message, int? rating, string email, LicenseTier tier, string? currentGame, string? diagnosticSummary, CancellationToken cancellationToken) {
+    public async Task<FeedbackSubmitResult> SubmitAsync(string kind, string title, string message, int? rating, string email, LicenseTier tier, string? currentGame, string? diagnosticSummary, CancellationToken cancellationToken = default) {
         var request = new FeedbackSubmission {
             Kind = kind,
             Title = title,

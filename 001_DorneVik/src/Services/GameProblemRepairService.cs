@@ -35,7 +35,7 @@ public sealed class GameProblemRepairService {
                 // Findings are marked as handled before the repair runs, so they are not counted
                 // as manual even if the repair fails.
                 foreach (var finding in settings) handled.Add(finding);
-                var repair = new CodSettingsRepairService().Repair(installed, createBackup: true);
+                var repair = new CodSettingsRepairService().Repair(installed, apply: true);
                 if (repair.Success) result.Repaired++;
                 result.Notes.Add(repair.Summary);
                 result.Notes.AddRange(repair.Notes);

@@ -19,7 +19,7 @@ public sealed class GameSafetyPolicyService {
     /// The blocklist is checked first. For kernel-protected profiles only restart-required tweaks
     /// get a message; every other case returns null.
     /// </summary>
-    public string? Validate(Tweak tweak, GameProfile? profile) {
+    public string? Validate(Tweak tweak, GameProfile? profile = null) {
         if (SecuritySensitiveTweaks.Contains(tweak.Id)) return "DorneVik blocks this security or kernel-sensitive change to preserve anti-cheat and Windows integrity.";
         if (profile is not null && IsKernelProtected(profile)) {
             return tweak.RequiresRestart ? "This protected game requires a clean, non-tampered Windows and driver state. Restart-required system changes must be tested outside the session and kept only with explicit user approval." : null;
