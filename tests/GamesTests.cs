@@ -1,0 +1,233 @@
+using System.Text;
+using DorneVik.Models;
+using DorneVik.Services;
+using Microsoft.Win32;
+
+namespace DorneVik.Tests;
+
+/// <summary>A folder under the temp directory that is deleted with everything the test put in it.</summary>
+internal sealed class TempFolder : IDisposable
+{
+    public string Path { get; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "dornevik-games-" + Guid.NewGuid().ToString("N"));
+    public TempFolder() => Directory.CreateDirectory(Path);
+
+    public string Write(string relative, string content)
+    {
+        var file = System.IO.Path.Combine(Path, relative);
+        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(file)!);
+        File.WriteAllText(file, content);
+        return file;
+    }
+
+    public void Dispose()
+    {
+        foreach (var file in Directory.EnumerateFiles(Path, "*", SearchOption.AllDirectories)) File.SetAttributes(file, FileAttributes.Normal);
+        Directory.Delete(Path, true);
+    }
+}
+
+public class GameLibraryTests
+{
+    [Fact]
+    public void ScanFindsSteamAndEpicGamesAndKeepsTheLibrary()
+    {
+        using var temp = new TempFolder();
+        var steam = System.IO.Path.Combine(temp.Path, "Steam");
+        var library = System.IO.Path.Combine(temp.Path, "SteamLibrary");
+        temp.Write("Steam/steamapps/libraryfolders.vdf",
+            $"\"libraryfolders\"\n{{\n\t\"0\"\n\t{{\n\t\t\"path\"\t\t\"{steam}\"\n\t}}\n\t\"1\"\n\t{{\n\t\t\"path\"\t\t\"{library}\"\n\t}}\n}}\n");
+        temp.Write("SteamLibrary/steamapps/appmanifest_730.acf",
+            "\"AppState\"\n{\n\t\"appid\"\t\t\"730\"\n\t\"name\"\t\t\"Counter-Strike 2\"\n\t\"installdir\"\t\t\"Counter-Strike Global Offensive\"\n}\n");
+        temp.Write("SteamLibrary/steamapps/common/Counter-Strike Global Offensive/game/cs2.bin", new string('x', 4096));
+        temp.Write("Steam/userdata/42/config/localconfig.vdf",
+            "\"UserLocalConfigStore\"{\"Software\"{\"Valve\"{\"Steam\"{\"apps\"{\"730\"{\"Playtime\" \"120\" \"LastPlayed\" \"1765000000\"}}}}}}");
+        var fortnite = System.IO.Path.Combine(temp.Path, "Epic Games", "Fortnite");
+        Directory.CreateDirectory(fortnite);
+        temp.Write("EpicData/Manifests/4C1A.item",
+            $"{{\"DisplayName\":\"Fortnite\",\"InstallLocation\":\"{fortnite}\",\"LaunchExecutable\":\"FortniteGame/Binaries/Win64/FortniteLauncher.exe\",\"AppName\":\"Fortnite\",\"AppCategories\":[\"public\",\"games\",\"applications\"]}}");
+        const string epicKey = @"SOFTWARE\WOW6432Node\Epic Games";
+        using (var epic = Registry.LocalMachine.CreateSubKey(epicKey + @"\EpicGamesLauncher"))
+            epic.SetValue("AppDataPath", System.IO.Path.Combine(temp.Path, "EpicData"));
+        try
+        {
+            var data = System.IO.Path.Combine(temp.Path, "data");
+            var service = new UserGameLibraryService(data, new GameKnowledgeService());
+            var inventory = new HardwareInventory { GameClients = [new GameClientInfo { Name = "Steam", InstallPath = steam }] };
+
+            var result = service.ScanAndSave(inventory, null, CancellationToken.None);
+
+            var cs2 = Assert.Single(result.Games, game => game.GameName == "Counter-Strike 2");
+            Assert.Equal(("Steam", "730", "cs2", 120), (cs2.Launcher, cs2.StoreAppId, cs2.ProcessName, cs2.StorePlaytimeMinutes));
+            Assert.Equal(4096, cs2.SizeOnDiskBytes);
+            var epicGame = Assert.Single(result.Games, game => game.GameName == "Fortnite");
+            Assert.Equal(("Epic Games", fortnite), (epicGame.Launcher, epicGame.InstallPath));
+            Assert.Equal(2, result.Games.Count(game => game.VerifiedThisScan));
+            Assert.Equal(new[] { "Counter-Strike 2", "Fortnite" }, new UserGameLibraryService(data, new GameKnowledgeService()).Games.Select(game => game.GameName).OrderBy(name => name));
+        }
+        finally
+        {
+            Registry.LocalMachine.DeleteSubKeyTree(epicKey, false);
+        }
+    }
+
+    [Fact]
+    public void PlaysAreCountedAndSurviveARescanThatNoLongerFindsTheGame()
+    {
+        using var temp = new TempFolder();
+        var exe = temp.Write("Games/Valorant/VALORANT.exe", "");
+        var service = new UserGameLibraryService(System.IO.Path.Combine(temp.Path, "data"), new GameKnowledgeService());
+        var running = new DetectedGame { ProcessName = "VALORANT", ExecutablePath = exe };
+
+        service.MarkPlayed(running, sessionCompleted: false);
+        service.MarkPlayed(running, sessionCompleted: true);
+        service.RecordOptimizationUpdate("valorant", null);
+        var found = service.ScanAndSave(new HardwareInventory(), running, CancellationToken.None);
+        var rescanned = service.ScanAndSave(new HardwareInventory(), null, CancellationToken.None);
+
+        var game = Assert.Single(found.Games);
+        Assert.Equal(("Valorant", 1, 1, true), (game.GameName, game.PlayCount, game.OptimizationUpdates, game.VerifiedThisScan));
+        var kept = Assert.Single(rescanned.Games);
+        Assert.Equal((1, 1, false), (kept.PlayCount, kept.OptimizationUpdates, kept.VerifiedThisScan));
+        Assert.Same(kept, service.Find("VALORANT"));
+    }
+}
+
+public class GameProblemTests
+{
+    [Fact]
+    public void ScanFindsAKnownProblemInTheRunningGamesLogAndTheSafeFixApplies()
+    {
+        using var temp = new TempFolder();
+        var exe = temp.Write("cs2/cs2.exe", "");
+        temp.Write("cs2/console.log", "[net] server reports packet loss 4% on this route\n");
+        var profile = new GameKnowledgeService().Match("cs2")!;
+
+        var report = new GameDiagnosticService().Scan(profile, new DetectedGame { ProcessName = "cs2", ExecutablePath = exe },
+            new HardwareInventory(), new NetworkStats(), []);
+
+        Assert.Equal("Running from " + exe, report.Installation);
+        Assert.Contains(report.ScannedArtifacts, artifact => artifact.Contains("console.log"));
+        var likely = Assert.Single(report.Findings, finding => finding.LikelyDetected);
+        Assert.Equal(("Network", 82), (likely.Category, likely.Confidence));
+        Assert.Contains("\"packet\"", likely.Evidence);
+
+        var repair = new GameProblemRepairService().TryFix(profile, null, report);
+
+        Assert.Equal((1, 1), (repair.Attempted, repair.Repaired));
+        Assert.Contains(repair.Notes, note => note.StartsWith("Flushed the Windows DNS cache"));
+    }
+
+    [Fact]
+    public void CallOfDutySettingsRepairClearsAReadOnlySettingsFileAfterABackup()
+    {
+        var folder = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Call of Duty");
+        Assert.False(Directory.Exists(folder));
+        var settings = System.IO.Path.Combine(folder, "players", "options.4.cod24.cst.txt");
+        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(settings)!);
+        File.WriteAllText(settings, "VideoMemoryScale:0.85");
+        File.SetAttributes(settings, FileAttributes.ReadOnly);
+        try
+        {
+            var game = new InstalledGameProfile { GameName = "Call of Duty: Warzone", ProcessName = "cod" };
+            var service = new CodSettingsRepairService();
+
+            var diagnosis = service.Diagnose(game);
+            Assert.Equal((CodRepairStatus.ActionRequired, 1), (diagnosis.Status, diagnosis.IssuesFound));
+            Assert.True(File.GetAttributes(settings).HasFlag(FileAttributes.ReadOnly));
+
+            var repair = service.Repair(game);
+            Assert.Equal((true, CodRepairStatus.Ready, 1), (repair.Success, repair.Status, repair.SettingsFilesRepaired));
+            Assert.False(File.GetAttributes(settings).HasFlag(FileAttributes.ReadOnly));
+            Assert.Equal("VideoMemoryScale:0.85", File.ReadAllText(Assert.Single(repair.BackupFiles)));
+        }
+        finally
+        {
+            File.SetAttributes(settings, FileAttributes.Normal);
+            Directory.Delete(folder, true);
+        }
+    }
+}
+
+public class CleanupAndRegistryTests
+{
+    [Fact]
+    public void CleanupCountsAndEmptiesTheChosenTargetOnly()
+    {
+        using var temp = new TempFolder();
+        temp.Write("cache/sub/a.tmp", new string('a', 100));
+        File.SetAttributes(temp.Write("cache/b.tmp", new string('b', 50)), FileAttributes.ReadOnly);
+        var kept = temp.Write("other/keep.tmp", "keep");
+        var targets = new[]
+        {
+            new CleanupTarget { Id = "cache", Name = "Cache", Description = "", Directories = [System.IO.Path.Combine(temp.Path, "cache")] },
+            new CleanupTarget { Id = "other", Name = "Other", Description = "", Directories = [System.IO.Path.Combine(temp.Path, "other")] }
+        };
+        var service = new SystemCleanupService(() => targets);
+
+        var scan = service.Scan();
+        var clean = service.Clean([targets[0]]);
+
+        Assert.Equal((3, 154L), (scan.TotalFiles, scan.TotalBytes));
+        Assert.Equal((2, 150L, 0), (clean.FilesDeleted, clean.BytesFreed, clean.SkippedLockedFiles));
+        Assert.Empty(Directory.EnumerateFileSystemEntries(System.IO.Path.Combine(temp.Path, "cache")));
+        Assert.True(File.Exists(kept));
+    }
+
+    [Fact]
+    public void RegistryHealthFlagsAStartupEntryWhoseFileIsMissingAndRemovesItAfterALedger()
+    {
+        using var temp = new TempFolder();
+        const string runKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
+        using (var run = Registry.CurrentUser.CreateSubKey(runKey)) run.SetValue("DorneVikTestMissing", "\"C:\\Missing\\app.exe\" -silent");
+        try
+        {
+            var service = new RegistryHealthService(temp.Path);
+
+            var issue = Assert.Single(service.Scan(), found => found.ValueName == "DorneVikTestMissing");
+            var (fixedCount, errors) = service.FixAll([issue]);
+
+            Assert.Equal(("User Startup", 1), (issue.Category, fixedCount));
+            Assert.Empty(errors);
+            using (var run = Registry.CurrentUser.OpenSubKey(runKey)) Assert.Null(run!.GetValue("DorneVikTestMissing"));
+            var ledger = Assert.Single(Directory.GetFiles(System.IO.Path.Combine(temp.Path, "registry-backups")));
+            Assert.Contains("app.exe", File.ReadAllText(ledger));
+        }
+        finally
+        {
+            using var run = Registry.CurrentUser.CreateSubKey(runKey);
+            run.DeleteValue("DorneVikTestMissing", false);
+        }
+    }
+}
+
+public class OverlaySettingsTests
+{
+    [Fact]
+    public void SettingsAndNamedLayoutsRoundTripAndOutOfRangePositionsAreRefused()
+    {
+        using var temp = new TempFolder();
+        var data = System.IO.Path.Combine(temp.Path, "data");
+        var service = new OverlaySettingsService(data);
+        var settings = service.Current;
+        settings.ShowPing = false;
+        settings.HasCustomPosition = true;
+        settings.CustomX = 120;
+        settings.CustomY = 80;
+        service.Save(settings);
+        service.SaveLayout(" Raid ");
+        var changed = service.Current;
+        changed.ShowFps = false;
+        service.Save(changed);
+
+        Assert.True(service.LoadLayout("raid"));
+        Assert.Throws<ArgumentOutOfRangeException>(() => service.Save(new OverlaySettings { CustomX = 20001 }));
+
+        var reloaded = new OverlaySettingsService(data).Current;
+        Assert.Equal((true, false, true, 120, 80), (reloaded.ShowFps, reloaded.ShowPing, reloaded.HasCustomPosition, reloaded.CustomX, reloaded.CustomY));
+        var export = System.IO.Path.Combine(temp.Path, "layouts.json");
+        service.ExportLayouts(export);
+        var elsewhere = new OverlaySettingsService(System.IO.Path.Combine(temp.Path, "other"));
+        Assert.Equal(1, elsewhere.ImportLayouts(export));
+        Assert.False(Assert.Single(elsewhere.Layouts, layout => layout.Name == "Raid").Settings!.ShowPing);
+    }
+}
