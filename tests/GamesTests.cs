@@ -82,10 +82,10 @@ public class GameLibraryTests
         service.MarkPlayed(running, sessionCompleted: true);
         service.RecordOptimizationUpdate("valorant", null);
         var found = service.ScanAndSave(new HardwareInventory(), running, CancellationToken.None);
-        var rescanned = service.ScanAndSave(new HardwareInventory(), null, CancellationToken.None);
-
         var game = Assert.Single(found.Games);
         Assert.Equal(("Valorant", 1, 1, true), (game.GameName, game.PlayCount, game.OptimizationUpdates, game.VerifiedThisScan));
+
+        var rescanned = service.ScanAndSave(new HardwareInventory(), null, CancellationToken.None);
         var kept = Assert.Single(rescanned.Games);
         Assert.Equal((1, 1, false), (kept.PlayCount, kept.OptimizationUpdates, kept.VerifiedThisScan));
         Assert.Same(kept, service.Find("VALORANT"));

@@ -33,6 +33,11 @@ internal static class Compat
         public static Version Version20 => new(2, 0);
     }
 
+    extension(System.Net.HttpStatusCode)
+    {
+        public static System.Net.HttpStatusCode TooManyRequests => (System.Net.HttpStatusCode)429;
+    }
+
     extension(HttpClient client)
     {
         public Version DefaultRequestVersion
