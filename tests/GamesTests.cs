@@ -1,4 +1,5 @@
 using System.Text;
+using DorneVik.Licensing;
 using DorneVik.Models;
 using DorneVik.Services;
 using Microsoft.Win32;
@@ -229,5 +230,72 @@ public class OverlaySettingsTests
         var elsewhere = new OverlaySettingsService(System.IO.Path.Combine(temp.Path, "other"));
         Assert.Equal(1, elsewhere.ImportLayouts(export));
         Assert.False(Assert.Single(elsewhere.Layouts, layout => layout.Name == "Raid").Settings!.ShowPing);
+    }
+}
+
+/// <summary>Through the stand-in server that test.sh starts and names in DORNEVIK_API_ORIGIN.</summary>
+public class FeedbackFleetAndUpdateTests
+{
+    private static int ClosedPort()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    [Fact]
+    public async Task FeedbackIsSentOrQueuedWhileTheServerIsDownAndTheRetrySendsIt()
+    {
+        using var temp = new TempFolder();
+        var queue = System.IO.Path.Combine(temp.Path, "feedback-queue.json");
+        Task<FeedbackSubmitResult> Submit(FeedbackService service, string kind) =>
+            service.SubmitAsync(kind, "Overlay flickers", "The overlay flickers when the game starts in fullscreen.", 4, "", LicenseTier.Free, "cs2", "App=1.0.0; Sensors=3");
+
+        var sent = await Submit(new FeedbackService(temp.Path), "problem");
+        var refused = await Submit(new FeedbackService(temp.Path), "complaint");
+        var down = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{ClosedPort()}/api/v1/") };
+        var queued = await Submit(new FeedbackService(temp.Path, down), "suggestion");
+
+        Assert.Equal((true, "Feedback received"), (sent.Success, sent.Message[..17]));
+        Assert.Equal((false, "kind must be problem, suggestion or review."), (refused.Success, refused.Message));
+        Assert.True(queued.Success);
+        Assert.Contains("queued locally", queued.Message);
+        Assert.Contains(queued.FeedbackId, File.ReadAllText(queue));
+
+        var retry = new FeedbackService(temp.Path);
+        await retry.RetryQueuedAsync(CancellationToken.None);
+        Assert.Equal("All queued feedback sent", retry.Status);
+        Assert.Equal("[]", File.ReadAllText(queue));
+    }
+
+    [Fact]
+    public async Task AnUpdateIsFoundDownloadedAndVerifiedAndAWrongDigestIsRefused()
+    {
+        using var temp = new TempFolder();
+        var release = System.IO.Path.Combine(Environment.GetEnvironmentVariable("HOME")!, "releases", "9.9.9");
+        Directory.CreateDirectory(release);
+        File.WriteAllText(System.IO.Path.Combine(release, "notes.md"), "Faster overlay.");
+        File.WriteAllBytes(System.IO.Path.Combine(release, "DorneVikSetup.exe"), Encoding.ASCII.GetBytes("MZ installer bytes"));
+        try
+        {
+            var service = new UpdateService(temp.Path);
+
+            var (available, update, message) = await service.CheckAsync(CancellationToken.None);
+            Assert.True(available);
+            Assert.Equal(("9.9.9", "Faster overlay."), (update!.Version, update.ReleaseNotes));
+            Assert.Same(update, service.AvailableUpdate);
+            var installer = await service.DownloadAndVerifyAsync(update, CancellationToken.None);
+            Assert.Equal("MZ installer bytes", File.ReadAllText(installer));
+
+            var tampered = new UpdateRelease { Version = update.Version, FileName = update.FileName, DownloadUrl = update.DownloadUrl, Sha256 = new string('0', 64) };
+            await Assert.ThrowsAsync<InvalidDataException>(() => service.DownloadAndVerifyAsync(tampered, CancellationToken.None));
+            Assert.False(File.Exists(installer));
+        }
+        finally
+        {
+            Directory.Delete(release, true);
+        }
     }
 }
