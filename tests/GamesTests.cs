@@ -271,6 +271,30 @@ public class FeedbackFleetAndUpdateTests
     }
 
     [Fact]
+    public async Task AFleetSubmissionIsComparedWithTheEarlierSubmissionsOnlyAfterOptIn()
+    {
+        using var temp = new TempFolder();
+        var game = "Fleet Arena " + Guid.NewGuid().ToString("N")[..8];
+        GameSession Session(int minutesAgo, double fps, bool gameMode) => new()
+        {
+            GameName = game, ProcessName = "arena", StartTime = DateTime.Now.AddMinutes(-minutesAgo), EndTime = DateTime.Now.AddMinutes(-minutesAgo + 5),
+            FinalFpsStats = new FpsStats { FrameCount = 30_000, AverageFps = fps, OnePercentLowFps = fps / 2, P95FrameTimeMs = 1000 / fps },
+            GamingStack = new GamingStackSnapshot { GameModeEnabled = gameMode }
+        };
+        var fleet = new FleetIntelligenceService(temp.Path, new DorneVik.Reports.ReportService(temp.Path));
+
+        Assert.Null(await fleet.CompareAsync(Session(30, 150, true), CancellationToken.None));
+        Assert.True(fleet.SetEnabled(true));
+        var first = await fleet.CompareAsync(Session(20, 150, true), CancellationToken.None);
+        var second = await fleet.CompareAsync(Session(10, 100, false), CancellationToken.None);
+
+        Assert.Equal(1, first!.CohortSampleCount);
+        Assert.Equal((2, 125.0, 150.0), (second!.CohortSampleCount, second.PeerAverageFps, second.EliteAverageFps));
+        Assert.Equal("Turn on Game Mode", Assert.Single(second.Recommendations).Title);
+        Assert.False(Directory.Exists(System.IO.Path.Combine(temp.Path, "benchmark-outbox")));
+    }
+
+    [Fact]
     public async Task AnUpdateIsFoundDownloadedAndVerifiedAndAWrongDigestIsRefused()
     {
         using var temp = new TempFolder();
