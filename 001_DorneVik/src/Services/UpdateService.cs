@@ -108,7 +108,8 @@ public sealed class UpdateService
         }
         string actual;
         using (var file = File.OpenRead(path))
-            actual = Convert.ToHexString(SHA256.Create().ComputeHash(file)).ToLowerInvariant();
+        using (var sha = SHA256.Create())
+            actual = Convert.ToHexString(sha.ComputeHash(file)).ToLowerInvariant();
         if (actual != update.Sha256)
         {
             File.Delete(path);
