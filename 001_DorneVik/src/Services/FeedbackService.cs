@@ -29,7 +29,7 @@ public sealed class FeedbackService {
     /// instance.
     /// </summary>
     private readonly bool _isDevelopmentDemo = new DemoAccessService().IsAvailable;
-    private static readonly Uri DefaultApi = new("https://feedback.example/api/v1/");
+    private static readonly Uri DefaultApi = new(new Uri(Environment.GetEnvironmentVariable("DORNEVIK_API_ORIGIN") ?? "https://feedback.example"), "/api/v1/");
     /// <summary>
     /// Web defaults give camelCase property names and case-insensitive reads, so queued files and
     /// request bodies share one shape.
@@ -55,7 +55,7 @@ public sealed class FeedbackService {
     /// Returns Ok both when the feedback is delivered and when it is only queued; the message tells
     /// them apart. Failure is returned only for invalid input or a permanent server refusal.
     /// </summary>
-    public async Task<FeedbackSubmitResult> SubmitAsync(string kind, string title, string message, int? rating, string email, LicenseTier tier, string? currentGame, string? diagnosticSummary, CancellationToken cancellationToken) {
+    public async Task<FeedbackSubmitResult> SubmitAsync(string kind, string title, string message, int? rating, string email, LicenseTier tier, string? currentGame, string? diagnosticSummary, CancellationToken cancellationToken = default) {
         var request = new FeedbackSubmission {
             Kind = kind,
             Title = title,
