@@ -17,6 +17,17 @@ internal static class Compat
         public static bool IsFinite(double d) => !double.IsNaN(d) && !double.IsInfinity(d);
     }
 
+    extension(Environment)
+    {
+        /// <summary>Milliseconds since the system started; the monotonic clock behind Stopwatch counts from boot.</summary>
+        public static long TickCount64 => System.Diagnostics.Stopwatch.GetTimestamp() / (System.Diagnostics.Stopwatch.Frequency / 1000);
+    }
+
+    extension(Task task)
+    {
+        public bool IsCompletedSuccessfully => task.Status == TaskStatus.RanToCompletion;
+    }
+
     extension(string text)
     {
         public string Replace(string oldValue, string? newValue, StringComparison comparisonType)
