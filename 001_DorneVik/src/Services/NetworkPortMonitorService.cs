@@ -75,6 +75,10 @@ public sealed class NetworkPortMonitorService
             {
                 // Virtual adapters and tunnels may vanish while Windows is reporting them.
             }
+            catch (NotImplementedException)
+            {
+                // Platforms without per-adapter counters give no rates; the ports are still read.
+            }
         }
         return (sent, received);
     }

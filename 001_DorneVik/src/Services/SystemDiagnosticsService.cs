@@ -345,6 +345,7 @@ public sealed class SystemDiagnosticsService
             }
             catch (NetworkInformationException) { } // Some virtual/VPN providers do not expose every counter.
             catch (System.ComponentModel.Win32Exception) { }
+            catch (NotImplementedException) { }
         }
     }
 
@@ -782,7 +783,8 @@ public sealed class SystemDiagnosticsService
         }
         catch (Exception ex) when (ex is InvalidOperationException or IOException or ManagementException or
                                    UnauthorizedAccessException or System.ComponentModel.Win32Exception or System.Security.SecurityException or
-                                   PlatformNotSupportedException or TimeoutException or FormatException or OverflowException)
+                                   PlatformNotSupportedException or NotImplementedException or TypeLoadException or
+                                   TimeoutException or FormatException or OverflowException)
         {
             snapshot.CollectionWarnings.Add($"{area}: {ex.GetBaseException().Message}");
         }
@@ -806,7 +808,7 @@ public sealed class SystemDiagnosticsService
             }
         }
         catch (Exception ex) when (ex is ManagementException or UnauthorizedAccessException or TimeoutException or
-                                   System.ComponentModel.Win32Exception or InvalidOperationException)
+                                   System.ComponentModel.Win32Exception or InvalidOperationException or NotImplementedException)
         {
             warnings.Add($"{QueryArea(query)}: {ex.GetBaseException().Message}");
         }
