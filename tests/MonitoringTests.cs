@@ -1,0 +1,177 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using DorneVik.Models;
+using DorneVik.Services;
+
+namespace DorneVik.Tests;
+
+/// <summary>
+/// Monitoring through the program's own services on this machine, with the native stand-ins
+/// (stubs/native) and the command stand-ins (stubs/bin) that test.sh puts on the paths.
+/// </summary>
+public class MonitoringTests
+{
+    /// <summary>Starts a copy of /bin/sleep named like a game process, so it is found by that name.</summary>
+    internal static Process StartGameLikeProcess(string processName)
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "dornevik-game-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        var executable = Path.Combine(folder, processName);
+        File.Copy("/bin/sleep", executable);
+        Process.Start("chmod", $"+x \"{executable}\"")!.WaitForExit();
+        return Process.Start(new ProcessStartInfo(executable, "120") { UseShellExecute = false })!;
+    }
+
+    internal static void EndProcess(Process process)
+    {
+        if (!process.HasExited) process.Kill();
+        process.WaitForExit();
+        var folder = Path.GetDirectoryName(process.StartInfo.FileName)!;
+        if (Directory.Exists(folder)) Directory.Delete(folder, true);
+    }
+
+    [Fact]
+    public void SensorReadGivesThisMachinesCpuLoadAndMemory()
+    {
+        using var hardware = new HardwareMonitorService();
+        hardware.Read();
+        var spin = Stopwatch.StartNew();
+        while (spin.ElapsedMilliseconds < 300) { }
+        var snapshot = hardware.Read();
+
+        var memory = File.ReadLines("/proc/meminfo").First(line => line.StartsWith("MemTotal:"));
+        double totalGb = double.Parse(memory.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries)[1]) / 1024 / 1024;
+        Assert.Null(hardware.LastError);
+        Assert.InRange(snapshot.RamTotalGb, totalGb * 0.95, totalGb * 1.05);
+        Assert.InRange(snapshot.RamUsedGb, 0.01, snapshot.RamTotalGb);
+        Assert.InRange(snapshot.CpuLoadPercent, 0.01f, 100f);
+        Assert.Contains(snapshot.Sensors, sensor => sensor.SensorType == "Load" && sensor.Unit == "%");
+    }
+
+    [Fact]
+    public async Task PingProbeToTheConfiguredTargetIsRecorded()
+    {
+        Assert.Equal("127.0.0.1", Environment.GetEnvironmentVariable("DORNEVIK_PING_TARGETS"));
+        var since = DateTime.Now.AddSeconds(-1);
+        var network = new NetworkMonitorService();
+        network.Start();
+        try
+        {
+            var wait = Stopwatch.StartNew();
+            while (network.GetProbesSince(since).Count == 0 && wait.Elapsed < TimeSpan.FromSeconds(10))
+                await Task.Delay(100);
+            var probe = Assert.Single(network.GetProbesSince(since));
+            Assert.Equal("127.0.0.1", probe.Host);
+            Assert.True(probe.Success);
+            var stats = network.GetStats(TimeSpan.FromMinutes(1));
+            Assert.Equal(0, stats.PacketLossPercent);
+            Assert.Equal("Monitoring", network.Status);
+        }
+        finally
+        {
+            await network.StopAsync();
+        }
+    }
+
+    [Fact]
+    public void SystemDiagnosticsCaptureReportsWhatThisMachineGivesAndNamesWhatItCannot()
+    {
+        var snapshot = new SystemDiagnosticsService().Capture(true);
+
+        Assert.Contains(snapshot.Processes, process => process.Id == Environment.ProcessId && process.WorkingSetMb > 0);
+        Assert.True(snapshot.Resources.ThreadCount > 0);
+        // WMI and the Windows event log do not exist here; each shows as a warning, not a failure.
+        Assert.Contains(snapshot.CollectionWarnings, warning => warning.StartsWith("OperatingSystem:"));
+        Assert.Contains(snapshot.CollectionWarnings, warning => warning.StartsWith("Windows event history:"));
+        Assert.NotNull(snapshot.Issues);
+    }
+
+    [Fact]
+    public void PortSnapshotListsThisProcessListeningSocket()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        try
+        {
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            var monitor = new NetworkPortMonitorService();
+            monitor.Capture();
+            var snapshot = monitor.Capture();
+
+            var row = Assert.Single(snapshot.Ports, item => item.LocalAddress == $"127.0.0.1:{port}");
+            Assert.Equal("LISTENING", row.State);
+            Assert.Equal(Environment.ProcessId, row.ProcessId);
+            Assert.True(snapshot.ListeningTcpPorts >= 1);
+            Assert.Same(snapshot, monitor.Latest);
+        }
+        finally
+        {
+            listener.Stop();
+        }
+    }
+
+    [Fact]
+    public void ForegroundKnownGameIsDetectedAndReportedStoppedWhenItExits()
+    {
+        var game = StartGameLikeProcess("cs2");
+        Environment.SetEnvironmentVariable("DORNEVIK_STANDIN_FOREGROUND_PID", game.Id.ToString());
+        try
+        {
+            var detection = new GameDetectionService(new HardwareInventoryService());
+            DetectedGame? started = null, stopped = null;
+            detection.GameStarted += item => started = item;
+            detection.GameStopped += item => stopped = item;
+
+            detection.Poll(null);
+            Assert.NotNull(started);
+            Assert.Equal(game.Id, started!.ProcessId);
+            Assert.Equal("cs2", started.ProcessName);
+            Assert.Equal("Known game", started.DetectionReason);
+            Assert.Same(started, detection.GetActiveGame());
+
+            // A poll while the game runs keeps it and raises nothing.
+            detection.Poll(null);
+            Assert.Null(stopped);
+
+            EndProcess(game);
+            Assert.Null(detection.GetActiveGame());
+            detection.Poll(null);
+            Assert.Same(started, stopped);
+            Assert.Null(detection.CurrentGame);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("DORNEVIK_STANDIN_FOREGROUND_PID", null);
+            EndProcess(game);
+        }
+    }
+
+    [Fact]
+    public void BenchmarkSampleReadsTheIoCountersOfALiveProcess()
+    {
+        using var telemetry = new BenchmarkTelemetryService();
+        int pid = Environment.ProcessId;
+        telemetry.Capture(pid, null, new FpsStats());
+        var file = Path.GetTempFileName();
+        try
+        {
+            using (var stream = new FileStream(file, FileMode.Create, FileAccess.Write, FileShare.None, 4096, FileOptions.WriteThrough))
+                for (int block = 0; block < 64; block++) stream.Write(new byte[65536], 0, 65536);
+            Thread.Sleep(200);
+            var sample = telemetry.Capture(pid, new HardwareSnapshot { CpuLoadPercent = 42 }, new FpsStats { CurrentFps = 60 });
+
+            Assert.True(sample.ProcessMetricsAvailable);
+            Assert.True(sample.ProcessRateMetricsAvailable);
+            Assert.True(sample.ProcessWriteMBps > 0, $"write rate {sample.ProcessWriteMBps}");
+            Assert.True(sample.ProcessIoOperationsPerSecond > 0);
+            Assert.True(sample.ProcessWorkingSetMb > 0);
+            Assert.Equal(42, sample.CpuLoadPercent);
+            Assert.Equal(60, sample.CurrentFps);
+        }
+        finally
+        {
+            File.Delete(file);
+        }
+    }
+}
