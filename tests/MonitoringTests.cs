@@ -175,3 +175,43 @@ public class MonitoringTests
         }
     }
 }
+
+public class HardwareInventoryTests
+{
+    [Fact]
+    public void InventoryReadsDrivesDisplaysAndLaunchersAndKeepsTheFullRead()
+    {
+        var steam = Path.Combine(Path.GetTempPath(), "dornevik-steam-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(steam, "steamapps"));
+        File.WriteAllText(Path.Combine(steam, "steamapps", "libraryfolders.vdf"),
+            "\"libraryfolders\"\n{\n\t\"1\"\n\t{\n\t\t\"path\"\t\t\"E:\\\\Games\\\\Steam\"\n\t}\n}\n");
+        Microsoft.Win32.Registry.SetValue(@"HKEY_CURRENT_USER\Software\Valve\Steam", "SteamPath", steam);
+        try
+        {
+            var service = new HardwareInventoryService();
+            var inventory = service.Read(true);
+
+            Assert.Equal(Environment.ProcessorCount, inventory.CpuThreads);
+            Assert.Contains(inventory.StorageVolumes, volume => volume.DriveLetter == "/" && volume.TotalGb > 0);
+            var display = Assert.Single(inventory.Monitors, monitor => monitor.IsPrimary);
+            Assert.Equal(Screen.PrimaryScreen!.Bounds.Width, display.Width);
+            // WMI does not exist here: its sources are named as missing and stay empty.
+            Assert.Contains(inventory.CollectionWarnings, warning => warning.StartsWith("Processor:"));
+            Assert.Equal("", inventory.CpuName);
+            var client = Assert.Single(inventory.GameClients, item => item.Name == "Steam");
+            Assert.Equal(@"E:\Games\Steam", Assert.Single(client.LibraryPaths));
+
+            Assert.Same(inventory, service.Read());
+            Assert.Same(inventory, service.Read(includeExpensiveProbes: false));
+            Assert.Equal("Steam", service.DetectLauncher(@"E:\Games\Steam\common\Game\game.exe"));
+            Assert.Equal("Epic Games", service.DetectLauncher(@"C:\Program Files\Epic Games\Game\game.exe"));
+            Assert.Equal("Unknown", service.DetectLauncher("/usr/bin/game"));
+            Assert.Equal("Unknown", service.DetectLauncher(null));
+        }
+        finally
+        {
+            Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"Software\Valve", false);
+            Directory.Delete(steam, true);
+        }
+    }
+}
