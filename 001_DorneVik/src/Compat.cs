@@ -27,11 +27,6 @@ internal static class Compat
 
     private static readonly ConditionalWeakTable<HttpClient, Tuple<Version, HttpVersionPolicy>> HttpVersions = new();
 
-    extension(double)
-    {
-        public static bool IsFinite(double d) => !double.IsNaN(d) && !double.IsInfinity(d);
-    }
-
     extension(Environment)
     {
         /// <summary>Milliseconds since the system started; the monotonic clock behind Stopwatch counts from boot.</summary>
