@@ -215,3 +215,114 @@ public class HardwareInventoryTests
         }
     }
 }
+
+/// <summary>A game session run the way the tray runs it: detection events drive the session manager.</summary>
+public sealed class GameSessionTests : IDisposable
+{
+    private readonly string _dataDir = Path.Combine(Path.GetTempPath(), "dornevik-sessions-" + Guid.NewGuid().ToString("N"));
+    private readonly string _pads = Path.GetTempFileName();
+    private readonly Process _game = MonitoringTests.StartGameLikeProcess("cs2");
+    private readonly FpsMonitorService _fps = new();
+    private readonly ControllerInputCaptureService _controllerInput = new();
+    private readonly TimerResolutionService _timer = new();
+    private readonly List<ControllerInputSample> _forwarded = [];
+
+    public GameSessionTests()
+    {
+        File.WriteAllText(_pads, "0 1 0 0 0 0 0 0 0 1 3\n");
+        Environment.SetEnvironmentVariable("DORNEVIK_STANDIN_PADS", _pads);
+        Environment.SetEnvironmentVariable("DORNEVIK_STANDIN_FOREGROUND_PID", _game.Id.ToString());
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("DORNEVIK_STANDIN_FOREGROUND_PID", null);
+        Environment.SetEnvironmentVariable("DORNEVIK_STANDIN_PADS", null);
+        _controllerInput.Dispose();
+        _fps.Dispose();
+        _timer.Dispose();
+        MonitoringTests.EndProcess(_game);
+        File.Delete(_pads);
+        Directory.Delete(_dataDir, true);
+    }
+
+    private SessionManager CreateSessions(Reports.ReportService reports, out GameDetectionService detection)
+    {
+        var inventory = new HardwareInventoryService();
+        var sessions = new SessionManager(_fps, new NetworkMonitorService(), new HardwareAdvisorService(), _timer, reports,
+            new GameKnowledgeService(), inventory, new GameSafetyPolicyService(), new ControllerService(), Licensing.LicenseTier.Free,
+            new UserActionLogService(_dataDir), new SystemDiagnosticsService(), new NetworkPortMonitorService(),
+            new BenchmarkTelemetryService(), _controllerInput, samples => { lock (_forwarded) _forwarded.AddRange(samples); });
+        detection = new GameDetectionService(inventory);
+        detection.GameStarted += sessions.OnGameStarted;
+        detection.GameStopped += sessions.OnGameStopped;
+        return sessions;
+    }
+
+    [Fact]
+    public void SessionFromGameStartToStopEndsInReportsWithItsSamples()
+    {
+        var reports = new Reports.ReportService(_dataDir);
+        var sessions = CreateSessions(reports, out var detection);
+        GameSession? completed = null;
+        sessions.SessionCompleted += session => completed = session;
+        using var hardware = new HardwareMonitorService();
+
+        detection.Poll(null);
+        var active = Assert.IsType<GameSession>(sessions.ActiveSession);
+        Assert.Equal("cs2", active.ProcessName);
+        Assert.Equal("Counter-Strike 2", active.GameName);
+        Assert.Single(Directory.GetFiles(reports.CheckpointDirectory));
+        for (int tick = 0; tick < 3; tick++)
+        {
+            // A pad change between ticks is an input the session keeps and hands on.
+            File.WriteAllText(_pads, $"0 {tick + 2} 0x{(tick % 2 == 0 ? 0x1000 : 0):x} 0 0 0 0 0 0 1 3\n");
+            Thread.Sleep(150);
+            sessions.Sample(hardware.Read());
+        }
+        Assert.NotNull(sessions.LiveAssessment);
+
+        MonitoringTests.EndProcess(_game);
+        detection.Poll(null);
+
+        Assert.Null(sessions.ActiveSession);
+        Assert.Same(active, completed);
+        Assert.Empty(Directory.GetFiles(reports.CheckpointDirectory));
+        var files = Directory.GetFiles(reports.ReportsDirectory).Select(Path.GetFileName).ToList();
+        Assert.Equal(6, files.Count);
+        var baseName = Path.GetFileNameWithoutExtension(Assert.Single(files, name => name!.EndsWith(".json")))!;
+        Assert.Contains(baseName + ".html", files);
+        Assert.Equal(4, File.ReadAllLines(Path.Combine(reports.ReportsDirectory, baseName + "-benchmark-timeline.csv")).Length);
+        Assert.True(File.ReadAllLines(Path.Combine(reports.ReportsDirectory, baseName + "-sensor-timeline.csv")).Length > 3);
+
+        var saved = Assert.Single(reports.LoadAllSessions());
+        Assert.Equal(active.SessionId, saved.SessionId);
+        Assert.Equal(3, saved.HardwareSamples.Count);
+        Assert.Equal(3, saved.BenchmarkSamples.Count);
+        Assert.Equal(3, saved.FinalBenchmarkSummary.SampleCount);
+        Assert.Single(saved.SystemDiagnostics);
+        Assert.NotEmpty(saved.Recommendations);
+        Assert.Contains(saved.ControllerInputTimeline, sample => sample.Actions.Contains("controller-1:a-press"));
+        Assert.Equal(saved.ControllerInputTimeline.Count, _forwarded.Count);
+        Assert.True(saved.EndTime >= saved.StartTime);
+        Assert.False(_timer.IsActive);
+    }
+
+    [Fact]
+    public void CheckpointOfACrashedRunIsRecoveredAtTheNextStart()
+    {
+        var sessions = CreateSessions(new Reports.ReportService(_dataDir), out var detection);
+        detection.Poll(null);
+        var crashed = sessions.ActiveSession!;
+        // The run ends here without a stop, as a crash would; the next start builds its reports.
+
+        var reports = new Reports.ReportService(_dataDir);
+        var recovered = Assert.Single(reports.RecoverInterruptedSessions(out var failures));
+        Assert.Empty(failures);
+        Assert.Equal(crashed.SessionId, recovered.SessionId);
+        Assert.Equal("cs2", recovered.ProcessName);
+        Assert.NotNull(recovered.EndTime);
+        Assert.Empty(Directory.GetFiles(reports.CheckpointDirectory));
+        Assert.Equal(crashed.SessionId, Assert.Single(reports.LoadAllSessions()).SessionId);
+    }
+}
