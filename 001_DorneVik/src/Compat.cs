@@ -33,6 +33,33 @@ internal static class Compat
         }
     }
 
+    extension<TKey, TValue>(System.Collections.Concurrent.ConcurrentDictionary<TKey, TValue> dictionary)
+    {
+        /// <summary>Removes the entry only while it still holds the given value.</summary>
+        public bool TryRemove(KeyValuePair<TKey, TValue> item) => ((ICollection<KeyValuePair<TKey, TValue>>)dictionary).Remove(item);
+    }
+
+    extension(nint)
+    {
+        public static nint Zero => IntPtr.Zero;
+    }
+
+    extension(ArgumentOutOfRangeException)
+    {
+        public static void ThrowIfNegativeOrZero(int value, [CallerArgumentExpression(nameof(value))] string? paramName = null)
+        {
+            if (value <= 0) throw new ArgumentOutOfRangeException(paramName, value, $"{paramName} ('{value}') must be a non-negative and non-zero value.");
+        }
+    }
+
+    extension(ObjectDisposedException)
+    {
+        public static void ThrowIf(bool condition, object instance)
+        {
+            if (condition) throw new ObjectDisposedException(instance.GetType().FullName);
+        }
+    }
+
     extension(System.Net.HttpVersion)
     {
         public static Version Version20 => new(2, 0);

@@ -29,6 +29,10 @@ namespace Windows.Graphics.DirectX.Direct3D11
     public interface IDirect3DDevice : IDisposable
     {
     }
+
+    public interface IDirect3DSurface : IDisposable
+    {
+    }
 }
 
 namespace Windows.Graphics.Capture
@@ -73,6 +77,7 @@ namespace Windows.Graphics.Capture
     {
         private Direct3D11CaptureFrame() { }
         public SizeInt32 ContentSize => throw NoRuntime.Error;
+        public IDirect3DSurface Surface => throw NoRuntime.Error;
         public void Dispose() { }
     }
 
@@ -118,6 +123,9 @@ namespace WinRT
     public static class MarshalInterface<T>
     {
         public static T FromAbi(IntPtr thisPtr) =>
+            throw new PlatformNotSupportedException("The Windows Runtime is not available on this machine.");
+
+        public static IntPtr FromManaged(T value) =>
             throw new PlatformNotSupportedException("The Windows Runtime is not available on this machine.");
     }
 }

@@ -161,7 +161,7 @@ internal sealed partial class GraphicsCaptureFrameSource : GameplayFrameSource {
     /// not wrapping succeeds, so the returned wrapper relies on holding its own reference.
     /// </summary>
     private static IDirect3DDevice CreateWinRtDevice(nint d3dDevice) {
-        var iid = DxgiDeviceIid; Marshal.ThrowExceptionForHR(Marshal.QueryInterface(d3dDevice, in iid, out var dxgiDevice));
+        var iid = DxgiDeviceIid; Marshal.ThrowExceptionForHR(Marshal.QueryInterface(d3dDevice, ref iid, out var dxgiDevice));
         try { Marshal.ThrowExceptionForHR(CreateDirect3D11DeviceFromDXGIDevice(dxgiDevice, out var inspectable)); try { return (IDirect3DDevice)WinRT.MarshalInterface<IDirect3DDevice>.FromAbi(inspectable); } finally { Marshal.Release(inspectable); } }
         finally { Marshal.Release(dxgiDevice); }
     }

@@ -10,6 +10,7 @@ using NAudio.Wave;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.Marshalling;
 using Windows.Win32.Media.Audio;
+using Windows.Win32.System.Com;
 using WAVEFORMATEX = Windows.Win32.Media.Audio.WAVEFORMATEX;
 
 namespace DorneVik.Services;
