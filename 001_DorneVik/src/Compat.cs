@@ -54,6 +54,12 @@ internal static class Compat
         }
     }
 
+    extension<TKey, TValue>(System.Collections.Concurrent.ConcurrentDictionary<TKey, TValue> dictionary)
+    {
+        /// <summary>Removes the entry only while it still holds the given value.</summary>
+        public bool TryRemove(KeyValuePair<TKey, TValue> item) => ((ICollection<KeyValuePair<TKey, TValue>>)dictionary).Remove(item);
+    }
+
     extension(System.Net.HttpVersion)
     {
         public static Version Version20 => new(2, 0);
@@ -126,4 +132,40 @@ internal static class Compat
         position += length;
         return value;
     }
+
+    private static readonly ConditionalWeakTable<TextBox, Label> Placeholders = new();
+
+    extension(TextBox box)
+    {
+        /// <summary>Dim text shown while the box is empty and has no focus.</summary>
+        public string PlaceholderText
+        {
+            get => Placeholders.TryGetValue(box, out var cue) ? cue.Text : "";
+            set
+            {
+                if (!Placeholders.TryGetValue(box, out var cue))
+                {
+                    cue = new Label { Dock = DockStyle.Fill, BackColor = Color.Transparent, ForeColor = SystemColors.GrayText, Cursor = Cursors.IBeam };
+                    void Refresh() { cue.Font = box.Font; cue.Visible = box.TextLength == 0 && !box.Focused; }
+                    box.TextChanged += (_, _) => Refresh();
+                    box.GotFocus += (_, _) => Refresh();
+                    box.LostFocus += (_, _) => Refresh();
+                    cue.Click += (_, _) => box.Focus();
+                    box.Controls.Add(cue);
+                    Placeholders.Add(box, cue);
+                    Refresh();
+                }
+                cue.Text = value;
+            }
+        }
+    }
+
+    extension(Application)
+    {
+        /// <summary>net48 has no application colour mode; callers fall back to their own theming.</summary>
+        public static void SetColorMode(SystemColorMode mode) => throw new PlatformNotSupportedException("Application colour modes need .NET 9.");
+    }
 }
+
+/// <summary>The application colour modes of SetColorMode.</summary>
+public enum SystemColorMode { Classic, System, Dark }

@@ -6,11 +6,8 @@
 using System.Runtime.Versioning;
 using System.IO;
 using System.Windows.Forms;
-using DorneVik.Uwp;
 using DorneVik.Optimizations;
 using NAudio.Wave;
-using WinRT.Interop;
-using WinIo = Windows.Storage;
 
 namespace DorneVik.Services;
 

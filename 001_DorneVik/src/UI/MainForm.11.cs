@@ -13,12 +13,10 @@ using System.Text.Json;
 using System.Net.Http;
 using System.Diagnostics.Eventing.Reader;
 using System.Collections.Concurrent;
-using DorneVik.Bridge;
 using DorneVik.Licensing;
 using DorneVik.Optimizations;
 using DorneVik.Models;
 using DorneVik.Native;
-using DorneVik.Native.Ppm;
 using DorneVik.Services;
 
 namespace DorneVik.UI;
@@ -34,7 +32,7 @@ public sealed partial class MainForm : Form
         if (IsGameActivelyRunning()) { MessageBox.Show(this, "Close the running game before changing Windows or vendor settings. DorneVik will not modify a protected live process.", "Anti-cheat safety", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
         // The result follows the engine's tweak order, not the order the boxes were checked, and
         // it includes only tweaks that have a row on screen.
-        var selected = _engine.Tweaks.Where(t => _tweakRows.TryGetValue(t.Id, out var r) && r.chk.Checked).ToList();
+        var selected = _engine.Tweaks.Where(t => _tweakRows.TryGetValue(t.Id, out var r) && r.Box.Checked).ToList();
         if (selected.Count == 0) { MessageBox.Show(this, "Nothing checked.", "DorneVik"); return; }
         var session = _coach.LatestSession;
         // With no session the profile is null, and Validate is still called with that null

@@ -12,15 +12,12 @@ using System.Drawing.Drawing2D;
 using System.Management;
 using System.Text.Json;
 using Microsoft.Win32;
-using DorneVik.Safety;
 using DorneVik.Licensing;
-using DorneVik.Monitor;
 using DorneVik.Services;
-using DorneVik.Tweaks;
 using DorneVik.Models;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
-using DorneVik.Reports;using DorneVik.Storage;
+using DorneVik.Reports;
 
 
 namespace DorneVik.UI;
@@ -59,8 +56,8 @@ public sealed partial class MainForm : Form
         _reviewReportViewer = new ReviewReportViewer(
             capture.Directory,
             capture.ReportPath,
-            onSave: () => SaveCaptureReport(capture),
-            onAnalyze: () => AnalyzeCaptureAsync(capture));
+            saveReport: () => SaveCaptureReport(capture),
+            trainMe: () => AnalyzeCaptureAsync(capture));
         // The field is cleared only on close, so a later view call sees null and has nothing to
         // close.
         _reviewReportViewer.FormClosed += (_, _) =>
@@ -109,15 +106,14 @@ public sealed partial class MainForm : Form
         _reviewReportViewer?.Close();
         _setReviewMode(true);
         // A missing report path is passed as an empty string rather than refused, so playback
-        // opens even before analysis. initialRecordingPlaying starts the recording at once, and
+        // opens even before analysis. The viewer starts playback itself, and
         // only this view and the suggestions view get the coach callback.
         _reviewReportViewer = new ReviewReportViewer(
             capture.Directory,
             capture.ReportPath ?? "",
-            onSave: () => SaveCaptureReport(capture),
-            initialRecordingPlaying: true,
-            onAnalyze: () => AnalyzeCaptureAsync(capture),
-            onAiQuestion: question => _askCoach(capture, question));
+            saveReport: () => SaveCaptureReport(capture),
+            trainMe: () => AnalyzeCaptureAsync(capture),
+            askCoach: question => _askCoach(capture, question));
         _reviewReportViewer.FormClosed += (_, _) =>
         {
             _reviewReportViewer = null;
@@ -158,10 +154,10 @@ public sealed partial class MainForm : Form
         _reviewReportViewer = new ReviewReportViewer(
             capture.Directory,
             capture.ReportPath,
-            onSave: () => SaveCaptureReport(capture),
-            initialRecordingPlaying: true,
-            onAnalyze: () => AnalyzeCaptureAsync(capture),
-            onAiQuestion: question => _askCoach(capture, question));
+            saveReport: () => SaveCaptureReport(capture),
+            suggestionsOverride: true,
+            trainMe: () => AnalyzeCaptureAsync(capture),
+            askCoach: question => _askCoach(capture, question));
         _reviewReportViewer.FormClosed += (_, _) =>
         {
             _reviewReportViewer = null;

@@ -185,7 +185,7 @@ public sealed partial class MainForm : Form
     void AddRecordingFolder()
     {
         // The using declaration disposes the dialog when the method returns, on every path.
-        using var dialog = new FolderBrowserDialog { Description = "Choose a folder that contains DorneVik recordings. All capture folders below it will be added and remain writable.", UseDescriptionForTitle = true, ShowNewFolderButton = true };
+        using var dialog = new FolderBrowserDialog { Description = "Choose a folder that contains DorneVik recordings. All capture folders below it will be added and remain writable.", ShowNewFolderButton = true };
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
         // Item1 reports success, and Item2 carries the message shown when adding the folder fails.
         var result = _addCaptureRoot(dialog.SelectedPath);

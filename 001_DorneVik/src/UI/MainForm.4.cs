@@ -18,7 +18,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using DorneVik.Gaming;
 using DorneVik.Licensing;
 using DorneVik.Models;
 using DorneVik.Optimizations;

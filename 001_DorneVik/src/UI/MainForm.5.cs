@@ -173,7 +173,7 @@ public sealed partial class MainForm : Form
         menu.Items.Add(_fleetComparisonEnabled() ? "Global comparison: on" : "Global comparison: off", null, (_, _) => ToggleFleetComparison());
         menu.Items.Add("Save overlay layout", null, (_, _) => SaveCurrentLayout());
         menu.Items.Add("Open saved recordings", null, (_, _) => SelectMainPage("Review"));
-        menu.Items.Add("System details", null, (_, _) => ShowSystemDetails(admin: false));
+        menu.Items.Add("System details", null, (_, _) => ShowSystemDetails(false));
         menu.Items.Add(new ToolStripSeparator());
         menu.Items.Add("Settings, updates & account", null, (_, _) =>
         {

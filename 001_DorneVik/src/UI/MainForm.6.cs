@@ -333,17 +333,40 @@ public sealed partial class MainForm : Form
             np?.ListeningTcpPorts ?? 0);
     }
 
+    /// <summary>A short confirmation of a finished menu action.</summary>
+    private void Notify(string title, string message) =>
+        MessageBox.Show(this, message, title, MessageBoxButtons.OK, MessageBoxIcon.Information);
+
+    /// <summary>
+    /// Reads a report as text, whether it is a plain file or a ".secure" copy protected for the
+    /// Windows account; false when it cannot be read or was protected for another account.
+    /// </summary>
+    private static bool TryReadProtectedText(string path, out string text)
+    {
+        try
+        {
+            text = System.Text.Encoding.UTF8.GetString(SecureCaptureStore.ReadFile(path));
+            return true;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.Cryptography.CryptographicException)
+        {
+            text = "";
+            return false;
+        }
+    }
+
     private void ShowGameOptions(Button button, InstalledGameProfile game)
     {
         // The menu is built fresh on every click, so check states, report lists and saved layouts
         // always match the current settings.
         ContextMenuStrip menu = Theme.MakeMenu();
+        var handlers = new GameMenu { owner = this, menu = menu, game = game };
         // Each toggle reads its initial state from the shared overlay settings, then writes its
         // new value and saves immediately when changed.
         ToolStripMenuItem overlayOptions(string label, Func<OverlaySettings, bool> read, Action<OverlaySettings, bool> write)
         {
-            ToolStripMenuItem i = new(label) { Checked = read(_overlaySettings.Settings), CheckOnClick = true };
-            i.CheckedChanged += (_, _) => { write(_overlaySettings.Settings, i.Checked); _overlaySettings.Save(); };
+            ToolStripMenuItem i = new(label) { Checked = read(_overlaySettings.Current), CheckOnClick = true };
+            i.CheckedChanged += (_, _) => { var settings = _overlaySettings.Current; write(settings, i.Checked); SaveOverlaySettings(settings); };
             return i;
         }
         menu.Items.Add(overlayOptions("Show in-game overlay", s => s.Enabled, (s, v) => s.Enabled = v));
@@ -367,8 +390,7 @@ public sealed partial class MainForm : Form
         menu.Items.Add(new ToolStripSeparator());
         // The scan item stays in the menu but is disabled unless a knowledge profile matches this
         // game's name or process.
-        menu.Items.Add("Scan this game for known problems", null, (_, _) =>
-            ShowGameScanResults(game)).Enabled = _knowledge.Profiles.Any(item => item.Matches(game.GameName, game.ProcessName));
+        menu.Items.Add("Scan this game for known problems", null, handlers.ShowGameFixes).Enabled = _knowledge.Profiles.Any(item => item.Matches(game.GameName, game.ProcessName));
         // These are plain text tests on the name and process, separate from the GameFamilyCatalog
         // checks used for licensing.
         if (game.GameName.Contains("Call of Duty", StringComparison.OrdinalIgnoreCase) ||
@@ -437,8 +459,10 @@ public sealed partial class MainForm : Form
         {
             // Clearing the flag makes the next overlay use its default corner instead of the
             // stored position.
-            _overlaySettings.Settings.CustomPositionSet = false;
-            _overlaySettings.Save();
+            var settings = _overlaySettings.Current;
+            settings.HasCustomPosition = false;
+            settings.Position = OverlayPosition.BottomRight;
+            SaveOverlaySettings(settings);
             Notify("Overlay position reset", "The next overlay starts at the bottom-right corner of the game.");
         });
         if (_overlaySettings.Layouts.Count > 0)
@@ -455,20 +479,19 @@ public sealed partial class MainForm : Form
         }
         menu.Items.Add(new ToolStripSeparator());
         ToolStripMenuItem gameData = new("Game data");
-        gameData.DropDownItems.Add("Export monitored data...", null, (_, _) => ExportPortableData(game));
-        gameData.DropDownItems.Add("Import monitored data...", null, (_, _) => ImportPortableData(game));
+        gameData.DropDownItems.Add("Export monitored data...", null, (_, _) => ExportGameData(game));
+        gameData.DropDownItems.Add("Import monitored data...", null, (_, _) => ImportGameData(game));
         gameData.DropDownItems.Add("Clear game data", null, (_, _) => ClearGameData(game));
         menu.Items.Add(gameData);
         ToolStripMenuItem backups = new("App backups");
-        backups.DropDownItems.Add("Export app backup...", null, (_, _) => ShowExportAppBackupDialog());
-        backups.DropDownItems.Add("Import app backup...", null, (_, _) => ShowRestoreAppBackupDialog());
+        backups.DropDownItems.Add("Export app backup...", null, (_, _) => ExportAppBackup());
+        backups.DropDownItems.Add("Import app backup...", null, (_, _) => ImportAppBackup());
         backups.DropDownItems.Add(new ToolStripSeparator());
-        // The restore-point task is discarded, so the menu closes without waiting for it.
-        backups.DropDownItems.Add("Create Windows restore point", null, (_, _) => _ = ShowCreateRestorePointDialogAsync());
+        backups.DropDownItems.Add("Create Windows restore point", null, handlers.CreateRestorePoint);
         menu.Items.Add(backups);
         ToolStripMenuItem overlayBackup = new("Layout files");
-        overlayBackup.DropDownItems.Add("Export layouts...", null, (_, _) => ShowExportOverlayLayoutsDialog());
-        overlayBackup.DropDownItems.Add("Import layouts...", null, (_, _) => ShowImportOverlayLayoutsDialog());
+        overlayBackup.DropDownItems.Add("Export layouts...", null, (_, _) => ExportLayouts());
+        overlayBackup.DropDownItems.Add("Import layouts...", null, (_, _) => ImportLayouts());
         menu.Items.Add(overlayBackup);
         menu.Show(button, new Point(0, button.Height));
     }

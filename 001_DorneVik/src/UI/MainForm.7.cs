@@ -720,7 +720,7 @@ public sealed partial class MainForm : Form
         var library = _gameLibrary.Find(profile.Name);
         if (library is not null)
         {
-            var heroArt = LoadGameArtwork(library, promoted: true);
+            var heroArt = LoadGameArtwork(library, hero: true);
             hero = new DoubleBufferedPanel { Dock = DockStyle.Top, Height = 164, BackColor = Theme.Background, Margin = Padding.Empty };
             // The cover is drawn to fit the client rectangle, so a resize must trigger a repaint.
             hero.Resize += (_, _) => hero.Invalidate();

@@ -354,7 +354,7 @@ public sealed partial class MainForm : Form
             "ADD ANOTHER GAME LICENSE",
             "Scan this PC, pick another installed game and add it to your license with an add-on game license.",
             "ADD A GAME",
-            OpenGameSelectionPage));
+            OpenGameChooser));
         layout.Controls.Add(BuildSettingsCard(
             "UPDATES & REPAIR",
             "Check for a verified release and repair this installation when needed.",
@@ -492,7 +492,7 @@ public sealed partial class MainForm : Form
 
     /// <summary>
     /// Runs the full system scan once at a time. If the guard fails the method returns silently;
-    /// otherwise the wait cursor is shown until the result window opens on the UI thread.
+    /// otherwise the wait cursor is shown until the result window or the error opens on the UI thread.
     /// </summary>
     private void ShowDeepSystemCheck()
     {
@@ -501,19 +501,9 @@ public sealed partial class MainForm : Form
             return;
         }
         UseWaitCursor = true;
-        _ = Task.Run(() =>
-        {
-            // The scan and its log entry run on a thread-pool thread. Only the cursor reset,
-            // FinishOperation and the dialog are marshalled back through BeginInvoke.
-            var report = _diagnostics.Scan(Array.Empty<string>(), ProcessPriorityClass.AboveNormal);
-            _actionLog.Record("deep-system-check", "completed", $"{report.Issues.Count} issues, {report.Items.Count} checks");
-            BeginInvoke(() =>
-            {
-                UseWaitCursor = false;
-                FinishOperation("deep-system-check", "completed", $"{report.Issues.Count} issues, {report.Items.Count} checks");
-                BuildDeepDiagnosticDialog(report).ShowDialog(this);
-            });
-        });
+        // The full check (capture, report window, error message and release of the key) is
+        // RunDeepSystemCheckCore; it runs off the UI thread and posts its windows back.
+        _ = Task.Run(RunDeepSystemCheckCore);
     }
 
     /// <summary>

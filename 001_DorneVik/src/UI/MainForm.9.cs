@@ -129,7 +129,7 @@ public sealed partial class MainForm : Form
                     // reset and the diagnostic report is still shown.
                     if (_gameLibrary.Games.Count == 0)
                     {
-                        _overviewGameStrip.SetGames(_gameLibrary.Games);
+                        _overviewGameStrip.SetGames(_gameLibrary.Games.Select(game => (game, GetCachedArtwork(game, false), false)));
                         detail.Text = summary + Environment.NewLine + Environment.NewLine + _gameLibrary.GetDebugReport();
                         return;
                     }
@@ -140,7 +140,7 @@ public sealed partial class MainForm : Form
                     }
 
                     list.SelectedIndex = 0;
-                    _overviewGameStrip.SetGames(_gameLibrary.Games);
+                    _overviewGameStrip.SetGames(_gameLibrary.Games.Select(game => (game, GetCachedArtwork(game, false), false)));
                     // Forcing the reload skips the 60-second throttle so history matches the fresh
                     // library.
                     RefreshOverviewHistory(true);
@@ -446,6 +446,78 @@ public sealed partial class MainForm : Form
         };
         RefreshOverviewHistory(true);
         return page;
+    }
+
+    private static StatTile AddTile(Control grid, string title, Color accent)
+    {
+        var tile = new StatTile(title, accent);
+        grid.Controls.Add(tile);
+        return tile;
+    }
+
+    /// <summary>Switches game monitoring on or off; the next refresh shows the new state.</summary>
+    private void ToggleMonitoring()
+    {
+        bool enable = !_monitoringEnabled();
+        _setMonitoringEnabled(enable);
+        _actionLog.Record("monitoring", enable ? "enabled" : "paused", null);
+        RefreshDashboard();
+    }
+
+    /// <summary>Shows or hides the in-game overlay by saving the overlay setting.</summary>
+    private void ToggleOverlay()
+    {
+        var settings = _overlaySettings.Current;
+        settings.Enabled = !settings.Enabled;
+        SaveOverlaySettings(settings);
+        Notify("In-game overlay", settings.Enabled ? "The overlay shows over the monitored game." : "The overlay is hidden.");
+    }
+
+    /// <summary>
+    /// Opens the game picker: the games of the latest scan as cards, a rescan button, and on a
+    /// card's choice the licence selection and monitoring of that game (GameSelectionPage and
+    /// GameCard hold the handlers).
+    /// </summary>
+    private void OpenGameChooser()
+    {
+        var games = _gameLibrary.Games.Where(game => game.VerifiedThisScan).OrderBy(game => game.GameName).ToList();
+        var selection = new GameSelectionPage { app = this };
+        using var page = new Form
+        {
+            Text = "Choose a game for this license",
+            ClientSize = new Size(980, 720),
+            MinimumSize = new Size(760, 520),
+            StartPosition = FormStartPosition.CenterParent,
+            Icon = AppBranding.Icon
+        };
+        Theme.ApplyWindowChrome(page);
+        selection.page = page;
+        selection.hero = new Panel { Dock = DockStyle.Top, Height = 136, BackColor = Theme.Surface };
+        var title = Theme.MakeLabel("CHOOSE YOUR LICENSED GAME", Theme.TitleFont, Theme.Text);
+        title.Location = new Point(26, 22);
+        selection.copy = Theme.MakeLabel("Select the installed game to use with your license. Rescan if it is missing.", Theme.BodyFont, Theme.TextDim);
+        selection.copy.AutoSize = false;
+        selection.copy.Location = new Point(26, 62);
+        selection.copy.Height = 52;
+        selection.scan = Theme.MakeAccentButton(games.Count == 0 ? "SCAN FOR GAMES" : "RESCAN GAMES", selection.ScanGames);
+        selection.scan.AutoSize = false;
+        selection.scan.Size = new Size(180, 44);
+        selection.scan.Top = 46;
+        selection.hero.Controls.AddRange(new Control[] { title, selection.copy, selection.scan });
+        selection.hero.Resize += selection.ArrangeHero;
+        selection.list = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true, FlowDirection = FlowDirection.LeftToRight, BackColor = Theme.Background, Padding = new Padding(16) };
+        selection.list.SizeChanged += selection.ResizeCards;
+        selection.status = Theme.MakeLabel(games.Count == 0 ? "No scan results yet." : $"{games.Count} installed game(s) ready to choose.", Theme.HeaderFont, Theme.TextDim);
+        selection.status.AutoSize = false;
+        selection.status.Dock = DockStyle.Bottom;
+        selection.status.Height = 38;
+        selection.status.Padding = new Padding(24, 10, 24, 8);
+        page.Controls.Add(selection.list);
+        page.Controls.Add(selection.status);
+        page.Controls.Add(selection.hero);
+        selection.ArrangeHero(null, EventArgs.Empty);
+        selection.RenderGames(games);
+        page.ShowDialog(this);
     }
 
     private bool HasPickedLicensedGame => !string.IsNullOrWhiteSpace(_licenseGrant.SelectedGameId);

@@ -553,18 +553,4 @@ public sealed partial class MainForm
         // Accepted only while opening older Mr. GameFix backups.
         public List<InstalledGameProfile>? LegacyCallOfDutyHistory { get; set; }
     }
-
-    private sealed partial record GameListEntry
-    {
-        /// <summary>
-        /// Copies the three values into the record; Profile and Installed are nullable, so an entry
-        /// can exist with either side absent.
-        /// </summary>
-        public GameListEntry(string Name, GameProfile? Profile, InstalledGameProfile? Installed)
-        {
-            this.Name = Name;
-            this.Profile = Profile;
-            this.Installed = Installed;
-        }
-    }
 }

@@ -152,8 +152,8 @@ public sealed partial class MainForm : Form
     /// Each tweak key maps to its toggle or button plus a badge label, so one row can be updated by
     /// key without searching the layout.
     /// </summary>
-    private readonly Dictionary<string, (CheckBox Toggle, Label Badge)> _tweakRows = new();
-    private readonly Dictionary<string, (Button Button, Label Badge)> _systemTweakRows = new();
+    private readonly Dictionary<string, (CheckBox Box, Label State)> _tweakRows = new();
+    private readonly Dictionary<string, (Button Apply, Label State)> _systemTweakRows = new();
     private readonly Dictionary<string, Panel> _systemTweakCards = new();
     private Label _optimizationSummaryLabel = null!;
     private Button _optimizationSummaryButton = null!;
@@ -417,5 +417,67 @@ public sealed partial class MainForm : Form
         {
             if (Visible) RefreshCompletedSession();
         };
+    }
+
+    /// <summary>
+    /// The window's frame: a navigation column with one button per page, a header with the current
+    /// page's subtitle and title, and the page host, whose own tab strip is hidden because the
+    /// navigation buttons switch the pages.
+    /// </summary>
+    private Control BuildApplicationShell(IReadOnlyList<(TabPage Page, string Title, string Subtitle)> pages)
+    {
+        var shell = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Background };
+        _pageHost = new DarkTabControl { Dock = DockStyle.Fill, HideTabs = true };
+        var header = new Panel { Dock = DockStyle.Top, Height = 74, BackColor = Theme.Background, Padding = new Padding(24, 10, 24, 6) };
+        _pageEyebrowLabel = Theme.MakeLabel("", Theme.SmallFont, Theme.Accent);
+        _pageEyebrowLabel.Location = new Point(24, 12);
+        _pageTitleLabel = Theme.MakeLabel("", Theme.HeroFont, Theme.Text);
+        _pageTitleLabel.Location = new Point(22, 30);
+        header.Controls.Add(_pageEyebrowLabel);
+        header.Controls.Add(_pageTitleLabel);
+        var navigation = new FlowLayoutPanel { Dock = DockStyle.Left, Width = 196, FlowDirection = FlowDirection.TopDown, WrapContents = false, BackColor = Theme.Surface, Padding = new Padding(12, 18, 12, 12) };
+        var brand = Theme.MakeLabel("DORNEVIK", Theme.TitleFont, Theme.Accent);
+        brand.Margin = new Padding(6, 0, 0, 18);
+        navigation.Controls.Add(brand);
+        foreach (var (page, title, subtitle) in pages)
+        {
+            _mainPages[title] = page;
+            page.Tag = subtitle;
+            _pageHost.TabPages.Add(page);
+            var button = Theme.MakeButton(title.ToUpperInvariant(), (_, _) => SelectMainPage(title));
+            button.AutoSize = false;
+            button.Size = new Size(172, 42);
+            button.TextAlign = ContentAlignment.MiddleLeft;
+            button.Margin = new Padding(0, 0, 0, 6);
+            _navigationButtons[title] = button;
+            navigation.Controls.Add(button);
+        }
+        // Docking runs from the last control added: the navigation takes the full height, the
+        // header the top of the rest, and the page host fills what remains.
+        shell.Controls.Add(_pageHost);
+        shell.Controls.Add(header);
+        shell.Controls.Add(navigation);
+        return shell;
+    }
+
+    /// <summary>
+    /// Shows the page with this navigation title, marks its button and writes the header. Focus
+    /// moves into the page so its Enter handler refreshes it, as when the user clicks into it.
+    /// </summary>
+    private void SelectMainPage(string title)
+    {
+        if (!_mainPages.TryGetValue(title, out var page)) return;
+        _currentPageTitle = _mainPages.Keys.First(key => key.Equals(title, StringComparison.OrdinalIgnoreCase));
+        _pageEyebrowLabel.Text = (page.Tag as string ?? "").ToUpperInvariant();
+        _pageTitleLabel.Text = _currentPageTitle;
+        foreach (var (key, button) in _navigationButtons)
+        {
+            bool current = ReferenceEquals(_mainPages[key], page);
+            button.BackColor = current ? Theme.SurfaceRaised : Theme.Surface;
+            button.ForeColor = current ? Theme.Accent : Theme.Text;
+            button.FlatAppearance.BorderColor = current ? Theme.Accent : Theme.Border;
+        }
+        _pageHost.SelectedTab = page;
+        if (IsHandleCreated && !page.ContainsFocus) page.SelectNextControl(null, true, true, true, false);
     }
 }

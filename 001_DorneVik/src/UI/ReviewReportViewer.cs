@@ -374,7 +374,7 @@ public sealed class ReviewReportViewer : Form
                 _audioReader = new NAudio.Wave.AudioFileReader(gameAudioPath);
                 // Small buffers (4 × 25 ms) keep the delay between Play or Pause and what is heard
                 // short.
-                _audioOutput = new NAudio.Wave.WaveOut { BufferMilliseconds = 25, NumberOfBuffers = 4 };
+                _audioOutput = new NAudio.Wave.WaveOut { DesiredLatency = 4 * 25, NumberOfBuffers = 4 };
                 _audioOutput.Init(_audioReader);
             } catch (Exception ex) when (ex is IOException or NAudio.MmException or UnauthorizedAccessException) {
                 _audioOutput?.Dispose();
