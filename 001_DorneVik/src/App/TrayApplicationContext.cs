@@ -381,7 +381,7 @@ public sealed class TrayApplicationContext : ApplicationContext
             Icon = CreateTrayIcon(active: false),
             Text = _monitoringEnabled ? "DorneVik - monitoring" : "DorneVik - monitoring paused",
             Visible = true,
-            ContextMenuStrip = BuildTrayMenu()
+            ContextMenuStrip = BuildTrayMenu(dataDir)
         };
         // Double-clicking the tray icon reopens or restores the classic dashboard.
         _trayIcon.DoubleClick += (_, _) => ShowDashboard();
@@ -677,7 +677,7 @@ public sealed class TrayApplicationContext : ApplicationContext
     /// Menu handlers run on the UI thread. The preset list is read from the engine once, when the
     /// menu is built.
     /// </summary>
-    private ContextMenuStrip BuildTrayMenu()
+    private ContextMenuStrip BuildTrayMenu(string dataDir)
     {
         var menu = Theme.MakeMenu();
 
@@ -686,9 +686,7 @@ public sealed class TrayApplicationContext : ApplicationContext
         menu.Items.Add("System details", null, (_, _) => { ShowDashboard(); _mainForm.ShowSystemDetails(); });
         menu.Items.Add("Past review recordings", null, (_, _) => ShowReviewRecordings());
         _monitorMenuItem = new ToolStripMenuItem(_monitoringEnabled ? "Pause game monitoring" : "Monitor games");
-        _monitorMenuItem.Click += (_, _) => SetMonitoringEnabled(
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DorneVik"),
-            !_monitoringEnabled);
+        _monitorMenuItem.Click += (_, _) => SetMonitoringEnabled(dataDir, !_monitoringEnabled);
         menu.Items.Add(_monitorMenuItem);
         menu.Items.Add("Visit DorneVik.com", null, (_, _) => OpenExternalTarget("https://DorneVik.com"));
         menu.Items.Add(new ToolStripSeparator());
