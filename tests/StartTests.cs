@@ -147,6 +147,9 @@ public sealed class ProgramRun : MarshalByRefObject
             // Without a handler Mono ends the message loop on any exception a window raises; the
             // dashboard's own faults are not this test's subject.
             Application.ThreadException += (_, _) => { };
+            // Main shows the licence window first; Mono sends the quit message of Application.Exit
+            // to the thread that made the first window, so the same happens here.
+            using (var first = new Form()) first.CreateControl();
             _tray = new TrayApplicationContext(grant, dataDir);
             _ui = SynchronizationContext.Current;
             Application.Run(_tray);
