@@ -1624,9 +1624,20 @@ public sealed class TrayApplicationContext : ApplicationContext
         catch { return false; }
     }
 
+    /// <summary>
+    /// While a game session runs, the icon carries a dot in the Good colour. The bitmap stays
+    /// alive, because the icon made from its handle draws from it.
+    /// </summary>
     private static Icon CreateTrayIcon(bool active)
     {
-        return new Icon(AppBranding.Icon, new Size(32, 32));
+        var icon = new Icon(AppBranding.Icon, new Size(32, 32));
+        if (!active) return icon;
+        var bitmap = icon.ToBitmap();
+        icon.Dispose();
+        using (var graphics = Graphics.FromImage(bitmap))
+        using (var brush = new SolidBrush(Theme.Good))
+            graphics.FillEllipse(brush, 18, 18, 13, 13);
+        return Icon.FromHandle(bitmap.GetHicon());
     }
 
     /// <summary>
