@@ -426,8 +426,8 @@ public sealed partial class MainForm : Form
     /// </summary>
     private Control BuildApplicationShell(IReadOnlyList<(TabPage Page, string Title, string Subtitle)> pages)
     {
-        var shell = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Background };
-        _pageHost = new DarkTabControl { Dock = DockStyle.Fill, HideTabs = true };
+        var shell = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Background, Size = ClientSize };
+        _pageHost = new DarkTabControl { Dock = DockStyle.Fill, HideTabs = true, Size = ClientSize };
         var header = new Panel { Dock = DockStyle.Top, Height = 74, BackColor = Theme.Background, Padding = new Padding(24, 10, 24, 6) };
         _pageEyebrowLabel = Theme.MakeLabel("", Theme.SmallFont, Theme.Accent);
         _pageEyebrowLabel.Location = new Point(24, 12);

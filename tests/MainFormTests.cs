@@ -1,0 +1,206 @@
+using System.Reflection;
+using DorneVik.Licensing;
+using DorneVik.Models;
+using DorneVik.Optimizations;
+using DorneVik.Reports;
+using DorneVik.Services;
+using DorneVik.UI;
+using Microsoft.Win32;
+
+namespace DorneVik.Tests;
+
+/// <summary>
+/// The dashboard under Xvfb, built with the services and delegates TrayApplicationContext hands it
+/// (TrayApplicationContext.cs:185-316), from a licence grant as the licence check returns it.
+/// Modal windows the dashboard opens are answered by a timer that runs inside their modal loop.
+/// </summary>
+public sealed class MainFormTests : IDisposable
+{
+    private const string GameName = "Test Arena";
+    private readonly string _data = Path.Combine(Path.GetTempPath(), "dornevik-mainform-" + Guid.NewGuid().ToString("N"));
+    private readonly List<string> _dialogs = [];
+    private readonly System.Windows.Forms.Timer _answer = new() { Interval = 100 };
+    private Func<Form, bool> _onDialog = _ => false;
+    private ReportService _reports = null!;
+    private UserGameLibraryService _library = null!;
+    private MainForm _form = null!;
+
+    public MainFormTests()
+    {
+        Directory.CreateDirectory(_data);
+        _answer.Tick += (_, _) =>
+        {
+            foreach (Form open in Application.OpenForms.Cast<Form>().Where(open => open != _form && open.Visible).ToList())
+            {
+                _dialogs.Add(open.Text);
+                if (!_onDialog(open)) open.Close();
+            }
+        };
+        _answer.Start();
+    }
+
+    public void Dispose()
+    {
+        _answer.Dispose();
+        // The dashboard lives as long as the tray, so nothing stops its refresh timer but this.
+        if (_form is not null) { ((System.Windows.Forms.Timer)typeof(MainForm).GetField("_uiTimer", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(_form)!).Stop(); _form.Hide(); _form.Dispose(); }
+        Directory.Delete(_data, true);
+    }
+
+    private static IEnumerable<Control> All(Control parent) => parent.Controls.Cast<Control>().SelectMany(child => All(child).Prepend(child));
+
+    private static void PumpUntil(Func<bool> done, int timeoutMs = 20000)
+    {
+        var until = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+        while (!done() && DateTime.UtcNow < until) { Application.DoEvents(); Thread.Sleep(15); }
+        Application.DoEvents();
+    }
+
+    private void Show(bool withGame)
+    {
+        var grant = new LicenseGrant { Issuer = "DorneVik.example", Tier = "free" };
+        var knowledge = new GameKnowledgeService();
+        _library = new UserGameLibraryService(_data, knowledge);
+        if (withGame)
+        {
+            var game = new InstalledGameProfile { GameName = GameName, ProcessName = "testarena", ExecutablePath = "/bin/true", Launcher = "Steam" };
+            _library.ImportGame(game);
+            grant.EntitledGameIds.Add(GameEntitlementIdentity.For(game));
+        }
+        var tier = grant.Tier.Parse();
+        var inventory = new HardwareInventoryService();
+        var games = new GameDetectionService(inventory);
+        var fps = new FpsMonitorService();
+        var network = new NetworkMonitorService();
+        var diagnostics = new SystemDiagnosticsService();
+        var ports = new NetworkPortMonitorService();
+        var advisor = new HardwareAdvisorService();
+        var actionLog = new UserActionLogService(_data);
+        var engine = new OptimizationEngine(_data) { LicenseTier = tier };
+        _reports = new ReportService(_data);
+        var review = new ReviewAnalysisService(_data, _reports);
+        var fleet = new FleetIntelligenceService(_data, _reports);
+        var coach = new OptimizationCoachService(engine, new BackupService(), _reports, _data);
+        bool monitoring = false;
+        _form = new MainForm(engine, inventory, advisor, new ExpertAuditService(advisor), new CapabilityAssessmentService(),
+            new HardwareUpgradeAdvisorService(), new FeedbackService(_data), actionLog, new UpdateService(_data), coach,
+            new ControllerService(), _reports, knowledge, new GameDiagnosticService(), _library, new OverlaySettingsService(_data),
+            new GameSafetyPolicyService(), tier, grant, new LicenseService(_data), () => null!, () => games.GetActiveGame(),
+            () => fps.GetStats(), () => null, () => network.GetStats(TimeSpan.FromMinutes(5)), () => ports.Latest,
+            () => diagnostics.Capture(true), () => "Monitor: idle", () => { }, () => monitoring, enabled => monitoring = enabled,
+            () => fleet.IsEnabled, fleet.SetEnabled, () => false, () => null, () => null, _ => false,
+            () => review.ListCaptures(), directory => (review.AddCaptureRoot(directory, out string? message), message!),
+            review.GetVerificationOptions, review.SaveVerification, review.DeleteCapture,
+            (capture, progress, token) => review.AnalyzeCaptureAsync(capture.Directory, token, progress),
+            (capture, question) => review.AskCoachAsync(capture, question, CancellationToken.None),
+            (progress, token) => review.AnalyzeLatestAsync(token, progress),
+            () => review.CaptureLimit(tier), _ => { }, _ => monitoring = true);
+        _form.Show();
+        PumpUntil(() => _form.Visible, 5000);
+    }
+
+    private TabControl Pages => All(_form).OfType<TabControl>().First(tabs => tabs.TabCount == 7);
+
+    private void Open(string page)
+    {
+        All(_form).OfType<Button>().Single(button => button.Text == page.ToUpperInvariant() && button.Parent is FlowLayoutPanel).PerformClick();
+        PumpUntil(() => Pages.SelectedTab?.Text == page, 5000);
+    }
+
+    private void SaveSession(int minutesAgo, double averageFps) => _reports.SaveReports(new GameSession
+    {
+        GameName = GameName,
+        ProcessName = "testarena",
+        StartTime = DateTime.Now.AddMinutes(-minutesAgo),
+        EndTime = DateTime.Now.AddMinutes(-minutesAgo + 20),
+        FinalFpsStats = new FpsStats { AverageFps = averageFps, OnePercentLowFps = averageFps / 2, MaxFrameTimeMs = 40, FrameCount = 5000 }
+    });
+
+    [Fact]
+    public void EachPageOpensFromItsNavigationButton()
+    {
+        Show(withGame: false);
+        Assert.Equal("Overview", Pages.SelectedTab!.Text);
+        foreach (string page in new[] { "Games", "Optimize", "Telemetry", "Review", "Reports", "Settings", "Overview" })
+        {
+            Open(page);
+            Assert.Equal(page, Pages.SelectedTab!.Text);
+            Assert.True(Pages.SelectedTab.Visible && All(Pages.SelectedTab).Any(control => control is Label && control.Visible && control.Text.Length > 0), page);
+            Assert.Contains(All(_form).OfType<Label>(), label => label.Text == page && label.Visible);
+        }
+        // Entering Optimize read every tweak's state into its card.
+        PumpUntil(() => All(_form).OfType<Label>().Any(label => label.Text.StartsWith("ON / APPLIED", StringComparison.Ordinal)));
+        Assert.Contains(All(_form).OfType<Label>(), label => label.Text.StartsWith("ON / APPLIED", StringComparison.Ordinal));
+    }
+
+    [Fact]
+    public void TweakToggledOnOptimizePage_ChangesItsRegistryValue()
+    {
+        using (var key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\GameBar")) key.SetValue("AutoGameModeEnabled", 1, RegistryValueKind.DWord);
+        Show(withGame: false);
+        Open("Optimize");
+        var card = All(_form).OfType<Panel>().Single(panel => panel.Tag as string == "game-mode-on");
+        var toggle = All(card).OfType<Button>().Single();
+        PumpUntil(() => toggle.Text != "WAIT");
+        toggle.PerformClick();
+        static object? GameMode() { using var gameBar = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\GameBar")!; return gameBar.GetValue("AutoGameModeEnabled"); }
+        PumpUntil(() => Equals(GameMode(), 0));
+        Assert.Equal(0, GameMode());
+        Assert.Empty(_dialogs);
+    }
+
+    [Fact]
+    public void ReportsPage_ComparesTheTwoLatestSessions()
+    {
+        Show(withGame: true);
+        SaveSession(300, 101.5);
+        SaveSession(60, 133.25);
+        Open("Reports");
+        var report = All(_form).OfType<TextBox>().Single(box => box.Text.StartsWith("FINAL GAME REPORT", StringComparison.Ordinal));
+        string text = report.Text;
+        Assert.True(text.IndexOf("Average FPS: 101.5", StringComparison.Ordinal) < text.IndexOf("AFTER", StringComparison.Ordinal));
+        Assert.Contains("Average FPS: 133.3", text.Substring(text.IndexOf("AFTER", StringComparison.Ordinal)));
+    }
+
+    [Fact]
+    public void GameDataExportedFromOptionsMenu_ImportsBack()
+    {
+        Show(withGame: true);
+        SaveSession(300, 90);
+        SaveSession(60, 120);
+        string package = Path.Combine(_data, "arena.mgfgame");
+        _onDialog = dialog =>
+        {
+            // The file dialogs: the package path goes into the name box, then SAVE / OPEN.
+            if (!dialog.Text.StartsWith("Export " + GameName) && !dialog.Text.StartsWith("Import " + GameName)) return false;
+            All(dialog).OfType<ComboBox>().Last(box => box.Visible && box.DropDownStyle == ComboBoxStyle.DropDown).Text = package;
+            All(dialog).OfType<Button>().First(button => button.Text is "Save" or "Open" or "&Save" or "&Open").PerformClick();
+            return true;
+        };
+        Open("Games");
+        PumpUntil(() => All(_form).OfType<Button>().Any(button => button.Text == "OPTIONS" && button.Visible));
+        var options = All(_form).OfType<Button>().First(button => button.Text == "OPTIONS" && button.Visible);
+
+        MenuItem("Export monitored data...", options).PerformClick();
+        Assert.True(File.Exists(package));
+        Assert.Contains("Game data exported", _dialogs);
+
+        foreach (string file in Directory.GetFiles(_reports.ReportsDirectory)) File.Delete(file);
+        MenuItem("Import monitored data...", options).PerformClick();
+        Assert.Contains("Game data imported", _dialogs);
+        Assert.Equal([90.0, 120.0], _reports.LoadAllSessions().Select(session => session.FinalFpsStats.AverageFps).OrderBy(fps => fps));
+    }
+
+    /// <summary>Clicks OPTIONS and finds the item in the "Game data" part of the menu it shows.</summary>
+    private static ToolStripItem MenuItem(string text, Button options)
+    {
+        options.PerformClick();
+        // Mono keeps every tool strip in ToolStripManager's private list; the menu is built on
+        // each click, so the newest one with a "Game data" entry is the one just shown.
+        var strips = (IEnumerable<WeakReference>)typeof(ToolStripManager).GetField("toolstrips", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        var menu = strips.Select(strip => strip.Target).OfType<ContextMenuStrip>().Last(strip => strip.Items.OfType<ToolStripMenuItem>().Any(entry => entry.Text == "Game data"));
+        var item = menu.Items.OfType<ToolStripMenuItem>().Single(entry => entry.Text == "Game data").DropDownItems.Cast<ToolStripItem>().Single(entry => entry.Text == text);
+        menu.Close();
+        return item;
+    }
+}
