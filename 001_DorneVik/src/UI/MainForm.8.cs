@@ -388,15 +388,14 @@ public sealed partial class MainForm : Form
             "RUN SYSTEM CHECK",
             ShowDeepSystemCheck));
 
-        // At widths of 900 or more the cards form two columns with a 16-pixel gap; below that they
-        // use one column. Width is (client width − 48 for the 24-pixel padding on each side − gap)
-        // / columns, with a minimum of 360. For example, 1000 gives (1000 − 48 − 16) / 2 = 468,
-        // and 700 gives 652.
+        // At widths of 900 or more the cards form two columns; below that they use one column.
+        // Each card keeps its 16-pixel right margin, so width is (client width − 48 for the
+        // 24-pixel padding on each side − the scroll bar) / columns − 16, with a minimum of 360.
+        // For example, 1000 with a 17-pixel scroll bar gives (1000 − 48 − 17) / 2 − 16 = 451.
         layout.SizeChanged += (_, _) =>
         {
-            var gap = layout.ClientSize.Width >= 900 ? 16 : 0;
             var columns = layout.ClientSize.Width >= 900 ? 2 : 1;
-            var cardWidth = Math.Max(360, (layout.ClientSize.Width - 48 - gap) / columns);
+            var cardWidth = Math.Max(360, (layout.ClientSize.Width - 48 - SystemInformation.VerticalScrollBarWidth) / columns - 16);
             foreach (var card in layout.Controls.OfType<Panel>())
             {
                 card.Width = cardWidth;

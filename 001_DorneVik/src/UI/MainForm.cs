@@ -462,7 +462,8 @@ public sealed partial class MainForm : Form
 
     /// <summary>
     /// Shows the page with this navigation title, marks its button and writes the header. Focus
-    /// moves into the page so its Enter handler refreshes it, as when the user clicks into it.
+    /// moves to the page host, which raises the page's Enter so the page refreshes itself, as when
+    /// the user clicks into it.
     /// </summary>
     private void SelectMainPage(string title)
     {
@@ -478,6 +479,6 @@ public sealed partial class MainForm : Form
             button.FlatAppearance.BorderColor = current ? Theme.Accent : Theme.Border;
         }
         _pageHost.SelectedTab = page;
-        if (IsHandleCreated && !page.ContainsFocus) page.SelectNextControl(null, true, true, true, false);
+        if (IsHandleCreated && !_pageHost.ContainsFocus) _pageHost.Select();
     }
 }

@@ -34,7 +34,7 @@ internal static class Theme
     public static readonly Font BigValueFont = new("Segoe UI", 22F);
 
     public static Label MakeLabel(string text, Font font, Color color) =>
-        new() { Text = text, Font = font, ForeColor = color, BackColor = Color.Transparent, AutoSize = true };
+        new() { Text = text, Font = font, ForeColor = color, BackColor = Color.Transparent, AutoSize = true, UseMnemonic = false };
 
     public static Button MakeButton(string text, EventHandler onClick) => Styled(text, onClick, false);
 
@@ -62,6 +62,7 @@ internal static class Theme
         var button = new Button
         {
             Text = text,
+            UseMnemonic = false,
             FlatStyle = FlatStyle.Flat,
             BackColor = primary ? Accent : Surface,
             ForeColor = primary ? Background : Text,
