@@ -227,9 +227,20 @@ public sealed partial class MainForm : Form
             }
         }));
 
+        // The expert audit and the upgrade analysis read the same inventory; each writes its text
+        // box under the overview.
+        buttons.Controls.Add(Theme.MakeButton("EXPERT AUDIT", (_, _) => RefreshExpertAuditTab()));
+        buttons.Controls.Add(Theme.MakeButton("UPGRADE ADVISOR", (_, _) => RefreshUpgradesTab()));
+        TextBox Report(string text) => new() { Dock = DockStyle.Top, Height = 420, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BorderStyle = BorderStyle.None, BackColor = Theme.Surface, ForeColor = Theme.Text, Font = Theme.MonoFont, Text = text };
+        _auditText = Report("EXPERT AUDIT // not run yet");
+        _upgradeText = Report("UPGRADE ADVISOR // not run yet");
+
         // AutoScroll on the host lets the fixed 960-pixel-high panel scroll vertically.
         var host = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = Theme.Background };
         _systemOverview = new SystemOverviewPanel { Dock = DockStyle.Top, Height = 960 };
+        // Top-docked controls stack from the last one added: overview, audit, then upgrades.
+        host.Controls.Add(_upgradeText);
+        host.Controls.Add(_auditText);
         host.Controls.Add(_systemOverview);
         host.SizeChanged += (_, _) =>
         {

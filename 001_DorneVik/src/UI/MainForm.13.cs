@@ -175,7 +175,10 @@ public sealed partial class MainForm : Form
         submit.Location = new Point(24, 485);
         submit.Size = new Size(170, 38);
 
-        panel.Controls.AddRange([title, privacy, kind, rating, email, subject, message, includeDiagnostics, submit, status]);
+        // The detailed local activity log the Settings card offers, read when the page is built.
+        _actionLogText = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BorderStyle = BorderStyle.None, BackColor = Theme.Surface, ForeColor = Theme.Text, Font = Theme.MonoFont, Location = new Point(24, 560), Size = new Size(760, 260) };
+        RefreshActionLog();
+        panel.Controls.AddRange([title, privacy, kind, rating, email, subject, message, includeDiagnostics, submit, status, _actionLogText]);
         panel.SizeChanged += (_, _) =>
         {
             // Content width is the client width minus the 24-pixel padding on each side, never
@@ -224,6 +227,8 @@ public sealed partial class MainForm : Form
             // Status starts at x 210, 186 pixels past the margin, so this width makes it end at
             // the same right edge as the text boxes.
             status.Width = Math.Max(260, contentWidth - 186);
+            _actionLogText.Top = submit.Bottom + 24;
+            _actionLogText.Width = contentWidth;
         };
         tab.Controls.Add(panel);
         return tab;

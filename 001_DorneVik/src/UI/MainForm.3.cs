@@ -106,8 +106,12 @@ public sealed partial class MainForm : Form
         var openReport = Theme.MakeAccentButton("OPEN FULL HTML REPORT", (_, __) => OpenLatestGameReport()); var refresh = Theme.MakeButton("REFRESH COMPARISON", (_, __) => RefreshFinalReport());
         // This button reads the selection in the Step 3 capture list, not anything on this page.
         var playback = Theme.MakeButton("OPEN RECORDING ANALYSIS", async (_, __) => await AnalyzeWorkflowCapture());
-        foreach (var b in new[] { openReport, refresh, playback }) { b.Width = 240; b.Height = 44; b.Margin = new Padding(0, 0, 0, 10); }
-        actions.Controls.AddRange(new Control[] { openReport, refresh, playback });
+        var monthly = Theme.MakeButton("MONTHLY SUMMARY", (_, __) => GenerateMonthlySummary());
+        foreach (var b in new[] { openReport, refresh, playback, monthly }) { b.Width = 240; b.Height = 44; b.Margin = new Padding(0, 0, 0, 10); }
+        // Saved reports, newest first; a double-click opens one.
+        _reportList = new ListBox { Width = 240, Height = 220, Margin = Padding.Empty, BorderStyle = BorderStyle.None, BackColor = Theme.SurfaceAlt, ForeColor = Theme.Text, Font = Theme.SmallFont, HorizontalScrollbar = true };
+        _reportList.DoubleClick += (_, __) => OpenSelectedReport();
+        actions.Controls.AddRange(new Control[] { openReport, refresh, playback, monthly, _reportList });
         _finalReportText = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BorderStyle = BorderStyle.None, BackColor = Theme.Surface, ForeColor = Theme.Text, Font = Theme.MonoFont };
         var wrap = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, Padding = new Padding(16) };
         wrap.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 70)); wrap.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 30)); wrap.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
@@ -117,11 +121,11 @@ public sealed partial class MainForm : Form
         wrap.Controls.Add(reportCard, 0, 0); wrap.Controls.Add(actionsCard, 1, 0);
         // Same width rule as Step 3, using this panel's 16 px padding: width minus 34, minimum
         // 190.
-        actions.SizeChanged += (_, __) => { var w = Math.Max(190, actions.ClientSize.Width - 34); foreach (var b in actions.Controls.OfType<Button>()) b.Width = w; };
+        actions.SizeChanged += (_, __) => { var w = Math.Max(190, actions.ClientSize.Width - 34); foreach (var b in actions.Controls.OfType<Button>()) b.Width = w; _reportList.Width = w; };
         page.Controls.Add(wrap); page.Controls.Add(header);
-        // Rebuilds the comparison text on every visit, so a newly finished retest appears without
-        // pressing Refresh.
-        page.Enter += (_, __) => RefreshFinalReport();
+        // Rebuilds the comparison text and the report list on every visit, so a newly finished
+        // retest appears without pressing Refresh.
+        page.Enter += (_, __) => { RefreshFinalReport(); RefreshReportList(); };
         return page;
     }
 

@@ -391,6 +391,7 @@ public sealed partial class MainForm : Form
         // The chooser button is hidden once the license grant holds a selected game ID.
         _chooseGameButton.Visible = !HasPickedLicensedGame;
         _activeGameBanner.AddAction(_chooseGameButton);
+        _activeGameBanner.AddAction(Theme.MakeButton("MORE", (_, _) => ShowSimpleHomeMore()));
 
         _overviewTelemetryPanel = new LiveTelemetryPanel { Dock = DockStyle.Top, BackColor = Theme.Background };
 
