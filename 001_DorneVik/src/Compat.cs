@@ -5,6 +5,9 @@ using System.Security.Cryptography;
 
 namespace DorneVik;
 
+/// <summary>The application colour modes of newer Windows Forms.</summary>
+public enum SystemColorMode { Classic, System, Dark }
+
 /// <summary>How a request's HTTP version may be chosen (net48 speaks HTTP/1.x only).</summary>
 public enum HttpVersionPolicy { RequestVersionOrLower, RequestVersionOrHigher, RequestVersionExact }
 
@@ -23,6 +26,37 @@ internal static class Compat
     extension(double)
     {
         public static bool IsFinite(double value) => !double.IsNaN(value) && !double.IsInfinity(value);
+    }
+
+    // Values of the properties below that net48 controls lack, kept per control.
+    private static readonly ConditionalWeakTable<object, object> Stored = new();
+
+    // net48 Windows Forms has no application-wide colour mode; the app's own Theme colours give
+    // the dark look, so the requested mode has nothing to switch.
+    extension(Application)
+    {
+        public static void SetColorMode(SystemColorMode mode) { }
+    }
+
+    // net48 has no cue banner property: the hint text is kept with the box for the code that sets
+    // and reads it.
+    extension(TextBox box)
+    {
+        public string PlaceholderText
+        {
+            get => Stored.TryGetValue(box, out var text) ? (string)text : "";
+            set { Stored.Remove(box); Stored.Add(box, value ?? ""); }
+        }
+    }
+
+    // net48 always shows the description inside the dialog; the flag is kept for the caller.
+    extension(FolderBrowserDialog dialog)
+    {
+        public bool UseDescriptionForTitle
+        {
+            get => Stored.TryGetValue(dialog, out var flag) && (bool)flag;
+            set { Stored.Remove(dialog); Stored.Add(dialog, value); }
+        }
     }
 
     private static readonly ConditionalWeakTable<HttpClient, Tuple<Version, HttpVersionPolicy>> HttpVersions = new();
