@@ -20,7 +20,14 @@ public class MonitoringTests
         var executable = Path.Combine(folder, processName);
         File.Copy("/bin/sleep", executable);
         Process.Start("chmod", $"+x \"{executable}\"")!.WaitForExit();
-        return Process.Start(new ProcessStartInfo(executable, "120") { UseShellExecute = false })!;
+        var process = Process.Start(new ProcessStartInfo(executable, "120") { UseShellExecute = false })!;
+        // Until its exec completes the child still carries the test runner's name.
+        for (var wait = Stopwatch.StartNew(); wait.Elapsed < TimeSpan.FromSeconds(5); Thread.Sleep(20))
+        {
+            using var current = Process.GetProcessById(process.Id);
+            if (current.ProcessName == processName) break;
+        }
+        return process;
     }
 
     internal static void EndProcess(Process process)
