@@ -61,6 +61,17 @@ internal static class Compat
 
     private static readonly ConditionalWeakTable<HttpClient, Tuple<Version, HttpVersionPolicy>> HttpVersions = new();
 
+    extension(Environment)
+    {
+        /// <summary>Milliseconds since the system started; the monotonic clock behind Stopwatch counts from boot.</summary>
+        public static long TickCount64 => System.Diagnostics.Stopwatch.GetTimestamp() / (System.Diagnostics.Stopwatch.Frequency / 1000);
+    }
+
+    extension(Task task)
+    {
+        public bool IsCompletedSuccessfully => task.Status == TaskStatus.RanToCompletion;
+    }
+
     extension(string text)
     {
         public string Replace(string oldValue, string? newValue, StringComparison comparisonType)
