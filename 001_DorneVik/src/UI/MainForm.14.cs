@@ -59,8 +59,8 @@ public sealed partial class MainForm : Form
         _reviewReportViewer = new ReviewReportViewer(
             capture.Directory,
             capture.ReportPath,
-            onSave: () => SaveCaptureReport(capture),
-            onAnalyze: () => AnalyzeCaptureAsync(capture));
+            saveReport: () => SaveCaptureReport(capture),
+            trainMe: () => AnalyzeCaptureAsync(capture));
         // The field is cleared only on close, so a later view call sees null and has nothing to
         // close.
         _reviewReportViewer.FormClosed += (_, _) =>
@@ -114,10 +114,9 @@ public sealed partial class MainForm : Form
         _reviewReportViewer = new ReviewReportViewer(
             capture.Directory,
             capture.ReportPath ?? "",
-            onSave: () => SaveCaptureReport(capture),
-            initialRecordingPlaying: true,
-            onAnalyze: () => AnalyzeCaptureAsync(capture),
-            onAiQuestion: question => _askCoach(capture, question));
+            saveReport: () => SaveCaptureReport(capture),
+            trainMe: () => AnalyzeCaptureAsync(capture),
+            askCoach: question => _askCoach(capture, question));
         _reviewReportViewer.FormClosed += (_, _) =>
         {
             _reviewReportViewer = null;
@@ -158,10 +157,9 @@ public sealed partial class MainForm : Form
         _reviewReportViewer = new ReviewReportViewer(
             capture.Directory,
             capture.ReportPath,
-            onSave: () => SaveCaptureReport(capture),
-            initialRecordingPlaying: true,
-            onAnalyze: () => AnalyzeCaptureAsync(capture),
-            onAiQuestion: question => _askCoach(capture, question));
+            saveReport: () => SaveCaptureReport(capture),
+            trainMe: () => AnalyzeCaptureAsync(capture),
+            askCoach: question => _askCoach(capture, question));
         _reviewReportViewer.FormClosed += (_, _) =>
         {
             _reviewReportViewer = null;

@@ -81,8 +81,8 @@ public sealed class ReviewReportViewer : Form
     /// </summary>
     private ComboBox _viewMode = null!;
     private ListBox _eventList = null!;
-    private NAudio.Wave.WaveOut? _audioOutput;
-    private NAudio.Wave.AudioFileReader? _audioReader;
+    private NAudio.Wave.WaveOutEvent? _audioOutput;
+    private NAudio.Wave.WaveFileReader? _audioReader;
     /// <summary>
     /// True when game-audio.wav exists even if opening it failed. Code that touches audio also
     /// checks _audioReader or _audioOutput for null.
@@ -371,12 +371,13 @@ public sealed class ReviewReportViewer : Form
         _hasAudio = File.Exists(gameAudioPath);
         if (_hasAudio) {
             try {
-                _audioReader = new NAudio.Wave.AudioFileReader(gameAudioPath);
-                // Small buffers (4 × 25 ms) keep the delay between Play or Pause and what is heard
+                _audioReader = new NAudio.Wave.WaveFileReader(gameAudioPath);
+                // Small buffers (4 sharing 100 ms) keep the delay between Play or Pause and what is heard
                 // short.
-                _audioOutput = new NAudio.Wave.WaveOut { BufferMilliseconds = 25, NumberOfBuffers = 4 };
+                _audioOutput = new NAudio.Wave.WaveOutEvent { DesiredLatency = 100, NumberOfBuffers = 4 };
                 _audioOutput.Init(_audioReader);
-            } catch (Exception ex) when (ex is IOException or NAudio.MmException or UnauthorizedAccessException) {
+            } catch (Exception ex) when (ex is IOException or NAudio.MmException or UnauthorizedAccessException or FormatException or
+                DllNotFoundException or EntryPointNotFoundException or InvalidOperationException) {
                 _audioOutput?.Dispose();
                 _audioReader?.Dispose();
                 _audioOutput = null;
