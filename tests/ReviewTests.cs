@@ -35,7 +35,7 @@ public class ReviewTests : IDisposable
     [DllImport("user32.dll")] private static extern uint GetWindowThreadProcessId(IntPtr window, out uint processId);
 
     [Fact]
-    public void RecorderSavesScreenFramesManifestAndControllerCsvOfARunningProcess()
+    public async Task RecorderSavesScreenFramesManifestAndControllerCsvOfARunningProcess()
     {
         using var game = Process.Start(new ProcessStartInfo("sleep", "60") { UseShellExecute = false })!;
         try
@@ -68,7 +68,10 @@ public class ReviewTests : IDisposable
             var csv = File.ReadAllLines(Path.Combine(directory, "controller-input.csv"));
             Assert.StartsWith("timestamp_ms,end_ms,", csv[0]);
             Assert.Contains(csv, line => line.Contains("\"controller-1:a-press\""));
-            Assert.Contains(new ReviewAnalysisService(_data, new ReportService(_data)).ListCaptures(), capture => capture.Directory == directory && capture.GameName == "Test Game");
+            var service = new ReviewAnalysisService(_data, new ReportService(_data));
+            Assert.Contains(service.ListCaptures(), capture => capture.Directory == directory && capture.GameName == "Test Game");
+            var analysis = await service.AnalyzeCaptureAsync(directory, CancellationToken.None, new Recorder([]));
+            Assert.True(analysis.Success, analysis.Message);
         }
         finally { game.Kill(); }
     }
