@@ -10,12 +10,22 @@ public enum HttpVersionPolicy { RequestVersionOrLower, RequestVersionOrHigher, R
 
 internal static class Compat
 {
-    private static readonly ConditionalWeakTable<HttpClient, Tuple<Version, HttpVersionPolicy>> HttpVersions = new();
+    extension(TimeSpan span)
+    {
+        public double TotalMicroseconds => span.Ticks / 10.0;
+    }
+
+    extension(Array)
+    {
+        public static void Clear(Array array) => Array.Clear(array, 0, array.Length);
+    }
 
     extension(double)
     {
-        public static bool IsFinite(double d) => !double.IsNaN(d) && !double.IsInfinity(d);
+        public static bool IsFinite(double value) => !double.IsNaN(value) && !double.IsInfinity(value);
     }
+
+    private static readonly ConditionalWeakTable<HttpClient, Tuple<Version, HttpVersionPolicy>> HttpVersions = new();
 
     extension(string text)
     {
@@ -63,6 +73,11 @@ internal static class Compat
     extension(System.Net.HttpVersion)
     {
         public static Version Version20 => new(2, 0);
+    }
+
+    extension(System.Net.HttpStatusCode)
+    {
+        public static System.Net.HttpStatusCode TooManyRequests => (System.Net.HttpStatusCode)429;
     }
 
     extension(HttpClient client)
