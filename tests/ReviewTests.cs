@@ -167,7 +167,7 @@ public class ReviewTests : IDisposable
     /// 30 frames 100 ms apart, grey until 900 ms and with a white block from 1000 ms on; presses at
     /// 900 ms and 1800 ms.
     /// </summary>
-    private static string MakeCapture(string root, string name, DateTime? startedAtUtc = null)
+    internal static string MakeCapture(string root, string name, DateTime? startedAtUtc = null)
     {
         var directory = Path.Combine(root, name);
         Directory.CreateDirectory(Path.Combine(directory, "frames"));
@@ -203,7 +203,7 @@ public class ReviewTests : IDisposable
     }
 
     /// <summary>Keeps every report at once (Progress&lt;T&gt; would post them later).</summary>
-    private sealed class Recorder(List<ReviewAnalysisProgress> reports) : IProgress<ReviewAnalysisProgress>
+    internal sealed class Recorder(List<ReviewAnalysisProgress> reports) : IProgress<ReviewAnalysisProgress>
     {
         public void Report(ReviewAnalysisProgress value) { lock (reports) reports.Add(value); }
     }

@@ -102,4 +102,32 @@ public class UiTests
         Assert.Empty(Directory.GetFiles(target));
         Assert.True(File.Exists(Path.Combine(keep, "c.txt")));
     }
+
+    [Fact]
+    public async Task ReviewViewerOpensAnAnalysedCaptureAndAnEmptyFolder()
+    {
+        var root = TempDir();
+        var directory = ReviewTests.MakeCapture(root, "2026-01-01_10-00-00-000-abcdef");
+        var analysis = await new ReviewAnalysisService(TempDir(), new Reports.ReportService(TempDir()))
+            .AnalyzeCaptureAsync(directory, CancellationToken.None, new ReviewTests.Recorder([]));
+        Assert.True(analysis.Success, analysis.Message);
+
+        using (var viewer = new ReviewReportViewer(directory, analysis.ReportPath!, () => { }))
+        {
+            viewer.Show();
+            Application.DoEvents();
+            Assert.Equal(30, Field<string[]>(viewer, "_frames").Length);
+            Assert.Contains(AllControls(viewer).OfType<RichTextBox>(), box => box.Text.Contains("median delay"));
+        }
+
+        var empty = Directory.CreateDirectory(Path.Combine(root, "empty")).FullName;
+        using var bare = new ReviewReportViewer(empty, Path.Combine(empty, "missing.md"), () => { });
+        bare.Show();
+        Application.DoEvents();
+        Assert.Empty(Field<string[]>(bare, "_frames"));
+        Assert.Contains(AllControls(bare).OfType<RichTextBox>(), box => box.Text == "The review report is unavailable.");
+    }
+
+    private static IEnumerable<Control> AllControls(Control root) =>
+        root.Controls.Cast<Control>().SelectMany(child => AllControls(child).Prepend(child));
 }
