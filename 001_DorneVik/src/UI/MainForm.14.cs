@@ -155,7 +155,6 @@ public sealed partial class MainForm : Form
             capture.Directory,
             capture.ReportPath,
             saveReport: () => SaveCaptureReport(capture),
-            suggestionsOverride: true,
             trainMe: () => AnalyzeCaptureAsync(capture),
             askCoach: question => _askCoach(capture, question));
         _reviewReportViewer.FormClosed += (_, _) =>
