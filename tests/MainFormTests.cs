@@ -24,6 +24,7 @@ public sealed class MainFormTests : IDisposable
     private ReportService _reports = null!;
     private UserGameLibraryService _library = null!;
     private MainForm _form = null!;
+    private bool _monitoring;
 
     public MainFormTests()
     {
@@ -81,20 +82,19 @@ public sealed class MainFormTests : IDisposable
         var review = new ReviewAnalysisService(_data, _reports);
         var fleet = new FleetIntelligenceService(_data, _reports);
         var coach = new OptimizationCoachService(engine, new BackupService(), _reports, _data);
-        bool monitoring = false;
         _form = new MainForm(engine, inventory, advisor, new ExpertAuditService(advisor), new CapabilityAssessmentService(),
             new HardwareUpgradeAdvisorService(), new FeedbackService(_data), actionLog, new UpdateService(_data), coach,
             new ControllerService(), _reports, knowledge, new GameDiagnosticService(), _library, new OverlaySettingsService(_data),
             new GameSafetyPolicyService(), tier, grant, new LicenseService(_data), () => null!, () => games.GetActiveGame(),
             () => fps.GetStats(), () => null, () => network.GetStats(TimeSpan.FromMinutes(5)), () => ports.Latest,
-            () => diagnostics.Capture(true), () => "Monitor: idle", () => { }, () => monitoring, enabled => monitoring = enabled,
+            () => diagnostics.Capture(true), () => "Monitor: idle", () => { }, () => _monitoring, enabled => _monitoring = enabled,
             () => fleet.IsEnabled, fleet.SetEnabled, () => false, () => null, () => null, _ => false,
             () => review.ListCaptures(), directory => (review.AddCaptureRoot(directory, out string? message), message!),
             review.GetVerificationOptions, review.SaveVerification, review.DeleteCapture,
             (capture, progress, token) => review.AnalyzeCaptureAsync(capture.Directory, token, progress),
             (capture, question) => review.AskCoachAsync(capture, question, CancellationToken.None),
             (progress, token) => review.AnalyzeLatestAsync(token, progress),
-            () => review.CaptureLimit(tier), _ => { }, _ => monitoring = true);
+            () => review.CaptureLimit(tier), _ => { }, _ => _monitoring = true);
         _form.Show();
         PumpUntil(() => _form.Visible, 5000);
     }
@@ -189,6 +189,24 @@ public sealed class MainFormTests : IDisposable
         MenuItem("Import monitored data...", options).PerformClick();
         Assert.Contains("Game data imported", _dialogs);
         Assert.Equal([90.0, 120.0], _reports.LoadAllSessions().Select(session => session.FinalFpsStats.AverageFps).OrderBy(fps => fps));
+    }
+
+    [Fact]
+    public void GameChosenInThePicker_RefusedByTheLicenceServer_IsNotMonitored()
+    {
+        Show(withGame: true);
+        bool chosen = false;
+        // The picker stays open until the licence answer has been shown, then closes.
+        _onDialog = dialog =>
+        {
+            if (dialog.Text != "Choose a game for this license") return false;
+            // Posted, so the licence answer's message box opens outside this timer tick.
+            if (!chosen) { chosen = true; dialog.BeginInvoke(new Action(All(dialog).OfType<Button>().Single(button => button.Text == "USE THIS GAME").PerformClick)); }
+            return !_dialogs.Contains("Game license refresh required");
+        };
+        All(_form).OfType<Button>().Single(button => button.Text == "CHOOSE A GAME").PerformClick();
+        Assert.Contains("Game license refresh required", _dialogs);
+        Assert.False(_monitoring);
     }
 
     /// <summary>Clicks OPTIONS and finds the item in the "Game data" part of the menu it shows.</summary>

@@ -459,9 +459,7 @@ public sealed partial class MainForm : Form
     /// <summary>Switches game monitoring on or off; the next refresh shows the new state.</summary>
     private void ToggleMonitoring()
     {
-        bool enable = !_monitoringEnabled();
-        _setMonitoringEnabled(enable);
-        _actionLog.Record("monitoring", enable ? "enabled" : "paused", null);
+        _setMonitoringEnabled(!_monitoringEnabled());
         RefreshDashboard();
     }
 
