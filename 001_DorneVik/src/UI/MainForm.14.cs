@@ -70,14 +70,14 @@ public sealed partial class MainForm : Form
     }
 
     /// <summary>
-    /// Refreshes the list before switching to the Reports category, so the page never shows stale
-    /// entries. A minimized window is restored before Activate, because activating a minimized form
+    /// Refreshes the lists before switching to the Review page, where the recordings are, so the
+    /// page never shows stale entries. A minimized window is restored before Activate, because activating a minimized form
     /// does not bring it back into view.
     /// </summary>
     public void ShowReviewRecordings()
     {
         RefreshReportList();
-        OpenSelectedCategory("Reports");
+        OpenSelectedCategory("Review");
         Show();
         if (WindowState == FormWindowState.Minimized)
         {
