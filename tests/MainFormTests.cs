@@ -22,7 +22,6 @@ public sealed class MainFormTests : IDisposable
     private readonly System.Windows.Forms.Timer _answer = new() { Interval = 100 };
     private Func<Form, bool> _onDialog = _ => false;
     private ReportService _reports = null!;
-    private UserGameLibraryService _library = null!;
     private MainForm _form = null!;
     private bool _monitoring;
 
@@ -61,11 +60,11 @@ public sealed class MainFormTests : IDisposable
     {
         var grant = new LicenseGrant { Issuer = "DorneVik.example", Tier = "free" };
         var knowledge = new GameKnowledgeService();
-        _library = new UserGameLibraryService(_data, knowledge);
+        var library = new UserGameLibraryService(_data, knowledge);
         if (withGame)
         {
             var game = new InstalledGameProfile { GameName = GameName, ProcessName = "testarena", ExecutablePath = "/bin/true", Launcher = "Steam" };
-            _library.ImportGame(game);
+            library.ImportGame(game);
             grant.EntitledGameIds.Add(GameEntitlementIdentity.For(game));
         }
         var tier = grant.Tier.Parse();
@@ -84,7 +83,7 @@ public sealed class MainFormTests : IDisposable
         var coach = new OptimizationCoachService(engine, new BackupService(), _reports, _data);
         _form = new MainForm(engine, inventory, advisor, new ExpertAuditService(advisor), new CapabilityAssessmentService(),
             new HardwareUpgradeAdvisorService(), new FeedbackService(_data), actionLog, new UpdateService(_data), coach,
-            new ControllerService(), _reports, knowledge, new GameDiagnosticService(), _library, new OverlaySettingsService(_data),
+            new ControllerService(), _reports, knowledge, new GameDiagnosticService(), library, new OverlaySettingsService(_data),
             new GameSafetyPolicyService(), tier, grant, new LicenseService(_data), () => null!, () => games.GetActiveGame(),
             () => fps.GetStats(), () => null, () => network.GetStats(TimeSpan.FromMinutes(5)), () => ports.Latest,
             () => diagnostics.Capture(true), () => "Monitor: idle", () => { }, () => _monitoring, enabled => _monitoring = enabled,
