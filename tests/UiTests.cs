@@ -128,6 +128,22 @@ public class UiTests
         Assert.Contains(AllControls(bare).OfType<RichTextBox>(), box => box.Text == "The review report is unavailable.");
     }
 
+    [Fact]
+    public void AppShellReportsItselfUnavailableWithoutTheBrowserRuntime()
+    {
+        string? reason = null;
+        var shell = new UI.Shell.AppShellForm(new UI.Shell.AppShellHost
+        {
+            State = () => null, Games = () => null, Replay = () => null, Performance = () => null,
+            SetRecording = (_, _) => "", ExportReplay = () => Task.FromResult((true, "")), OpenClassic = () => { }
+        });
+        shell.Unavailable += text => reason = text;
+        shell.Show();
+        Assert.True(PumpUntil(() => reason is not null, 10));
+        Assert.StartsWith("The new app view needs the Microsoft Edge WebView2 Runtime.", reason);
+        Assert.True(shell.IsDisposed);
+    }
+
     private static IEnumerable<Control> AllControls(Control root) =>
         root.Controls.Cast<Control>().SelectMany(child => AllControls(child).Prepend(child));
 }
