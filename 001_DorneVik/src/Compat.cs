@@ -38,6 +38,33 @@ internal static class Compat
         public static void SetColorMode(SystemColorMode mode) { }
     }
 
+    private static readonly ConditionalWeakTable<TextBox, Label> Placeholders = new();
+
+    extension(TextBox box)
+    {
+        /// <summary>Dim text shown while the box is empty and has no focus (net48 has no cue banner).</summary>
+        public string PlaceholderText
+        {
+            get => Placeholders.TryGetValue(box, out var cue) ? cue.Text : "";
+            set
+            {
+                if (!Placeholders.TryGetValue(box, out var cue))
+                {
+                    cue = new Label { Dock = DockStyle.Fill, BackColor = Color.Transparent, ForeColor = SystemColors.GrayText, Cursor = Cursors.IBeam };
+                    void Refresh() { cue.Font = box.Font; cue.Visible = box.TextLength == 0 && !box.Focused; }
+                    box.TextChanged += (_, _) => Refresh();
+                    box.GotFocus += (_, _) => Refresh();
+                    box.LostFocus += (_, _) => Refresh();
+                    cue.Click += (_, _) => box.Focus();
+                    box.Controls.Add(cue);
+                    Placeholders.Add(box, cue);
+                    Refresh();
+                }
+                cue.Text = value;
+            }
+        }
+    }
+
     // net48 always shows the description inside the dialog; the flag is kept for the caller.
     extension(FolderBrowserDialog dialog)
     {
@@ -175,32 +202,5 @@ internal static class Compat
         byte[] value = der.Skip(position + skip).Take(length - skip).ToArray();
         position += length;
         return value;
-    }
-
-    private static readonly ConditionalWeakTable<TextBox, Label> Placeholders = new();
-
-    extension(TextBox box)
-    {
-        /// <summary>Dim text shown while the box is empty and has no focus (net48 has no cue banner).</summary>
-        public string PlaceholderText
-        {
-            get => Placeholders.TryGetValue(box, out var cue) ? cue.Text : "";
-            set
-            {
-                if (!Placeholders.TryGetValue(box, out var cue))
-                {
-                    cue = new Label { Dock = DockStyle.Fill, BackColor = Color.Transparent, ForeColor = SystemColors.GrayText, Cursor = Cursors.IBeam };
-                    void Refresh() { cue.Font = box.Font; cue.Visible = box.TextLength == 0 && !box.Focused; }
-                    box.TextChanged += (_, _) => Refresh();
-                    box.GotFocus += (_, _) => Refresh();
-                    box.LostFocus += (_, _) => Refresh();
-                    cue.Click += (_, _) => box.Focus();
-                    box.Controls.Add(cue);
-                    Placeholders.Add(box, cue);
-                    Refresh();
-                }
-                cue.Text = value;
-            }
-        }
     }
 }
