@@ -2,7 +2,7 @@
  * Builds the simplified Settings tab and the session-suggestion text, opens secondary pages in
  * their own windows, fills game pick lists and runs game and whole-system problem scans in the
  * background. Settings cards hold callbacks that build a fresh tab page and pass it to
- * CreatePageDialog, which moves that page's controls into a modal window. RefreshSimpleSuggestions
+ * CreatePageDialog, which shows that page in a modal window. RefreshSimpleSuggestions
  * and ShowLatestGameFindings both read the session returned by GetOptimizationSession. The scans
  * share a guard: StartOperation must succeed before work is queued on the thread pool, and
  * FinishOperation releases it. Results return to the UI thread through BeginInvoke because the
@@ -34,25 +34,17 @@ namespace DorneVik.UI;
 public sealed partial class MainForm : Form
 {
     /// <summary>
-    /// Re-hosts a tab page's contents in a standalone window. The page's child controls are moved
-    /// into a filling panel, so the page is left empty and only acts as a source. Callers build a
-    /// new page for every dialog, because a page that has been emptied has nothing left to show.
+    /// Shows a tab page in a standalone window. The page stays whole inside a page host without a
+    /// tab strip, so its Enter handler still refreshes it when the window opens. Callers build a
+    /// new page for every dialog; the page is disposed with the window.
     /// </summary>
     private Form CreatePageDialog(string title, TabPage page)
     {
         var dialog = new Form { Text = title, Icon = AppBranding.Icon, StartPosition = FormStartPosition.CenterParent, MinimumSize = new Size(780, 560), ClientSize = new Size(1040, 700), BackColor = Theme.Background, ForeColor = Theme.Text };
         Theme.PaintBrandBackground(dialog);
         dialog.HandleCreated += (_, _) => NativeMethods.TryEnableModernWindowChrome(dialog.Handle);
-        var host = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Background, Margin = Padding.Empty, Padding = Padding.Empty };
-        Theme.PaintBrandBackground(host);
-        host.Padding = page.Padding;
-        // The controls are copied into an array before the collection is cleared, because Clear
-        // empties the live collection being read.
-        var controls = page.Controls.Cast<Control>().ToArray();
-        page.Controls.Clear();
-        host.Controls.AddRange(controls);
-        // Only the empty page is disposed here. The moved controls now belong to the host panel
-        // and are disposed with the dialog, which callers create inside a using block.
+        var host = new DarkTabControl { Dock = DockStyle.Fill, HideTabs = true, Size = dialog.ClientSize };
+        host.TabPages.Add(page);
         dialog.FormClosed += (_, _) => page.Dispose();
         dialog.Controls.Add(host);
         // This assignment replaces the 780 by 560 minimum set in the initializer, so the window
@@ -345,8 +337,8 @@ public sealed partial class MainForm : Form
             "VIEW LICENSE",
             () =>
             {
-                // A new license page is built on every click because CreatePageDialog empties the
-                // page and disposes it when the window closes.
+                // A new license page is built on every click because CreatePageDialog disposes the
+                // page when the window closes.
                 using var dialog = CreatePageDialog("License", BuildLicenseTab());
                 dialog.ShowDialog(this);
             }));
