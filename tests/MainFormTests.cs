@@ -133,6 +133,18 @@ public sealed class MainFormTests : IDisposable
     }
 
     [Fact]
+    public void OverviewBanner_SwitchesMonitoringAndTheSavedOverlay()
+    {
+        Show(withGame: false);
+        var banner = All(_form).OfType<Button>().ToList();
+        banner.Single(button => button.Text is "MONITOR GAMES" or "START MONITORING").PerformClick();
+        Assert.True(_monitoring);
+        banner.Single(button => button.Text == "OVERLAY").PerformClick();
+        Assert.False(new OverlaySettingsService(_data).Current.Enabled);
+        Assert.Contains("In-game overlay", _dialogs);
+    }
+
+    [Fact]
     public void TweakToggledOnOptimizePage_ChangesItsRegistryValue()
     {
         using (var key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\GameBar")) key.SetValue("AutoGameModeEnabled", 1, RegistryValueKind.DWord);
