@@ -96,7 +96,7 @@ internal static class Theme
     }
 
     public static ContextMenuStrip MakeMenu() =>
-        new() { BackColor = Surface, ForeColor = Text, Font = BodyFont, ShowImageMargin = false, RenderMode = ToolStripRenderMode.System };
+        new() { BackColor = Surface, ForeColor = Text, Font = BodyFont, ShowCheckMargin = true, ShowImageMargin = false, RenderMode = ToolStripRenderMode.System };
 
     // Dark background with a faint accent glow in the top-left corner, repainted on resize.
     public static void PaintBrandBackground(Control control)
