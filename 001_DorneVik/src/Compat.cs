@@ -5,6 +5,9 @@ using System.Security.Cryptography;
 
 namespace DorneVik;
 
+/// <summary>The application colour modes of newer Windows Forms.</summary>
+public enum SystemColorMode { Classic, System, Dark }
+
 /// <summary>How a request's HTTP version may be chosen (net48 speaks HTTP/1.x only).</summary>
 public enum HttpVersionPolicy { RequestVersionOrLower, RequestVersionOrHigher, RequestVersionExact }
 
@@ -23,6 +26,53 @@ internal static class Compat
     extension(double)
     {
         public static bool IsFinite(double value) => !double.IsNaN(value) && !double.IsInfinity(value);
+    }
+
+    // Values of the properties below that net48 controls lack, kept per control.
+    private static readonly ConditionalWeakTable<object, object> Stored = new();
+
+    // net48 Windows Forms has no application-wide colour mode; the app's own Theme colours give
+    // the dark look, so the requested mode has nothing to switch.
+    extension(Application)
+    {
+        public static void SetColorMode(SystemColorMode mode) { }
+    }
+
+    private static readonly ConditionalWeakTable<TextBox, Label> Placeholders = new();
+
+    extension(TextBox box)
+    {
+        /// <summary>Dim text shown while the box is empty and has no focus (net48 has no cue banner).</summary>
+        public string PlaceholderText
+        {
+            get => Placeholders.TryGetValue(box, out var cue) ? cue.Text : "";
+            set
+            {
+                if (!Placeholders.TryGetValue(box, out var cue))
+                {
+                    cue = new Label { Dock = DockStyle.Fill, BackColor = Color.Transparent, ForeColor = SystemColors.GrayText, Cursor = Cursors.IBeam };
+                    void Refresh() { cue.Font = box.Font; cue.Visible = box.TextLength == 0 && !box.Focused; }
+                    box.TextChanged += (_, _) => Refresh();
+                    box.GotFocus += (_, _) => Refresh();
+                    box.LostFocus += (_, _) => Refresh();
+                    cue.Click += (_, _) => box.Focus();
+                    box.Controls.Add(cue);
+                    Placeholders.Add(box, cue);
+                    Refresh();
+                }
+                cue.Text = value;
+            }
+        }
+    }
+
+    // net48 always shows the description inside the dialog; the flag is kept for the caller.
+    extension(FolderBrowserDialog dialog)
+    {
+        public bool UseDescriptionForTitle
+        {
+            get => Stored.TryGetValue(dialog, out var flag) && (bool)flag;
+            set { Stored.Remove(dialog); Stored.Add(dialog, value); }
+        }
     }
 
     private static readonly ConditionalWeakTable<HttpClient, Tuple<Version, HttpVersionPolicy>> HttpVersions = new();
@@ -153,40 +203,4 @@ internal static class Compat
         position += length;
         return value;
     }
-
-    private static readonly ConditionalWeakTable<TextBox, Label> Placeholders = new();
-
-    extension(TextBox box)
-    {
-        /// <summary>Dim text shown while the box is empty and has no focus.</summary>
-        public string PlaceholderText
-        {
-            get => Placeholders.TryGetValue(box, out var cue) ? cue.Text : "";
-            set
-            {
-                if (!Placeholders.TryGetValue(box, out var cue))
-                {
-                    cue = new Label { Dock = DockStyle.Fill, BackColor = Color.Transparent, ForeColor = SystemColors.GrayText, Cursor = Cursors.IBeam };
-                    void Refresh() { cue.Font = box.Font; cue.Visible = box.TextLength == 0 && !box.Focused; }
-                    box.TextChanged += (_, _) => Refresh();
-                    box.GotFocus += (_, _) => Refresh();
-                    box.LostFocus += (_, _) => Refresh();
-                    cue.Click += (_, _) => box.Focus();
-                    box.Controls.Add(cue);
-                    Placeholders.Add(box, cue);
-                    Refresh();
-                }
-                cue.Text = value;
-            }
-        }
-    }
-
-    extension(Application)
-    {
-        /// <summary>net48 has no application colour mode; callers fall back to their own theming.</summary>
-        public static void SetColorMode(SystemColorMode mode) => throw new PlatformNotSupportedException("Application colour modes need .NET 9.");
-    }
 }
-
-/// <summary>The application colour modes of SetColorMode.</summary>
-public enum SystemColorMode { Classic, System, Dark }

@@ -426,8 +426,8 @@ public sealed partial class MainForm : Form
     /// </summary>
     private Control BuildApplicationShell(IReadOnlyList<(TabPage Page, string Title, string Subtitle)> pages)
     {
-        var shell = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Background };
-        _pageHost = new DarkTabControl { Dock = DockStyle.Fill, HideTabs = true };
+        var shell = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Background, Size = ClientSize };
+        _pageHost = new DarkTabControl { Dock = DockStyle.Fill, HideTabs = true, Size = ClientSize };
         var header = new Panel { Dock = DockStyle.Top, Height = 74, BackColor = Theme.Background, Padding = new Padding(24, 10, 24, 6) };
         _pageEyebrowLabel = Theme.MakeLabel("", Theme.SmallFont, Theme.Accent);
         _pageEyebrowLabel.Location = new Point(24, 12);
@@ -462,7 +462,8 @@ public sealed partial class MainForm : Form
 
     /// <summary>
     /// Shows the page with this navigation title, marks its button and writes the header. Focus
-    /// moves into the page so its Enter handler refreshes it, as when the user clicks into it.
+    /// moves to the page host, which raises the page's Enter so the page refreshes itself, as when
+    /// the user clicks into it.
     /// </summary>
     private void SelectMainPage(string title)
     {
@@ -478,6 +479,6 @@ public sealed partial class MainForm : Form
             button.FlatAppearance.BorderColor = current ? Theme.Accent : Theme.Border;
         }
         _pageHost.SelectedTab = page;
-        if (IsHandleCreated && !page.ContainsFocus) page.SelectNextControl(null, true, true, true, false);
+        if (IsHandleCreated && !_pageHost.ContainsFocus) _pageHost.Select();
     }
 }
