@@ -144,11 +144,9 @@ public sealed class ProgramRun : MarshalByRefObject
         var grant = new LicenseGrant { Status = "active", Tier = "pro", IssuedAtUnix = now, ExpiresAtUnix = now + 600, SubscriptionEndUnix = now + 3600 };
         _uiThread = StartUiThread(() =>
         {
-            // Without a handler Mono ends the message loop on any exception a window raises; the
-            // dashboard's own faults are not this test's subject.
-            Application.ThreadException += (_, _) => { };
-            // Main shows the licence window first; Mono sends the quit message of Application.Exit
-            // to the thread that made the first window, so the same happens here.
+            // Main shows the licence window first. Mono starts its window system on the thread that
+            // first uses it (else a background service reading the screens) and sends
+            // Application.Exit's quit message to that thread, so a window comes first here too.
             using (var first = new Form()) first.CreateControl();
             _tray = new TrayApplicationContext(grant, dataDir);
             _ui = SynchronizationContext.Current;
