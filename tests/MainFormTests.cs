@@ -19,15 +19,16 @@ public sealed class MainFormTests : IDisposable
     private const string GameName = "Test Arena";
     private readonly string _data = Path.Combine(Path.GetTempPath(), "dornevik-mainform-" + Guid.NewGuid().ToString("N"));
     private readonly List<string> _dialogs = [];
-    private readonly System.Windows.Forms.Timer _answer = new() { Interval = 100 };
+    private System.Windows.Forms.Timer _answer = null!;
     private Func<Form, bool> _onDialog = _ => false;
     private ReportService _reports = null!;
     private MainForm _form = null!;
     private bool _monitoring;
 
-    public MainFormTests()
+    public MainFormTests() => UiThread.Run(() =>
     {
         Directory.CreateDirectory(_data);
+        _answer = new() { Interval = 100 };
         _answer.Tick += (_, _) =>
         {
             foreach (Form open in Application.OpenForms.Cast<Form>().Where(open => open != _form && open.Visible).ToList())
@@ -37,15 +38,15 @@ public sealed class MainFormTests : IDisposable
             }
         };
         _answer.Start();
-    }
+    });
 
-    public void Dispose()
+    public void Dispose() => UiThread.Run(() =>
     {
         _answer.Dispose();
         // The dashboard lives as long as the tray, so nothing stops its refresh timer but this.
         if (_form is not null) { ((System.Windows.Forms.Timer)typeof(MainForm).GetField("_uiTimer", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(_form)!).Stop(); _form.Hide(); _form.Dispose(); }
         Directory.Delete(_data, true);
-    }
+    });
 
     private static IEnumerable<Control> All(Control parent) => parent.Controls.Cast<Control>().SelectMany(child => All(child).Prepend(child));
 
@@ -116,7 +117,7 @@ public sealed class MainFormTests : IDisposable
     });
 
     [Fact]
-    public void EachPageOpensFromItsNavigationButton()
+    public void EachPageOpensFromItsNavigationButton() => UiThread.Run(() =>
     {
         Show(withGame: false);
         Assert.Equal("Overview", Pages.SelectedTab!.Text);
@@ -130,10 +131,10 @@ public sealed class MainFormTests : IDisposable
         // Entering Optimize read every tweak's state into its card.
         PumpUntil(() => All(_form).OfType<Label>().Any(label => label.Text.StartsWith("ON / APPLIED", StringComparison.Ordinal)));
         Assert.Contains(All(_form).OfType<Label>(), label => label.Text.StartsWith("ON / APPLIED", StringComparison.Ordinal));
-    }
+    });
 
     [Fact]
-    public void OverviewBanner_SwitchesMonitoringAndTheSavedOverlay()
+    public void OverviewBanner_SwitchesMonitoringAndTheSavedOverlay() => UiThread.Run(() =>
     {
         Show(withGame: false);
         var banner = All(_form).OfType<Button>().ToList();
@@ -142,10 +143,10 @@ public sealed class MainFormTests : IDisposable
         banner.Single(button => button.Text == "OVERLAY").PerformClick();
         Assert.False(new OverlaySettingsService(_data).Current.Enabled);
         Assert.Contains("In-game overlay", _dialogs);
-    }
+    });
 
     [Fact]
-    public void TweakToggledOnOptimizePage_ChangesItsRegistryValue()
+    public void TweakToggledOnOptimizePage_ChangesItsRegistryValue() => UiThread.Run(() =>
     {
         using (var key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\GameBar")) key.SetValue("AutoGameModeEnabled", 1, RegistryValueKind.DWord);
         Show(withGame: false);
@@ -158,10 +159,10 @@ public sealed class MainFormTests : IDisposable
         PumpUntil(() => Equals(GameMode(), 0));
         Assert.Equal(0, GameMode());
         Assert.Empty(_dialogs);
-    }
+    });
 
     [Fact]
-    public void ReportsPage_ComparesTheTwoLatestSessions()
+    public void ReportsPage_ComparesTheTwoLatestSessions() => UiThread.Run(() =>
     {
         Show(withGame: true);
         SaveSession(300, 101.5);
@@ -171,10 +172,10 @@ public sealed class MainFormTests : IDisposable
         string text = report.Text;
         Assert.True(text.IndexOf("Average FPS: 101.5", StringComparison.Ordinal) < text.IndexOf("AFTER", StringComparison.Ordinal));
         Assert.Contains("Average FPS: 133.3", text.Substring(text.IndexOf("AFTER", StringComparison.Ordinal)));
-    }
+    });
 
     [Fact]
-    public void GameDataExportedFromOptionsMenu_ImportsBack()
+    public void GameDataExportedFromOptionsMenu_ImportsBack() => UiThread.Run(() =>
     {
         Show(withGame: true);
         SaveSession(300, 90);
@@ -200,10 +201,10 @@ public sealed class MainFormTests : IDisposable
         MenuItem("Import monitored data...", options).PerformClick();
         Assert.Contains("Game data imported", _dialogs);
         Assert.Equal([90.0, 120.0], _reports.LoadAllSessions().Select(session => session.FinalFpsStats.AverageFps).OrderBy(fps => fps));
-    }
+    });
 
     [Fact]
-    public void GameChosenInThePicker_RefusedByTheLicenceServer_IsNotMonitored()
+    public void GameChosenInThePicker_RefusedByTheLicenceServer_IsNotMonitored() => UiThread.Run(() =>
     {
         Show(withGame: true);
         bool chosen = false;
@@ -218,7 +219,7 @@ public sealed class MainFormTests : IDisposable
         All(_form).OfType<Button>().Single(button => button.Text == "CHOOSE A GAME").PerformClick();
         Assert.Contains("Game license refresh required", _dialogs);
         Assert.False(_monitoring);
-    }
+    });
 
     /// <summary>Clicks OPTIONS and finds the item in the "Game data" part of the menu it shows.</summary>
     private static ToolStripItem MenuItem(string text, Button options)

@@ -31,7 +31,7 @@ public class UiTests
         (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(owner)!;
 
     [Fact]
-    public void LicenceWindowShowsTheServersRefusalAndStaysOpen()
+    public void LicenceWindowShowsTheServersRefusalAndStaysOpen() => UiThread.Run(() =>
     {
         using var form = new LicenseForm(new LicenseService(TempDir()));
         form.Show();
@@ -42,10 +42,10 @@ public class UiTests
         Assert.True(form.Visible);
         Assert.Null(form.Grant);
         Assert.Equal(Theme.Bad, status.ForeColor);
-    }
+    });
 
     [Fact]
-    public void OverlayShowsWithTheActiveGameAndTheStatsItsSettingsSwitchOn()
+    public void OverlayShowsWithTheActiveGameAndTheStatsItsSettingsSwitchOn() => UiThread.Run(() =>
     {
         var settings = new OverlaySettingsService(TempDir());
         DetectedGame? game = new() { ProcessId = 42, ProcessName = "cs2" };
@@ -74,10 +74,10 @@ public class UiTests
         game = null;
         overlay.RefreshNow();
         Assert.False(overlay.Visible);
-    }
+    });
 
     [Fact]
-    public void CleanupDialogListsATargetsFilesAndCleansOnlyThatTarget()
+    public void CleanupDialogListsATargetsFilesAndCleansOnlyThatTarget() => UiThread.Run(() =>
     {
         var data = TempDir();
         var target = Directory.CreateDirectory(Path.Combine(data, "cache")).FullName;
@@ -101,7 +101,7 @@ public class UiTests
         Assert.True(PumpUntil(() => status.Text.StartsWith("Deleted 2 files")), status.Text);
         Assert.Empty(Directory.GetFiles(target));
         Assert.True(File.Exists(Path.Combine(keep, "c.txt")));
-    }
+    });
 
     [Fact]
     public async Task ReviewViewerOpensAnAnalysedCaptureAndAnEmptyFolder()
@@ -112,24 +112,27 @@ public class UiTests
             .AnalyzeCaptureAsync(directory, CancellationToken.None, new ReviewTests.Recorder([]));
         Assert.True(analysis.Success, analysis.Message);
 
-        using (var viewer = new ReviewReportViewer(directory, analysis.ReportPath!, () => { }))
+        UiThread.Run(() =>
         {
-            viewer.Show();
-            Application.DoEvents();
-            Assert.Equal(30, Field<string[]>(viewer, "_frames").Length);
-            Assert.Contains(AllControls(viewer).OfType<RichTextBox>(), box => box.Text.Contains("median delay"));
-        }
+            using (var viewer = new ReviewReportViewer(directory, analysis.ReportPath!, () => { }))
+            {
+                viewer.Show();
+                Application.DoEvents();
+                Assert.Equal(30, Field<string[]>(viewer, "_frames").Length);
+                Assert.Contains(AllControls(viewer).OfType<RichTextBox>(), box => box.Text.Contains("median delay"));
+            }
 
-        var empty = Directory.CreateDirectory(Path.Combine(root, "empty")).FullName;
-        using var bare = new ReviewReportViewer(empty, Path.Combine(empty, "missing.md"), () => { });
-        bare.Show();
-        Application.DoEvents();
-        Assert.Empty(Field<string[]>(bare, "_frames"));
-        Assert.Contains(AllControls(bare).OfType<RichTextBox>(), box => box.Text == "The review report is unavailable.");
+            var empty = Directory.CreateDirectory(Path.Combine(root, "empty")).FullName;
+            using var bare = new ReviewReportViewer(empty, Path.Combine(empty, "missing.md"), () => { });
+            bare.Show();
+            Application.DoEvents();
+            Assert.Empty(Field<string[]>(bare, "_frames"));
+            Assert.Contains(AllControls(bare).OfType<RichTextBox>(), box => box.Text == "The review report is unavailable.");
+        });
     }
 
     [Fact]
-    public void AppShellReportsItselfUnavailableWithoutTheBrowserRuntime()
+    public void AppShellReportsItselfUnavailableWithoutTheBrowserRuntime() => UiThread.Run(() =>
     {
         string? reason = null;
         var shell = new UI.Shell.AppShellForm(new UI.Shell.AppShellHost
@@ -142,7 +145,7 @@ public class UiTests
         Assert.True(PumpUntil(() => reason is not null, 10));
         Assert.StartsWith("The new app view needs the Microsoft Edge WebView2 Runtime.", reason);
         Assert.True(shell.IsDisposed);
-    }
+    });
 
     private static IEnumerable<Control> AllControls(Control root) =>
         root.Controls.Cast<Control>().SelectMany(child => AllControls(child).Prepend(child));
