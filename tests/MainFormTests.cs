@@ -45,7 +45,8 @@ public sealed class MainFormTests : IDisposable
         _answer.Dispose();
         // The dashboard lives as long as the tray, so nothing stops its refresh timer but this.
         if (_form is not null) { ((System.Windows.Forms.Timer)typeof(MainForm).GetField("_uiTimer", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(_form)!).Stop(); _form.Hide(); _form.Dispose(); }
-        Directory.Delete(_data, true);
+        // The dashboard's background work may still be writing its last file.
+        try { Directory.Delete(_data, true); } catch (IOException) { }
     });
 
     private static IEnumerable<Control> All(Control parent) => parent.Controls.Cast<Control>().SelectMany(child => All(child).Prepend(child));

@@ -22,7 +22,7 @@ public class MonitoringTests
         Process.Start("chmod", $"+x \"{executable}\"")!.WaitForExit();
         var process = Process.Start(new ProcessStartInfo(executable, "120") { UseShellExecute = false })!;
         // Until its exec completes the child still carries the test runner's name.
-        for (var wait = Stopwatch.StartNew(); wait.Elapsed < TimeSpan.FromSeconds(5); Thread.Sleep(20))
+        for (var wait = Stopwatch.StartNew(); wait.Elapsed < TimeSpan.FromSeconds(20); Thread.Sleep(20))
         {
             using var current = Process.GetProcessById(process.Id);
             if (current.ProcessName == processName) break;

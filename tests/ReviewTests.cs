@@ -37,7 +37,7 @@ public class ReviewTests : IDisposable
     [Fact]
     public async Task RecorderSavesScreenFramesManifestAndControllerCsvOfARunningProcess()
     {
-        using var game = Process.Start(new ProcessStartInfo("sleep", "60") { UseShellExecute = false })!;
+        using var game = MonitoringTests.StartGameLikeProcess("testgame");
         try
         {
             Environment.SetEnvironmentVariable("DORNEVIK_STANDIN_FOREGROUND_PID", game.Id.ToString());
@@ -73,7 +73,7 @@ public class ReviewTests : IDisposable
             var analysis = await service.AnalyzeCaptureAsync(directory, CancellationToken.None, new Recorder([]));
             Assert.True(analysis.Success, analysis.Message);
         }
-        finally { game.Kill(); }
+        finally { MonitoringTests.EndProcess(game); }
     }
 
     [Fact]

@@ -97,6 +97,8 @@ public sealed class ProgramRun : MarshalByRefObject
             catch (Exception ex) { lock (_failures) _failures.Add(ex); }
         });
         thread.SetApartmentState(ApartmentState.STA);
+        // A run that fails leaves no window thread to keep the test runner alive.
+        thread.IsBackground = true;
         thread.Start();
         return thread;
     }
@@ -107,7 +109,8 @@ public sealed class ProgramRun : MarshalByRefObject
     {
         var seen = new Dictionary<string, string>();
         var main = StartUiThread(() => typeof(TrayApplicationContext).Assembly.EntryPoint!.Invoke(null, null));
-        var form = WaitFor(() => Application.OpenForms.OfType<LicenseForm>().FirstOrDefault(), "the licence window");
+        // Until its window exists Mono runs Invoke on the calling thread, so the test waits for it to show.
+        var form = WaitFor(() => Application.OpenForms.OfType<LicenseForm>().FirstOrDefault(shown => shown.IsHandleCreated && shown.Visible), "the licence window");
         form.Invoke(() =>
         {
             Walk(form).OfType<TextBox>().Single().Text = key;
