@@ -19,5 +19,5 @@ server=$!
 trap 'kill $server 2>/dev/null || true' EXIT
 export DORNEVIK_API_ORIGIN="http://127.0.0.1:$port"
 for _ in $(seq 150); do (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null && break; sleep 0.2; done
-# A run that hangs is ended after 30 minutes, so CI never waits on it.
-xvfb-run -a timeout -k 30 1800 mono "$runner" "$root/tests/bin/Debug/Tests.dll" -parallel none "$@"
+# A run that hangs is ended after 15 minutes, so CI never waits on it.
+xvfb-run -a timeout -k 30 900 mono "$runner" "$root/tests/bin/Debug/Tests.dll" -parallel none "$@"
