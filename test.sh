@@ -10,6 +10,8 @@ export LD_LIBRARY_PATH="$root/stubs/native${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 export PATH="$root/stubs/bin:$PATH"
 # Network probes ping this machine, never the public addresses the code names.
 export DORNEVIK_PING_TARGETS=127.0.0.1
+# Mono has no Windows system directory: the system drive is named as Windows names it.
+export SystemDrive=C:
 # The stand-in server (stubs/StandInServer) on a free loopback port, releases from $HOME/releases;
 # the program's clients reach it through DORNEVIK_API_ORIGIN.
 port=$(python3 -c 'import socket; s=socket.socket(); s.bind(("127.0.0.1", 0)); print(s.getsockname()[1])' || echo 5080)

@@ -43,11 +43,17 @@ public sealed class MainFormTests : IDisposable
     public void Dispose() => UiThread.Run(() =>
     {
         _answer.Dispose();
-        // The dashboard lives as long as the tray, so nothing stops its refresh timer but this.
-        if (_form is not null) { ((System.Windows.Forms.Timer)typeof(MainForm).GetField("_uiTimer", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(_form)!).Stop(); _form.Hide(); _form.Dispose(); }
+        CloseDashboard();
+        Environment.SetEnvironmentVariable("DORNEVIK_CAPTURE_DIR", null);
         // The dashboard's background work may still be writing its last file.
         try { Directory.Delete(_data, true); } catch (IOException) { }
     });
+
+    /// <summary>The dashboard lives as long as the tray, so nothing stops its refresh timer but this.</summary>
+    private void CloseDashboard()
+    {
+        if (_form is not null) { ((System.Windows.Forms.Timer)typeof(MainForm).GetField("_uiTimer", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(_form)!).Stop(); _form.Hide(); _form.Dispose(); }
+    }
 
     private static IEnumerable<Control> All(Control parent) => parent.Controls.Cast<Control>().SelectMany(child => All(child).Prepend(child));
 
@@ -58,18 +64,18 @@ public sealed class MainFormTests : IDisposable
         Application.DoEvents();
     }
 
-    private void Show(bool withGame)
+    private void Show(bool withGame, string tier = "free", string gameName = GameName)
     {
-        var grant = new LicenseGrant { Issuer = "DorneVik.example", Tier = "free" };
+        var grant = new LicenseGrant { Issuer = "DorneVik.example", Tier = tier };
         var knowledge = new GameKnowledgeService();
         var library = new UserGameLibraryService(_data, knowledge);
         if (withGame)
         {
-            var game = new InstalledGameProfile { GameName = GameName, ProcessName = "testarena", ExecutablePath = "/bin/true", Launcher = "Steam" };
+            var game = new InstalledGameProfile { GameName = gameName, ProcessName = "testarena", ExecutablePath = "/bin/true", Launcher = "Steam" };
             library.ImportGame(game);
             grant.EntitledGameIds.Add(GameEntitlementIdentity.For(game));
         }
-        var tier = grant.Tier.Parse();
+        var licenseTier = grant.Tier.Parse();
         var inventory = new HardwareInventoryService();
         var games = new GameDetectionService(inventory);
         var fps = new FpsMonitorService();
@@ -78,7 +84,7 @@ public sealed class MainFormTests : IDisposable
         var ports = new NetworkPortMonitorService();
         var advisor = new HardwareAdvisorService();
         var actionLog = new UserActionLogService(_data);
-        var engine = new OptimizationEngine(_data) { LicenseTier = tier };
+        var engine = new OptimizationEngine(_data) { LicenseTier = licenseTier };
         _reports = new ReportService(_data);
         var review = new ReviewAnalysisService(_data, _reports);
         var fleet = new FleetIntelligenceService(_data, _reports);
@@ -86,7 +92,7 @@ public sealed class MainFormTests : IDisposable
         _form = new MainForm(engine, inventory, advisor, new ExpertAuditService(advisor), new CapabilityAssessmentService(),
             new HardwareUpgradeAdvisorService(), new FeedbackService(_data), actionLog, new UpdateService(_data), coach,
             new ControllerService(), _reports, knowledge, new GameDiagnosticService(), library, new OverlaySettingsService(_data),
-            new GameSafetyPolicyService(), tier, grant, new LicenseService(_data), () => null!, () => games.GetActiveGame(),
+            new GameSafetyPolicyService(), licenseTier, grant, new LicenseService(_data), () => null!, () => games.GetActiveGame(),
             () => fps.GetStats(), () => null, () => network.GetStats(TimeSpan.FromMinutes(5)), () => ports.Latest,
             () => diagnostics.Capture(true), () => "Monitor: idle", () => { }, () => _monitoring, enabled => _monitoring = enabled,
             () => fleet.IsEnabled, fleet.SetEnabled, () => false, () => null, () => null, _ => false,
@@ -95,7 +101,7 @@ public sealed class MainFormTests : IDisposable
             (capture, progress, token) => review.AnalyzeCaptureAsync(capture.Directory, token, progress),
             (capture, question) => review.AskCoachAsync(capture, question, CancellationToken.None),
             (progress, token) => review.AnalyzeLatestAsync(token, progress),
-            () => review.CaptureLimit(tier), _ => { }, _ => _monitoring = true);
+            () => review.CaptureLimit(licenseTier), _ => { }, _ => _monitoring = true);
         _form.Show();
         PumpUntil(() => _form.Visible, 5000);
     }
@@ -114,7 +120,8 @@ public sealed class MainFormTests : IDisposable
         ProcessName = "testarena",
         StartTime = DateTime.Now.AddMinutes(-minutesAgo),
         EndTime = DateTime.Now.AddMinutes(-minutesAgo + 20),
-        FinalFpsStats = new FpsStats { AverageFps = averageFps, OnePercentLowFps = averageFps / 2, MaxFrameTimeMs = 40, FrameCount = 5000 }
+        FinalFpsStats = new FpsStats { AverageFps = averageFps, OnePercentLowFps = averageFps / 2, MaxFrameTimeMs = 40, FrameCount = 5000 },
+        Recommendations = { "Cap the frame rate below " + averageFps.ToString("0") + " FPS." }
     });
 
     [Fact]
@@ -176,7 +183,73 @@ public sealed class MainFormTests : IDisposable
     });
 
     [Fact]
-    public void GameDataExportedFromOptionsMenu_ImportsBack() => UiThread.Run(() =>
+    public void ReportsPage_ListsTheTiersReviewRecordings_AndDeletesOneFromItsMenu() => UiThread.Run(() =>
+    {
+        const string Mw4 = "Call of Duty: Modern Warfare 4";
+        string captures = Path.Combine(_data, "captures");
+        Environment.SetEnvironmentVariable("DORNEVIK_CAPTURE_DIR", captures);
+        string older = ReviewTests.MakeCapture(captures, "2026-01-01_09-00-00-000-111111", DateTime.UtcNow.AddHours(-1));
+        ReviewTests.MakeCapture(captures, "2026-01-01_10-00-00-000-222222");
+        // The recordings list follows the report list on the page.
+        ListBox Recordings() => All(Pages.SelectedTab!).OfType<ListBox>().Last();
+        Show(withGame: true, "free", Mw4);
+        Open("Reports");
+        Assert.IsNotType<string>(Assert.Single(Recordings().Items.Cast<object>()));
+        CloseDashboard();
+
+        Show(withGame: true, "pro", Mw4);
+        Open("Reports");
+        var list = Recordings();
+        Assert.Equal(2, list.Items.Count);
+        _onDialog = dialog => { if (dialog.Text == "Delete review capture") Answer(dialog, DialogResult.Yes); return false; };
+        var row = list.GetItemRectangle(1);
+        typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(list, [new MouseEventArgs(MouseButtons.Right, 1, row.X + 4, row.Y + 2, 0)]);
+        ShownMenuItem("Delete recording").PerformClick();
+        Assert.False(Directory.Exists(older));
+        Assert.IsNotType<string>(Assert.Single(list.Items.Cast<object>()));
+    });
+
+    [Fact]
+    public void GamesPage_SuggestionsCard_ShowsTheLatestSessionAndOpensItsFindings() => UiThread.Run(() =>
+    {
+        Show(withGame: true);
+        Open("Games");
+        var button = All(_form).OfType<Button>().Single(candidate => candidate.Text == "VIEW SUGGESTIONS");
+        var title = All(button.Parent!.Parent!).OfType<Label>().First(label => label.Dock == DockStyle.Top);
+        PumpUntil(() => title.Text == "MONITOR ONE COMPLETE GAME SESSION");
+        Assert.Equal("MONITOR ONE COMPLETE GAME SESSION", title.Text);
+        Assert.False(button.Enabled);
+
+        SaveSession(60, 133.25);
+        PumpUntil(() => button.Enabled);
+        Assert.Equal("READY // " + GameName, title.Text);
+        Assert.Contains("Average FPS: 133.3", All(button.Parent!.Parent!).OfType<TextBox>().Single().Text);
+        string findings = "";
+        _onDialog = dialog => { if (dialog.Text == GameName + " suggestions") findings = All(dialog).OfType<TextBox>().Single().Text; return false; };
+        button.PerformClick();
+        Assert.Contains("- Cap the frame rate below 133 FPS.", findings);
+    });
+
+    [Fact]
+    public void SystemDetails_ScanWindowsDrive_ShowsTheChkdskAnswerOnEveryClick() => UiThread.Run(() =>
+    {
+        Show(withGame: false);
+        _onDialog = dialog => dialog.Text == "System Details";
+        _form.ShowSystemDetails();
+        PumpUntil(() => _dialogs.Contains("System Details"));
+        var scan = All(Application.OpenForms.Cast<Form>().Single(form => form.Text == "System Details")).OfType<Button>().Single(button => button.Text == "SCAN WINDOWS DRIVE");
+        for (int run = 1; run <= 2; run++)
+        {
+            scan.PerformClick();
+            PumpUntil(() => _dialogs.Count(title => title == "Windows drive scan") == run);
+            Assert.Equal(run, _dialogs.Count(title => title == "Windows drive scan"));
+        }
+        Assert.Contains("KB total disk space", File.ReadAllText(Path.Combine(_data, "user-actions.jsonl")));
+    });
+
+    [Fact]
+    public void GameOptionsMenu_ExportsAndImportsGameData_AndSavesOverlayLayouts() => UiThread.Run(() =>
     {
         Show(withGame: true);
         SaveSession(300, 90);
@@ -202,6 +275,25 @@ public sealed class MainFormTests : IDisposable
         MenuItem("Import monitored data...", options).PerformClick();
         Assert.Contains("Game data imported", _dialogs);
         Assert.Equal([90.0, 120.0], _reports.LoadAllSessions().Select(session => session.FinalFpsStats.AverageFps).OrderBy(fps => fps));
+
+        // An over-long layout name is refused with a message, and the dashboard goes on.
+        string layoutName = new('L', 61);
+        _onDialog = dialog =>
+        {
+            if (dialog.Text != "Save overlay layout") return false;
+            All(dialog).OfType<TextBox>().Single().Text = layoutName;
+            Answer(dialog, DialogResult.OK);
+            return true;
+        };
+        options.PerformClick();
+        ShownMenuItem("Save current overlay layout...").PerformClick();
+        Assert.Contains("Overlay settings", _dialogs);
+        Assert.True(_form.Visible);
+        layoutName = "Raid";
+        options.PerformClick();
+        ShownMenuItem("Save current overlay layout...").PerformClick();
+        Assert.Contains("Overlay layout saved", _dialogs);
+        Assert.Equal(["Raid"], new OverlaySettingsService(_data).Layouts.Select(layout => layout.Name));
     });
 
     [Fact]
@@ -226,12 +318,22 @@ public sealed class MainFormTests : IDisposable
     private static ToolStripItem MenuItem(string text, Button options)
     {
         options.PerformClick();
-        // Mono keeps every tool strip in ToolStripManager's private list; the menu is built on
-        // each click, so the newest one with a "Game data" entry is the one just shown.
+        return ((ToolStripMenuItem)ShownMenuItem("Game data")).DropDownItems.Cast<ToolStripItem>().Single(entry => entry.Text == text);
+    }
+
+    /// <summary>The item with this text in the newest menu shown that holds one.</summary>
+    private static ToolStripItem ShownMenuItem(string text)
+    {
+        // Mono keeps every tool strip in ToolStripManager's private list; menus are built on each
+        // click, so the newest one with the entry is the one just shown.
         var strips = (IEnumerable<WeakReference>)typeof(ToolStripManager).GetField("toolstrips", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
-        var menu = strips.Select(strip => strip.Target).OfType<ContextMenuStrip>().Last(strip => strip.Items.OfType<ToolStripMenuItem>().Any(entry => entry.Text == "Game data"));
-        var item = menu.Items.OfType<ToolStripMenuItem>().Single(entry => entry.Text == "Game data").DropDownItems.Cast<ToolStripItem>().Single(entry => entry.Text == text);
+        var menu = strips.Select(strip => strip.Target).OfType<ContextMenuStrip>().Last(strip => strip.Items.Cast<ToolStripItem>().Any(entry => entry.Text == text));
+        var item = menu.Items.Cast<ToolStripItem>().Single(entry => entry.Text == text);
         menu.Close();
         return item;
     }
+
+    /// <summary>Answers a message box with the button that gives this result.</summary>
+    private static void Answer(Form box, DialogResult result) =>
+        All(box).OfType<Button>().First(button => button.DialogResult == result || button.Text.Replace("&", "") == result.ToString()).PerformClick();
 }

@@ -271,8 +271,9 @@ public sealed partial class MainForm : Form
     private async Task ScanWindowsDriveAsync()
     {
         if (!StartOperation("drive-scan")) return;
-        // For a system directory such as C:\Windows\system32, the root is "C:\".
-        var drive = Path.GetPathRoot(Environment.SystemDirectory);
+        // For a system directory such as C:\Windows\system32, the root is "C:\". Without one (Mono
+        // has none), the SystemDrive variable names the drive, such as "C:".
+        var drive = Environment.SystemDirectory.Length > 0 ? Path.GetPathRoot(Environment.SystemDirectory) : Environment.GetEnvironmentVariable("SystemDrive");
         if (string.IsNullOrWhiteSpace(drive))
         {
             // FinishOperation releases the key here, so a later scan is not blocked by this early

@@ -202,12 +202,12 @@ public sealed partial class MainForm : Form
         var choice = MessageBox.Show(this, "Delete recording " + capture.Name + " and its local reports?",
             "Delete review capture", MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
         if (choice != DialogResult.Yes) return;
-        // _deleteReviewCapture reports success as a bool. The list is refreshed and the deletion
-        // logged only when it returns true, so a failed delete leaves the list as it was.
+        // _deleteReviewCapture reports success as a bool. Both capture lists are refreshed and the
+        // deletion logged only when it returns true, so a failed delete leaves them as they were.
         if (_deleteReviewCapture(capture))
         {
             _actionLog.Record("review-recording", "deleted", capture.Name);
-            RefreshReviewCaptureList();
+            RefreshReviewCaptureList(); RefreshWorkflowCaptures();
         }
         else
         {

@@ -111,7 +111,17 @@ public sealed partial class MainForm : Form
         // Saved reports, newest first; a double-click opens one.
         _reportList = new ListBox { Width = 240, Height = 220, Margin = Padding.Empty, BorderStyle = BorderStyle.None, BackColor = Theme.SurfaceAlt, ForeColor = Theme.Text, Font = Theme.SmallFont, HorizontalScrollbar = true };
         _reportList.DoubleClick += (_, __) => OpenSelectedReport();
-        actions.Controls.AddRange(new Control[] { openReport, refresh, playback, monthly, _reportList });
+        // Saved review recordings under the reports, up to the tier's limit; a right click opens
+        // the recording's menu at the pointer and a double-click analyzes it.
+        _reviewCaptureList = new ListBox { Width = 240, Height = 160, Margin = new Padding(0, 10, 0, 0), BorderStyle = BorderStyle.None, BackColor = Theme.SurfaceAlt, ForeColor = Theme.Text, Font = Theme.SmallFont, HorizontalScrollbar = true };
+        _reviewCaptureList.MouseDown += (_, e) =>
+        {
+            if (e.Button != MouseButtons.Right) return;
+            _reviewCaptureList.SelectedIndex = _reviewCaptureList.IndexFromPoint(e.Location);
+            ShowReviewCaptureActions(e.Location);
+        };
+        _reviewCaptureList.DoubleClick += async (_, __) => await AnalyzeSelectedReviewAsync();
+        actions.Controls.AddRange(new Control[] { openReport, refresh, playback, monthly, _reportList, _reviewCaptureList });
         _finalReportText = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BorderStyle = BorderStyle.None, BackColor = Theme.Surface, ForeColor = Theme.Text, Font = Theme.MonoFont };
         var wrap = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, Padding = new Padding(16) };
         wrap.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 70)); wrap.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 30)); wrap.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
@@ -121,7 +131,7 @@ public sealed partial class MainForm : Form
         wrap.Controls.Add(reportCard, 0, 0); wrap.Controls.Add(actionsCard, 1, 0);
         // Same width rule as Step 3, using this panel's 16 px padding: width minus 34, minimum
         // 190.
-        actions.SizeChanged += (_, __) => { var w = Math.Max(190, actions.ClientSize.Width - 34); foreach (var b in actions.Controls.OfType<Button>()) b.Width = w; _reportList.Width = w; };
+        actions.SizeChanged += (_, __) => { var w = Math.Max(190, actions.ClientSize.Width - 34); foreach (var b in actions.Controls.OfType<Button>()) b.Width = w; _reportList.Width = w; _reviewCaptureList.Width = w; };
         page.Controls.Add(wrap); page.Controls.Add(header);
         // Rebuilds the comparison text and the report list on every visit, so a newly finished
         // retest appears without pressing Refresh.

@@ -99,7 +99,25 @@ public sealed partial class MainForm : Form
         gameTab.Controls.Add(_simpleGamesList);
         _licensedGamesTabs.TabPages.Add(gameTab);
 
+        // The latest session's suggestions beside the game tabs, which RefreshSimpleGameRows
+        // rebuilds: RefreshSimpleSuggestions fills the title and text, and the card's button
+        // opens the findings window.
+        _simpleSuggestionsTitle = Theme.MakeLabel("MONITOR ONE COMPLETE GAME SESSION", Theme.HeaderFont, Theme.Accent);
+        _simpleSuggestionsTitle.Dock = DockStyle.Top;
+        _simpleSuggestionsTitle.Height = 34;
+        _simpleSuggestionsText = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BorderStyle = BorderStyle.None, BackColor = Theme.Surface, ForeColor = Theme.Text, Font = Theme.SmallFont };
+        (Panel suggestionCard, _gameSuggestionButton) = MakeSuggestionCard("SESSION SUGGESTIONS",
+            "The recommendations from the latest complete session of your game.", "VIEW SUGGESTIONS", (_, _) => ShowLatestGameFindings());
+        suggestionCard.Dock = DockStyle.Bottom;
+        suggestionCard.Height = 190;
+        var suggestions = Theme.MakeCard();
+        suggestions.Dock = DockStyle.Right;
+        suggestions.Width = 390;
+        suggestions.Padding = new Padding(12);
+        suggestions.Controls.AddRange(new Control[] { _simpleSuggestionsText, suggestionCard, _simpleSuggestionsTitle });
+
         page.Controls.Add(_licensedGamesTabs);
+        page.Controls.Add(suggestions);
         page.Controls.Add(_liveTelemetryPanel);
         page.Controls.Add(header);
         // Rebuilds the game rows each time the tab is entered, so a selection made in the picker

@@ -452,8 +452,15 @@ public sealed partial class MainForm : Form
             {
                 return;
             }
-            _overlaySettings.SaveLayout(name);
-            Notify("Overlay layout saved", "You can load it from this game's Overlay menu.");
+            try
+            {
+                _overlaySettings.SaveLayout(name);
+                Notify("Overlay layout saved", "You can load it from this game's Overlay menu.");
+            }
+            catch (Exception ex)
+            {
+                ShowOverlaySaveError(ex);
+            }
         });
         menu.Items.Add("Reset overlay to bottom-right", null, (_, _) =>
         {
