@@ -333,7 +333,7 @@ public sealed class MainFormTests : IDisposable
         return item;
     }
 
-    /// <summary>Answers a message box with the button that gives this result.</summary>
+    /// <summary>Answers a dialog with the button whose caption names this result (Yes, OK).</summary>
     private static void Answer(Form box, DialogResult result) =>
-        All(box).OfType<Button>().First(button => button.DialogResult == result || button.Text.Replace("&", "") == result.ToString()).PerformClick();
+        All(box).OfType<Button>().First(button => button.Text.Replace("&", "") == result.ToString()).PerformClick();
 }
