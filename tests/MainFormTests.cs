@@ -229,6 +229,15 @@ public sealed class MainFormTests : IDisposable
         _onDialog = dialog => { if (dialog.Text == GameName + " suggestions") findings = All(dialog).OfType<TextBox>().Single().Text; return false; };
         button.PerformClick();
         Assert.Contains("- Cap the frame rate below 133 FPS.", findings);
+
+        // A session saved while Games is not shown rebuilds the game card there; on the next visit
+        // its monitor button, START RECORDING and OPTIONS stand side by side.
+        Open("Overview");
+        _form.RefreshCompletedSession();
+        Open("Games");
+        var actions = All(_form).OfType<Button>().First(options => options.Text == "OPTIONS").Parent!.Controls.OfType<Button>().OrderBy(action => action.Left).ToList();
+        Assert.Equal("START RECORDING", actions[1].Text);
+        Assert.True(actions[0].Right < actions[1].Left && actions[1].Right < actions[2].Left);
     });
 
     [Fact]

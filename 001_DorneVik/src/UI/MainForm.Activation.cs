@@ -291,7 +291,7 @@ public sealed partial class MainForm
             const int gap = 10;
             artwork.Size = new System.Drawing.Size(artworkWidth, row.ClientSize.Height - 32);
             int textWidth = row.ClientSize.Width - contentLeft - 18;
-            int buttonCount = recording.Visible ? 3 : 2;
+            int buttonCount = entitled ? 3 : 2;
             int buttonWidth = Math.Max(112, (textWidth - gap * (buttonCount - 1)) / buttonCount);
             subgameLabel.Width = textWidth;
             name.Size = new System.Drawing.Size(textWidth, 28);
@@ -299,7 +299,7 @@ public sealed partial class MainForm
             identity.Size = new System.Drawing.Size(textWidth, 22);
             note.Size = new System.Drawing.Size(textWidth, 22);
             monitor.SetBounds(contentLeft, actionsTop, buttonWidth, 46);
-            if (recording.Visible)
+            if (entitled)
             {
                 recording.SetBounds(monitor.Right + gap, actionsTop, buttonWidth, 46);
                 options.SetBounds(recording.Right + gap, actionsTop, row.ClientSize.Width - recording.Right - gap - 18, 46);
