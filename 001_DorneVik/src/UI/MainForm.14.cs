@@ -207,7 +207,8 @@ public sealed partial class MainForm : Form
         if (_deleteReviewCapture(capture))
         {
             _actionLog.Record("review-recording", "deleted", capture.Name);
-            RefreshReviewCaptureList(); RefreshWorkflowCaptures();
+            RefreshReviewCaptureList();
+            RefreshWorkflowCaptures();
         }
         else
         {
