@@ -238,6 +238,9 @@ public sealed class MainFormTests : IDisposable
         var actions = All(_form).OfType<Button>().First(options => options.Text == "OPTIONS").Parent!.Controls.OfType<Button>().OrderBy(action => action.Left).ToList();
         Assert.Equal("START RECORDING", actions[1].Text);
         Assert.True(actions[0].Right < actions[1].Left && actions[1].Right < actions[2].Left);
+        // A click focuses the card's button, which enters the page and rebuilds the card under it.
+        actions[2].Select();
+        Assert.Single(All(_form).OfType<Button>(), options => options.Text == "OPTIONS" && !options.IsDisposed);
     });
 
     [Fact]

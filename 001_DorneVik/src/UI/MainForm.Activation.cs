@@ -17,8 +17,9 @@ public sealed partial class MainForm
 {
     private void RefreshSimpleGameRows()
     {
-        // Nothing is rebuilt once the current list panel has been disposed.
-        if (_simpleGamesList.IsDisposed)
+        // Nothing is rebuilt once the current list panel has been disposed, nor while a rebuild
+        // runs: clearing the tabs moves focus, and the page's Enter calls back in here.
+        if (_simpleGamesList.IsDisposed || _simpleGameRowsRebuilding)
             return;
 
         // Most-played first; ties go to the most recent play, with never-played games treated as
@@ -71,6 +72,7 @@ public sealed partial class MainForm
         // The selected tab's title is captured before the pages are cleared so the selection can
         // be restored by name.
         string activeGame = _licensedGamesTabs.SelectedTab?.Text ?? "";
+        _simpleGameRowsRebuilding = true;
         _licensedGamesTabs.TabPages.Clear();
         // With nothing to show, one tab holds an explanatory card without a scan button.
         if (displayableGames.Count == 0)
@@ -107,6 +109,7 @@ public sealed partial class MainForm
                 _licensedGamesTabs.SelectedTab = _licensedGamesTabs.TabPages.Cast<TabPage>().FirstOrDefault(page =>
                     page.Text.Equals(_monitoringTargetGame, StringComparison.OrdinalIgnoreCase));
         }
+        _simpleGameRowsRebuilding = false;
 
         // A single tab shrinks the headers to 1×1 with no padding and sets HideTabs; two or more
         // get 190×38 headers.

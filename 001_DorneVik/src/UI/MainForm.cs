@@ -136,6 +136,7 @@ public sealed partial class MainForm : Form
     private SessionHistoryChart _sessionHistoryChart = null!;
     private GameArtStrip _overviewGameStrip = null!;
     private bool _overviewHistoryLoading;
+    private bool _simpleGameRowsRebuilding;
     /// <summary>
     /// Image cache for overview game art, keyed by string; nothing in the constructor clears or
     /// disposes it.
