@@ -40,6 +40,10 @@ public sealed class TrayApplicationContext : ApplicationContext
 
     private readonly NotifyIcon _trayIcon;
     /// <summary>
+    /// Made once and swapped in as sessions start and stop, so no icon is made per session.
+    /// </summary>
+    private readonly Icon _idleTrayIcon = CreateTrayIcon(active: false), _activeTrayIcon = CreateTrayIcon(active: true);
+    /// <summary>
     /// Assigned in BuildTrayMenu, which the constructor calls before any handler that changes this
     /// item's text can run.
     /// </summary>
@@ -378,7 +382,7 @@ public sealed class TrayApplicationContext : ApplicationContext
         // _monitorMenuItem gets assigned.
         _trayIcon = new NotifyIcon
         {
-            Icon = CreateTrayIcon(active: false),
+            Icon = _idleTrayIcon,
             Text = _monitoringEnabled ? "DorneVik - monitoring" : "DorneVik - monitoring paused",
             Visible = true,
             ContextMenuStrip = BuildTrayMenu(dataDir)
@@ -896,7 +900,7 @@ public sealed class TrayApplicationContext : ApplicationContext
         {
             // Fast telemetry only while a game session is active.
             _monitorTimer.Interval = 1000;
-            _trayIcon.Icon = CreateTrayIcon(active: true);
+            _trayIcon.Icon = _activeTrayIcon;
             // The tooltip is cut to 63 characters, so a 70-character process line keeps only its
             // first 63.
             _trayIcon.Text = Truncate("DorneVik - " + game.ProcessName, 63);
@@ -952,7 +956,7 @@ public sealed class TrayApplicationContext : ApplicationContext
             // Return to the deliberately slower no-game profile only after finalization has
             // completed, so an active session is never starved of process/window evidence.
             _monitorTimer.Interval = 4000;
-            _trayIcon.Icon = CreateTrayIcon(active: false);
+            _trayIcon.Icon = _idleTrayIcon;
             _trayIcon.Text = "DorneVik - monitoring";
         });
     }
@@ -1436,6 +1440,7 @@ public sealed class TrayApplicationContext : ApplicationContext
         {
             using var request = EventWaitHandle.OpenExisting(DashboardEventName);
             using var acknowledged = EventWaitHandle.OpenExisting(DashboardAcknowledgedEventName);
+            acknowledged.Reset();
             request.Set();
             // A second launch has no object reference to the older process. Only surrender its
             // activation rights after the older process proves that its tray context is alive.
@@ -1574,7 +1579,7 @@ public sealed class TrayApplicationContext : ApplicationContext
             // are not cut off first.
             _fps.Stop();
             _monitorStatus = "Paused - activate Monitor in the dashboard to detect games";
-            _trayIcon.Icon = CreateTrayIcon(false);
+            _trayIcon.Icon = _idleTrayIcon;
             _trayIcon.Text = "DorneVik - monitoring paused";
             _trayIcon.ShowBalloonTip(4000, "Game monitoring paused",
                 "Game detection and gameplay telemetry capture have stopped.", ToolTipIcon.Info);
@@ -1669,6 +1674,8 @@ public sealed class TrayApplicationContext : ApplicationContext
         if (disposing)
         {
             _trayIcon.Dispose();
+            _idleTrayIcon.Dispose();
+            _activeTrayIcon.Dispose();
             _gameOverlay.Dispose();
             _monitorTimer.Dispose();
             _dashboardRequestSignal.Dispose();
