@@ -339,6 +339,7 @@ public sealed class ReportService
         var matches = new List<(DateTime Date, string Path)>();
         foreach (var json in Directory.EnumerateFiles(ReportsDirectory, "*.json"))
         {
+            if (Path.GetFileName(json).StartsWith("Expert_Audit_", StringComparison.Ordinal)) continue;
             try
             {
                 // Unreadable or malformed files are skipped silently through the JsonException and
@@ -392,6 +393,7 @@ public sealed class ReportService
         var sessions = new List<GameSession>();
         foreach (var json in Directory.EnumerateFiles(ReportsDirectory, "*.json"))
         {
+            if (Path.GetFileName(json).StartsWith("Expert_Audit_", StringComparison.Ordinal)) continue;
             try
             {
                 var session = JsonSerializer.Deserialize<GameSession>(File.ReadAllText(json), JsonOpts);
@@ -412,6 +414,7 @@ public sealed class ReportService
         var deleted = 0;
         foreach (var json in Directory.EnumerateFiles(ReportsDirectory, "*.json"))
         {
+            if (Path.GetFileName(json).StartsWith("Expert_Audit_", StringComparison.Ordinal)) continue;
             try
             {
                 var session = JsonSerializer.Deserialize<GameSession>(File.ReadAllText(json), JsonOpts);
