@@ -595,7 +595,8 @@ public sealed class BenchmarkAnalysisService
         // Background CPU is whole-system load minus the game's share, floored at zero and averaged
         // over at least five samples with process rates. Example: 60% system and 20% game give 40%
         // background, above the 25% limit.
-        var processSamples = session.BenchmarkSamples.Where(s => s.ProcessRateMetricsAvailable && s.CpuLoadPercent > 0).ToList();
+        var processSamples = session.BenchmarkSamples.Where(s => s.Timestamp >= session.StartTime.ToUniversalTime()
+            && s.ProcessRateMetricsAvailable && s.CpuLoadPercent > 0).ToList();
         if (processSamples.Count >= 5)
         {
             var avgBackgroundCpu = processSamples.Average(s =>
