@@ -37,7 +37,7 @@ public class AdvisoryTests
         var weak = capability.Analyze(Weak());
         Assert.Equal(CapabilityLevel.Limited, weak.OverallLevel);
         Assert.Equal("System memory", weak.LimitingComponent);
-        Assert.Equal(CapabilityLevel.Mainstream, capability.Analyze(Strong()).OverallLevel);
+        Assert.Equal(CapabilityLevel.Enthusiast, capability.Analyze(Strong()).OverallLevel);
 
         var ranking = new HardwareCompetitiveRankingService();
         var weakRank = ranking.Rank(Weak());

@@ -18,7 +18,7 @@ public sealed class CapabilityAssessmentService
         // with no name match gives GPU 5, 16 GB RAM gives memory 2 and an SSD gives storage 3. The
         // total is 5 + 2 + 3 = 10, which is Entry.
         int score = Math.Min(cpu, gpu) + memory + storage;
-        CapabilityLevel level = score switch { >= 17 => CapabilityLevel.Enthusiast, >= 13 => CapabilityLevel.Mainstream, >= 9 => CapabilityLevel.Entry, _ => CapabilityLevel.Limited };
+        CapabilityLevel level = score switch { >= 14 => CapabilityLevel.Enthusiast, >= 13 => CapabilityLevel.Mainstream, >= 9 => CapabilityLevel.Entry, _ => CapabilityLevel.Limited };
         // A tie names the CPU. A memory score of 1 (under 16 GB) overrides this. Storage is named
         // only when there is no SSD and the level compares at or below Entry.
         string limiter = cpu <= gpu ? "CPU and platform" : "GPU and video memory";
