@@ -56,7 +56,8 @@ public sealed class CoachingIntelligenceService
         var deathTraining = TryReadObject(deathPath);
         // The death-training map id chooses which insights to download; without that file or key
         // the "generic-3lane" id is used for both upload and download.
-        var mapId = deathTraining?["map_id"]?.GetValue<string>() ?? "generic-3lane";
+        var mapId = deathTraining?["map_id"]?.GetValue<string>();
+        mapId = string.IsNullOrWhiteSpace(mapId) ? "generic-3lane" : mapId;
         if (IsSharingEnabled && (coaching is not null || deathTraining is not null))
         {
             try
