@@ -222,7 +222,8 @@ public sealed class CodSettingsRepairService
 
         try
         {
-            var sid = WindowsIdentity.GetCurrent().User?.Value ?? "";
+            using var identity = WindowsIdentity.GetCurrent();
+            var sid = identity.User?.Value ?? "";
             if (string.IsNullOrWhiteSpace(sid))
             {
                 // An empty SID is turned into an exception so it ends in the shared catch with a
