@@ -122,14 +122,18 @@ public class AdvisoryTests
             WaitFor(() => capture.PendingSampleCount >= 1);
             File.WriteAllText(pads, "0 2 0x1000 255 0 0 32767 0 0 1 3\n");
             WaitFor(() => capture.PendingSampleCount >= 2);
+            // A stick pushed fully left reads the lowest short value.
+            File.WriteAllText(pads, "0 3 0x1000 255 0 -32768 0 0 0 1 3\n");
+            WaitFor(() => capture.PendingSampleCount >= 3);
             capture.Stop();
             capture.DrainTo(samples);
 
             Assert.Null(capture.LastError);
-            Assert.Equal(2, samples.Count);
+            Assert.Equal(3, samples.Count);
             Assert.Empty(samples[0].Actions);
             Assert.Equal(["controller-1:a-press", "controller-1:left-trigger-press", "controller-1:left-stick-up"], samples[1].Actions);
             Assert.Equal((short)32767, samples[1].LeftStickDeltaY);
+            Assert.Equal(["controller-1:left-stick-left"], samples[2].Actions);
         });
     }
 

@@ -235,9 +235,9 @@ public sealed class ControllerInputCaptureService : IDisposable
     private static string StickDirection(short x, short y)
     {
         const int deadZone = 7849;
-        if (Math.Abs(x) < deadZone && Math.Abs(y) < deadZone) return "neutral";
+        if (Math.Abs((int)x) < deadZone && Math.Abs((int)y) < deadZone) return "neutral";
         // Dominant axis keeps motion summaries stable while retaining raw X/Y samples.
-        if (Math.Abs(x) > Math.Abs(y)) return x >= 0 ? "right" : "left";
+        if (Math.Abs((int)x) > Math.Abs((int)y)) return x >= 0 ? "right" : "left";
         return y >= 0 ? "up" : "down";
     }
 
