@@ -292,6 +292,12 @@ public class FeedbackFleetAndUpdateTests
         Assert.Equal((2, 125.0, 150.0), (second!.CohortSampleCount, second.PeerAverageFps, second.EliteAverageFps));
         Assert.Equal("Turn on Game Mode", Assert.Single(second.Recommendations).Title);
         Assert.False(Directory.Exists(System.IO.Path.Combine(temp.Path, "benchmark-outbox")));
+
+        // A queued file cut short by a crash is dropped instead of stopping every later retry.
+        var outbox = Directory.CreateDirectory(System.IO.Path.Combine(temp.Path, "benchmark-outbox")).FullName;
+        File.WriteAllText(System.IO.Path.Combine(outbox, "cut-short.json"), "{\"Submission\":");
+        await fleet.RetryPendingAsync(CancellationToken.None);
+        Assert.Empty(Directory.GetFiles(outbox));
     }
 
     [Fact]

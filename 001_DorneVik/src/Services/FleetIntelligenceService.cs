@@ -108,9 +108,11 @@ public sealed class FleetIntelligenceService
             {
                 // Files are handled one at a time in enumeration order. The first caught failure
                 // ends the whole pass and leaves that file and all later files for the next call.
-                var queued = JsonSerializer.Deserialize<FleetOutboxItem>(await File.ReadAllTextAsync(path, cancellationToken));
-                // An item that lacks a submission or a session cannot be retried, so it is deleted
-                // instead of blocking the queue.
+                FleetOutboxItem? queued;
+                try { queued = JsonSerializer.Deserialize<FleetOutboxItem>(await File.ReadAllTextAsync(path, cancellationToken)); }
+                catch (JsonException) { File.Delete(path); continue; }
+                // An item that is not valid JSON, or lacks a submission or a session, cannot be
+                // retried, so it is deleted instead of blocking the queue.
                 if (queued?.Submission is null || queued.Session is null) { File.Delete(path); continue; }
                 using var response = await _http.PostAsJsonAsync("benchmarks/compare", queued.Submission, cancellationToken);
                 response.EnsureSuccessStatusCode();
