@@ -162,7 +162,7 @@ public sealed class FpsMonitorService : IDisposable
         var eventName = evt.EventName ?? "";
         // A present event is matched by provider plus either a known event ID or its event name.
         if (!(evt.ProviderGuid == DxgiProvider && (evt.ID == (TraceEventID)42 || IsPresentEventName(eventName)) ||
-              evt.ProviderGuid == D3D9Provider && (evt.ID == (TraceEventID)1 || eventName.Contains("Present", StringComparison.OrdinalIgnoreCase))))
+              evt.ProviderGuid == D3D9Provider && (evt.ID == (TraceEventID)1 || IsPresentEventName(eventName))))
             return;
         var timestamp = evt.TimeStamp.Ticks;
 
