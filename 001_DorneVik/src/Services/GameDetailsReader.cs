@@ -3,8 +3,9 @@
  * previous refresh's figures wherever a value cannot be read this time. Enrich runs once per
  * refresh: it takes the app-id index that ReadSteamPlaytime builds from every user's
  * localconfig.vdf, and a map of last refresh's profiles keyed by game name. Size walks share one
- * deadline for the whole pass, and each walk is also capped on its own. A failed attempt is
- * stamped, so the folder is not walked again for a week. The VDF reader is a small
+ * deadline for the whole pass, and each walk is also capped on its own. A walk that fails on its
+ * own full budget is stamped, so the folder is not walked again for a week; one cut short by the
+ * pass deadline is measured again next refresh. The VDF reader is a small
  * recursive-descent parser that passes a shared index by ref through ParseObject, SkipTrivia and
  * ReadToken.
  */
@@ -110,10 +111,11 @@ public static class GameDetailsReader
             }
             else
             {
-                // Stamped before the walk so that a walk which times out still counts as attempted
-                // and is not retried for a week.
-                game.SizeAttemptedAt = DateTime.Now;
                 var remaining = sizeBudgetEnds - DateTime.UtcNow;
+                // Stamped before the walk so that a walk which times out on its own full budget still
+                // counts as attempted and is not retried for a week; a walk clipped by the pass
+                // budget is left unstamped so it is measured again next refresh.
+                game.SizeAttemptedAt = remaining < SizeWalkBudget ? null : DateTime.Now;
                 // Caps the walk at whatever is left of the pass; with 1.2 s remaining the walk
                 // gets 1.2 s rather than the full 3 s.
                 var walkBudget = remaining < SizeWalkBudget ? remaining : SizeWalkBudget;
@@ -130,8 +132,8 @@ public static class GameDetailsReader
                     // figure — claiming a new number for one we could not
                     // complete would be a guess.
                     game.SizeOnDiskBytes = previous.SizeOnDiskBytes;
-                    // SizeAttemptedAt keeps the new stamp set above, so the old figure is
-                    // inherited for the next week without another walk.
+                    // SizeAttemptedAt keeps what was set above, so unless the walk was clipped the
+                    // old figure is inherited for the next week without another walk.
                     game.SizeMeasuredAt = previous.SizeMeasuredAt;
                 }
             }
