@@ -143,7 +143,7 @@ public sealed class HardwareMonitorService : IDisposable
                         snap.CpuTempC = Math.Max(snap.CpuTempC, v);
                     break;
                 case SensorType.Clock:
-                    if (s.Name.Contains("Core #1", StringComparison.OrdinalIgnoreCase))
+                    if (s.Name.EndsWith("Core #1", StringComparison.OrdinalIgnoreCase))
                         snap.CpuClockMhz = v;
                     break;
                 case SensorType.Power:
@@ -355,16 +355,19 @@ public sealed class HardwareMonitorService : IDisposable
 
     public void Dispose()
     {
-        if (!_open || _computer is null) return;
-        try
+        lock (_lock)
         {
-            // The finally block clears the flag even if Close throws, so later Reads return empty
-            // snapshots and a repeated Dispose returns early.
-            _computer.Close();
-        }
-        finally
-        {
-            _open = false;
+            if (!_open || _computer is null) return;
+            try
+            {
+                // The finally block clears the flag even if Close throws, so later Reads return empty
+                // snapshots and a repeated Dispose returns early.
+                _computer.Close();
+            }
+            finally
+            {
+                _open = false;
+            }
         }
     }
 }
