@@ -230,6 +230,13 @@ public class OverlaySettingsTests
         var elsewhere = new OverlaySettingsService(System.IO.Path.Combine(temp.Path, "other"));
         Assert.Equal(1, elsewhere.ImportLayouts(export));
         Assert.False(Assert.Single(elsewhere.Layouts, layout => layout.Name == "Raid").Settings!.ShowPing);
+
+        // A layouts file that cannot be read is not overwritten with the one layout being saved.
+        var layouts = System.IO.Path.Combine(data, "overlay-layouts.json");
+        var damaged = File.ReadAllText(layouts)[..20];
+        File.WriteAllText(layouts, damaged);
+        Assert.ThrowsAny<System.Text.Json.JsonException>(() => service.SaveLayout("PvP"));
+        Assert.Equal(damaged, File.ReadAllText(layouts));
     }
 }
 

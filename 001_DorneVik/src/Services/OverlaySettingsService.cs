@@ -49,8 +49,9 @@ public sealed class OverlaySettingsService
         {
             try
             {
-                // A missing or unreadable file yields an empty list, which SaveLayout,
-                // ImportLayouts and ExportLayouts then treat as the stored content.
+                // A missing or unreadable file yields an empty list, which ExportLayouts then
+                // treats as the stored content; SaveLayout and ImportLayouts use ReadStoredLayouts,
+                // which throws on an unreadable file instead.
                 return !File.Exists(_layoutsPath) ? []
                     : JsonSerializer.Deserialize<List<SavedOverlayLayout>>(File.ReadAllText(_layoutsPath)) ?? [];
             }
@@ -74,7 +75,7 @@ public sealed class OverlaySettingsService
         if (cleanName.Length > 60) throw new ArgumentException("Keep layout names to 60 characters.", nameof(name));
         // Names are compared case-insensitively after trimming, so saving " raid " removes a
         // stored "Raid" and appends "raid".
-        var layouts = Layouts.Where(layout => !layout.Name.Equals(cleanName, StringComparison.OrdinalIgnoreCase)).ToList();
+        var layouts = ReadStoredLayouts().Where(layout => !layout.Name.Equals(cleanName, StringComparison.OrdinalIgnoreCase)).ToList();
         layouts.Add(new SavedOverlayLayout { Name = cleanName, Settings = Current });
         WriteLayouts(layouts);
     }
@@ -106,7 +107,7 @@ public sealed class OverlaySettingsService
     public int ImportLayouts(IEnumerable<SavedOverlayLayout> importedLayouts)
     {
         var imported = importedLayouts.ToList();
-        var combined = Layouts.ToDictionary(layout => layout.Name, StringComparer.OrdinalIgnoreCase);
+        var combined = ReadStoredLayouts().ToDictionary(layout => layout.Name, StringComparer.OrdinalIgnoreCase);
         var importedCount = 0;
         foreach (var layout in imported.Where(item =>
             !string.IsNullOrWhiteSpace(item.Name) && item.Name.Trim().Length <= 60 && item.Settings is not null))
@@ -122,6 +123,9 @@ public sealed class OverlaySettingsService
         WriteLayouts(combined.Values.OrderBy(item => item.Name).ToList());
         return importedCount;
     }
+
+    private List<SavedOverlayLayout> ReadStoredLayouts() => !File.Exists(_layoutsPath) ? []
+        : JsonSerializer.Deserialize<List<SavedOverlayLayout>>(File.ReadAllText(_layoutsPath)) ?? [];
 
     private void WriteLayouts(List<SavedOverlayLayout> layouts)
     {
