@@ -34,7 +34,7 @@ internal sealed partial class ProcessLoopbackAudioCapture : IDisposable
     private readonly IAudioClient _client;
     private readonly IAudioCaptureClient _capture;
     private readonly WaveFileWriter _writer;
-    private readonly Thread _thread;
+    private Thread _thread;
     private volatile bool _stop;
     private bool _started;
     private bool _disposed;
@@ -85,6 +85,8 @@ internal sealed partial class ProcessLoopbackAudioCapture : IDisposable
         };
         using var completion = new ActivationCompletion();
         IActivateAudioInterfaceAsyncOperation? operation = null;
+        IAudioClient? client = null;
+        IAudioCaptureClient? capture = null;
         try
         {
             var audioClientId = AudioClientId;
@@ -101,7 +103,7 @@ internal sealed partial class ProcessLoopbackAudioCapture : IDisposable
             Marshal.ThrowExceptionForHR(operation.GetActivateResult(out int activateHr, out object activated));
             Marshal.ThrowExceptionForHR(activateHr);
 
-            var client = (IAudioClient)activated;
+            client = (IAudioClient)activated;
             // 2 channels × 16 bits give 4-byte frames (nBlockAlign), and 48,000 × 4 = 192,000
             // bytes per second. CaptureLoop and the writer's WaveFormat assume these same values.
             var format = new WAVEFORMATEX
@@ -122,10 +124,16 @@ internal sealed partial class ProcessLoopbackAudioCapture : IDisposable
             client.GetService(&audioCaptureClientId, out var captureObj);
             // The managed wrapper holds its own reference, so the reference GetService returned is
             // released to keep the count balanced.
-            var capture = ComInterfaceMarshaller<IAudioCaptureClient>.ConvertToManaged(captureObj)!;
+            capture = ComInterfaceMarshaller<IAudioCaptureClient>.ConvertToManaged(captureObj)!;
             Marshal.Release((nint)captureObj);
             var writer = new WaveFileWriter(outputPath, new WaveFormat(48_000, 16, 2));
             return new ProcessLoopbackAudioCapture(client, capture, writer);
+        }
+        catch
+        {
+            (capture as IDisposable)?.Dispose();
+            (client as IDisposable)?.Dispose();
+            throw;
         }
         finally
         {
@@ -146,6 +154,11 @@ internal sealed partial class ProcessLoopbackAudioCapture : IDisposable
         }
         _client.Start();
         _started = true;
+        _stop = false;
+        if ((_thread.ThreadState & ThreadState.Unstarted) == 0)
+        {
+            _thread = new Thread(CaptureLoop) { IsBackground = true, Name = "GameProcessAudioCapture", Priority = ThreadPriority.AboveNormal };
+        }
         _thread.Start();
     }
 
