@@ -179,12 +179,17 @@ public class CleanupAndRegistryTests
     {
         using var temp = new TempFolder();
         const string runKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
+        const string storeKey = @"Software\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Compatibility Assistant\Store";
         using (var run = Registry.CurrentUser.CreateSubKey(runKey)) run.SetValue("DorneVikTestMissing", "\"C:\\Missing\\app.exe\" -silent");
+        // The compatibility store keeps binary values, which the ledger must hold as data.
+        using (var store = Registry.CurrentUser.CreateSubKey(storeKey)) store.SetValue(@"C:\Missing\old.exe", new byte[] { 0x53, 0x41, 0x43, 0x50 });
         try
         {
             var service = new RegistryHealthService(temp.Path);
 
-            var issue = Assert.Single(service.Scan(), found => found.ValueName == "DorneVikTestMissing");
+            var issues = service.Scan();
+            Assert.Equal("53414350", Assert.Single(issues, found => found.ValueName == @"C:\Missing\old.exe").BackupValue);
+            var issue = Assert.Single(issues, found => found.ValueName == "DorneVikTestMissing");
             var (fixedCount, errors) = service.FixAll([issue]);
 
             Assert.Equal(("User Startup", 1), (issue.Category, fixedCount));
@@ -197,6 +202,7 @@ public class CleanupAndRegistryTests
         {
             using var run = Registry.CurrentUser.CreateSubKey(runKey);
             run.DeleteValue("DorneVikTestMissing", false);
+            Registry.CurrentUser.DeleteSubKeyTree(storeKey, false);
         }
     }
 }

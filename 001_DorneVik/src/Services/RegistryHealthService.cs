@@ -174,7 +174,7 @@ public sealed class RegistryHealthService
                     Severity = "Info",
                     RegistryPath = fullKey,
                     ValueName = name,
-                    BackupValue = RegistryHelper.GetValue(fullKey, name)?.ToString(),
+                    BackupValue = RegistryHelper.GetValue(fullKey, name) switch { byte[] b => Convert.ToHexString(b), var v => v?.ToString() },
                     Description = $"Orphaned executable record in AppCompat Store: {name}",
                     Fix = () => RegistryHelper.DeleteValue(fullKey, name)
                 });
