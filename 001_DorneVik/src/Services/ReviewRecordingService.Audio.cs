@@ -27,7 +27,7 @@ public sealed partial class ReviewRecordingService
                 NotSupportedException or ObjectDisposedException)
             {
                 capture?.Dispose();
-                LastWarning = AppendMessage(LastWarning, $"Game audio was not recorded ({ex.GetBaseException().Message}).");
+                AddWarning($"Game audio was not recorded ({ex.GetBaseException().Message}).");
             }
         }
     }
@@ -46,7 +46,7 @@ public sealed partial class ReviewRecordingService
             lock (_audioLock) { capture = _audioCapture; _audioCapture = null; }
             if (capture is null) return;
             capture.Dispose();
-            if (capture.LastError is { } error) LastWarning = AppendMessage(LastWarning, $"Game audio stopped early ({error}).");
+            if (capture.LastError is { } error) AddWarning($"Game audio stopped early ({error}).");
         }
         finally { Interlocked.Exchange(ref _audioStopping, 0); }
     }

@@ -73,6 +73,14 @@ public sealed partial class ReviewRecordingService : IDisposable
     private readonly Func<DetectedGame, bool> _isGameplayActive;
     private readonly object _audioLock = new();
     /// <summary>
+    /// Serializes every change to LastError and LastWarning made while more than one thread runs.
+    /// </summary>
+    private readonly object _messageLock = new();
+    /// <summary>
+    /// Set by the last disk-space check on the capture thread when the drive query itself failed.
+    /// </summary>
+    private bool _spaceQueryFailed;
+    /// <summary>
     /// Upper bound on buffered controller samples for one session, which bounds memory and CSV
     /// size.
     /// </summary>
@@ -283,7 +291,7 @@ public sealed partial class ReviewRecordingService : IDisposable
         if (finishing is not null && finishing.ManagedThreadId != Environment.CurrentManagedThreadId &&
             !finishing.Join(120_000))
         {
-            LastError = "Recording is still finalizing. Stop and save again after the frame writer finishes; a new recording was not started.";
+            lock (_messageLock) LastError = "Recording is still finalizing. Stop and save again after the frame writer finishes; a new recording was not started.";
             return;
         }
         lock (_lifecycle)
@@ -308,7 +316,7 @@ public sealed partial class ReviewRecordingService : IDisposable
         {
             var remaining = MaxControllerSamples - _controllerSamples.Count;
             if (remaining > 0) _controllerSamples.AddRange(samples.Take(remaining));
-            if (remaining <= 0) LastError = $"Controller input was capped at {MaxControllerSamples:N0} samples to keep this capture stable.";
+            if (remaining <= 0) lock (_messageLock) LastError = $"Controller input was capped at {MaxControllerSamples:N0} samples to keep this capture stable.";
         }
     }
 
@@ -426,7 +434,7 @@ public sealed partial class ReviewRecordingService : IDisposable
                     Volatile.Write(ref persistedVideoEndMs, endMs);
                     Interlocked.Exchange(ref persistedFrames, frames);
                 }
-                catch (Exception ex) { LastError = AppendError(LastError, $"Frame writer failed: {ex.GetBaseException().Message}"); }
+                catch (Exception ex) { AddError($"Frame writer failed: {ex.GetBaseException().Message}"); }
             })
             { IsBackground = true, Name = "ReviewFrameEncoder", Priority = ThreadPriority.BelowNormal };
             frameWriter.Start();
@@ -437,7 +445,7 @@ public sealed partial class ReviewRecordingService : IDisposable
             {
                 // The disk check runs on every 300th tick, about every 5 s at 60 fps or 10 s at 30
                 // fps. It leaves the loop through the normal save path.
-                if (tick++ % 300 == 0 && !HasEnoughSpaceRemaining(1024L * 1024 * 1024)) { LastError = "Recording stopped safely because less than 1 GB of disk space remains."; break; }
+                if (tick++ % 300 == 0 && !HasEnoughSpaceRemaining(1024L * 1024 * 1024)) { if (!_spaceQueryFailed) AddError("Recording stopped safely because less than 1 GB of disk space remains."); break; }
                 var now = Stopwatch.GetTimestamp();
                 var elapsedMs = Stopwatch.GetElapsedTime(stopwatch, now).TotalMilliseconds;
                 bool gameplayActive;
@@ -464,7 +472,7 @@ public sealed partial class ReviewRecordingService : IDisposable
                         {
                             var displayBounds = source.DisplayBounds;
                             source.Dispose(); source = new GdiFrameSource(displayBounds);
-                            CaptureBackend = source.Backend; LastWarning = AppendMessage(LastWarning, $"Windows Graphics Capture stopped ({captureError}); switched to desktop copy.");
+                            CaptureBackend = source.Backend; AddWarning($"Windows Graphics Capture stopped ({captureError}); switched to desktop copy.");
                         }
                     }
                     else if (bitmap != null) consecutiveFailures = 0;
@@ -517,7 +525,7 @@ public sealed partial class ReviewRecordingService : IDisposable
                 while (Stopwatch.GetTimestamp() < target && !_stop) spin.SpinOnce();
             }
         }
-        catch (Exception ex) { LastError = ex.GetBaseException().Message; }
+        catch (Exception ex) { AddError(ex.GetBaseException().Message); }
         finally
         {
             // Everything below runs even when the loop ended by exception, so a partial session is
@@ -535,7 +543,7 @@ public sealed partial class ReviewRecordingService : IDisposable
             // undisposed because that thread may still be reading it, and the manifest then lists
             // no video.
             if (frameWriter is not null && frameWriter.ManagedThreadId != Environment.CurrentManagedThreadId) frameWriter.Join(TimeSpan.FromSeconds(30));
-            if (frameWriter?.IsAlive == true) LastError = AppendError(LastError, "Some captured frames could not be finalized within 30 seconds.");
+            if (frameWriter?.IsAlive == true) AddError("Some captured frames could not be finalized within 30 seconds.");
             else frameQueue?.Dispose();
             // Audio is stopped before the trim step opens the WAV file.
             StopAudio();
@@ -543,10 +551,10 @@ public sealed partial class ReviewRecordingService : IDisposable
             // hasAudio reflects whether the file survives trimming, which deletes it when there
             // were no segments.
             try { TrimAudioToGameplay(directory, activitySegments); hasAudio = File.Exists(Path.Combine(directory, "game-audio.wav")); }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException) { LastWarning = AppendMessage(LastWarning, $"Gameplay audio could not be trimmed: {ex.Message}"); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException) { AddWarning($"Gameplay audio could not be trimmed: {ex.Message}"); }
             try { WriteControllerCsv(directory, gameplayStarted, activitySegments); }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-            { LastError = LastError is null ? $"Controller input could not be saved: {ex.Message}" : LastError + $" Controller input could not be saved: {ex.Message}"; }
+            { AddError($"Controller input could not be saved: {ex.Message}"); }
             // Emptiness is judged by saved snapshots, not by frames that were queued.
             if (manifestFrames.Count == 0)
             {
@@ -558,7 +566,7 @@ public sealed partial class ReviewRecordingService : IDisposable
                     : lastCaptureFailure is not null
                         ? $"Nothing was recorded because Windows refused screen capture: {lastCaptureFailure}"
                         : "Nothing was recorded because no live gameplay frames were captured.";
-                LastError = AppendError(LastError, reason);
+                AddError(reason);
                 // The folder is removed only if no JPEG remains anywhere inside it.
                 TryDeleteEmptyCapture(directory);
             }
@@ -588,12 +596,12 @@ public sealed partial class ReviewRecordingService : IDisposable
                 };
                 try { AtomicFile.WriteAllText(Path.Combine(directory, "capture.json"), JsonSerializer.Serialize(manifest, new JsonSerializerOptions { WriteIndented = true })); }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-                { LastError = AppendError(LastError, $"The recording manifest could not be saved: {ex.Message}"); }
+                { AddError($"The recording manifest could not be saved: {ex.Message}"); }
                 // Runs after the manifest, CSV and trimmed audio exist. A failure leaves those
                 // files as written and is added to LastError.
                 try { SecureCaptureStore.ProtectDirectory(directory, [".json", ".csv", ".wav"], false); }
                 catch (Exception ex) when (ex is System.Security.Cryptography.CryptographicException or IOException or UnauthorizedAccessException)
-                { LastError = AppendError(LastError, $"Capture protection failed; plaintext remains local: {ex.Message}"); }
+                { AddError($"Capture protection failed; plaintext remains local: {ex.Message}"); }
             }
             // Saved or Failed is decided only by whether any error accumulated during the session.
             lock (_lifecycle) State = LastError is null ? RecordingState.Saved : RecordingState.Failed;
@@ -615,6 +623,8 @@ public sealed partial class ReviewRecordingService : IDisposable
     /// Joins with one space. A null or blank current value is replaced by the message.
     /// </summary>
     private static string? AppendMessage(string? current, string message) => string.IsNullOrWhiteSpace(current) ? message : current + " " + message;
+    private void AddError(string message) { lock (_messageLock) LastError = AppendError(LastError, message); }
+    private void AddWarning(string message) { lock (_messageLock) LastWarning = AppendMessage(LastWarning, message); }
 
     /// <summary>
     /// Runs on the encoder thread and consumes the queue until CompleteAdding, disposing every
@@ -650,7 +660,7 @@ public sealed partial class ReviewRecordingService : IDisposable
                         // Created once, on the first frame. A status message is kept as a warning
                         // even when a writer is still returned.
                         h264 = Mp4VideoWriter.TryCreate(h264Path, frame.Bitmap.Size, targetFps, out var videoStatus);
-                        if (videoStatus is not null) LastWarning = AppendMessage(LastWarning, videoStatus + " Saving every frame as a picture instead.");
+                        if (videoStatus is not null) AddWarning(videoStatus + " Saving every frame as a picture instead.");
                         if (h264 is null) TryDeleteFile(h264Path);
                     }
                     if (h264 is not null)
@@ -662,7 +672,7 @@ public sealed partial class ReviewRecordingService : IDisposable
                         }
                         catch (COMException ex)
                         {
-                            LastWarning = AppendMessage(LastWarning, $"HD video stopped ({ex.Message}); saving pictures for the rest.");
+                            AddWarning($"HD video stopped ({ex.Message}); saving pictures for the rest.");
                             try
                             {
                                 // After a mid-stream failure, the video is finished at the failing
@@ -695,7 +705,7 @@ public sealed partial class ReviewRecordingService : IDisposable
                     });
                 }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ExternalException)
-                { _ = Interlocked.Increment(ref _droppedFrameCount); LastError = AppendError(LastError, $"Captured frame {frame.Sequence} could not be saved: {ex.GetBaseException().Message}"); }
+                { _ = Interlocked.Increment(ref _droppedFrameCount); AddError($"Captured frame {frame.Sequence} could not be saved: {ex.GetBaseException().Message}"); }
                 finally
                 {
                     // Disposed in every case, including skipped snapshots and failed saves.
@@ -715,11 +725,11 @@ public sealed partial class ReviewRecordingService : IDisposable
                     framesWritten = h264.SamplesWritten;
                     writtenEndMs = h264.WrittenEndMs;
                     if (h264.TrailingFrameError is not null)
-                        LastWarning = AppendMessage(LastWarning, $"The last HD frame could not be saved ({h264.TrailingFrameError}); the video ends just before it.");
+                        AddWarning($"The last HD frame could not be saved ({h264.TrailingFrameError}); the video ends just before it.");
                 }
                 catch (COMException ex)
                 {
-                    LastWarning = AppendMessage(LastWarning, $"The HD video could not be finished ({ex.Message}).");
+                    AddWarning($"The HD video could not be finished ({ex.Message}).");
                     framesWritten = 0;
                 }
                 h264.Dispose();
@@ -914,8 +924,8 @@ public sealed partial class ReviewRecordingService : IDisposable
     /// </summary>
     private bool HasEnoughSpaceRemaining(long minimumBytes)
     {
-        try { return new DriveInfo(Path.GetPathRoot(_captureDirectory)!).AvailableFreeSpace >= minimumBytes; }
-        catch (Exception ex) when (ex is IOException or ArgumentException or UnauthorizedAccessException) { LastError = "Disk-space monitoring failed: " + ex.Message; return false; }
+        try { _spaceQueryFailed = false; return new DriveInfo(Path.GetPathRoot(_captureDirectory)!).AvailableFreeSpace >= minimumBytes; }
+        catch (Exception ex) when (ex is IOException or ArgumentException or UnauthorizedAccessException) { _spaceQueryFailed = true; AddError("Disk-space monitoring failed: " + ex.Message); return false; }
     }
     /// <summary>
     /// Accepts the process only if it is still running under the same name and, when a start time
