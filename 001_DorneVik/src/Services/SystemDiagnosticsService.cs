@@ -802,7 +802,8 @@ public sealed class SystemDiagnosticsService
         {
             using var searcher = new ManagementObjectSearcher(query);
             searcher.Options.Timeout = TimeSpan.FromSeconds(10);
-            foreach (ManagementObject item in searcher.Get())
+            using var results = searcher.Get();
+            foreach (ManagementObject item in results)
             {
                 using (item) read(item);
             }
