@@ -53,6 +53,12 @@ internal sealed class GameArtStrip : Control
         Invalidate();
     }
 
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing) _tip.Dispose();
+        base.Dispose(disposing);
+    }
+
     protected override void OnMouseMove(MouseEventArgs e)
     {
         base.OnMouseMove(e);
