@@ -258,7 +258,9 @@ public sealed partial class MainForm : Form
         // Layout is suspended while the list is cleared and refilled from _systemTweakCards; a
         // tweak without a card is skipped.
         _tweakList!.SuspendLayout();
+        var oldSectionLabels = _tweakList.Controls.OfType<Label>().ToList();
         _tweakList.Controls.Clear();
+        foreach (var oldLabel in oldSectionLabels) oldLabel.Dispose();
         if (pending.Count > 0)
         {
             _tweakList.Controls.Add(MakeTweakSectionLabel("NOT ENABLED  //  REVIEW FIRST", Theme.Warn));
