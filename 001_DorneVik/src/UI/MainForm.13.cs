@@ -476,7 +476,7 @@ public sealed partial class MainForm : Form
     {
         // A new dialog is built on each call from the map and mode lists supplied for this
         // capture.
-        var dialog = new Form
+        using var dialog = new Form
         {
             Text = "Verify map and game mode",
             ClientSize = new Size(600, 260),
