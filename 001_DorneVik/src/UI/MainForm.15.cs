@@ -136,7 +136,12 @@ public sealed partial class MainForm : Form
             scan.Text = "SCANNING...";
             status.Text =
                 "Scanning Steam, Epic, Riot, Windows installs and running games...";
+            var oldCards = list.Controls.OfType<System.Windows.Forms.Control>().ToList();
             list.Controls.Clear();
+            foreach (var oldCard in oldCards)
+            {
+                oldCard.Dispose();
+            }
             try
             {
                 // One 60-second token covers both the inventory read and the library scan, and
