@@ -238,11 +238,13 @@ namespace DorneVik.UI
             // to reset it itself.
             UseWaitCursor = true;
             if (!StartOperation("system-modification")) { UseWaitCursor = false; MessageBox.Show(this, "Another automatic optimization is still running.", "Busy", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
+            var operationStatus = "failed";
             try
             {
                 // StartExperiment runs on the thread pool so the form stays responsive, and the
                 // await brings the follow-up UI work back to the form's thread.
                 var result = await Task.Run(() => _coach.StartExperiment(session));
+                operationStatus = result.Started ? "completed" : "failed";
                 // The game library and its rows are updated only when the experiment actually
                 // started. A refused or partial start still reaches the summary message.
                 if (result.Started) _gameLibrary.RecordOptimizationUpdate(session.GameName, session.ProcessName);
@@ -255,7 +257,7 @@ namespace DorneVik.UI
             }
             catch (Exception ex)
             {
-                _actionLog.Record("expert-audit-export", "failed", ex.Message);
+                _actionLog.Record("system-modification", "failed", ex.Message);
                 MessageBox.Show(this, "The automatic optimization lifecycle stopped before completion.\n\n" + ex.Message, "Optimization failed", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
             finally
@@ -263,7 +265,7 @@ namespace DorneVik.UI
                 UseWaitCursor = false;
                 // This runs in finally, so the wait cursor is cleared and the operation is closed
                 // whether the experiment returned or threw.
-                FinishOperation("system-modification", "completed");
+                FinishOperation("system-modification", operationStatus);
             }
         }
 
