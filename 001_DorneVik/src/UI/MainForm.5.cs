@@ -528,7 +528,12 @@ public sealed partial class MainForm : Form
         void RenderChoices(IReadOnlyList<InstalledGameProfile> source)
         {
             list.SuspendLayout();
+            var oldCards = list.Controls.OfType<Control>().ToList();
             list.Controls.Clear();
+            foreach (var oldCard in oldCards)
+            {
+                oldCard.Dispose();
+            }
             foreach (var game in source)
             {
                 var row = new Panel
@@ -586,6 +591,7 @@ public sealed partial class MainForm : Form
                     Theme.ApplyRoundedCorners(icon, 12);
                     icon.Image = bmp;
                     icon.Paint += (_, e) => { e.Graphics.DrawImage(bmp, 0, 0, icon.Width, icon.Height); };
+                    icon.Disposed += (_, _) => bmp.Dispose();
                 }
                 // Clicking anywhere on the card does the same as the select button.
                 row.Click += (_, _) =>
@@ -599,11 +605,11 @@ public sealed partial class MainForm : Form
                 row.MouseEnter += (_, _) => row.BackColor = Color.FromArgb(26, 39, 61);
                 row.MouseLeave += (_, _) => row.BackColor = Theme.SurfaceAlt;
                 row.Paint += (_, e) => Theme.PaintRowBorder(row, e.Graphics);
-                // Each card gets its own resize handler, removed when the window closes so the
-                // list holds no handlers for a closed form.
+                // Each card gets its own resize handler, removed when the card is disposed (on
+                // rescan or when the window closes) so the list holds no handlers for old cards.
                 EventHandler resize = (_, _) => row.Width = GameLibraryCardWidth(list) - row.Margin.Horizontal;
                 list.SizeChanged += resize;
-                page.FormClosed += (_, _) => list.SizeChanged -= resize;
+                row.Disposed += (_, _) => list.SizeChanged -= resize;
                 list.Controls.Add(row);
             }
             list.ResumeLayout(true);
