@@ -669,7 +669,7 @@ public sealed partial class MainForm : Form
     /// </summary>
     private void ShowHelpDialog(string title, string body)
     {
-        var dialog = new Form
+        using var dialog = new Form
         {
             Text = title,
             ClientSize = new Size(620, 330),
