@@ -197,12 +197,8 @@ public sealed partial class MainForm : Form
             // UseShellExecute lets Windows pick the handler for a URL, folder or document. The
             // using disposes only the Process object, not the program it started.
             using var process = Process.Start(new ProcessStartInfo(target) { UseShellExecute = true });
-            // A null result is turned into an exception so it takes the same logged failure path
-            // and dialog.
-            if (process is null)
-            {
-                throw new InvalidOperationException("Windows did not start a process or shell handler.");
-            }
+            // A null result means an already running shell handler took the request, so it is
+            // logged as a successful open.
             _actionLog.Record("open-external", "completed", target);
         }
         catch (Exception ex)
