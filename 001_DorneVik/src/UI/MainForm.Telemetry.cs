@@ -13,6 +13,7 @@ using DorneVik.Models;
 using DorneVik.Services;
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Linq;
@@ -246,7 +247,8 @@ public sealed partial class MainForm
             _title.ForeColor = sensors.Count == 0 ? Theme.Warn : Theme.Accent;
             // Rows are cleared and rebuilt only when the sensor count changes; with the same count
             // each existing row is overwritten in place by its position in the ordered list, so
-            // rows are not removed and re-added on every refresh.
+            // rows are not removed and re-added on every refresh. Either way a column the user
+            // sorted by is sorted again afterwards.
             if (_grid.Rows.Count != sensors.Count)
             {
                 _grid.Rows.Clear();
@@ -258,19 +260,23 @@ public sealed partial class MainForm
                         FormatReading(sensor.Value, sensor.Unit),
                         FormatReading(sensor.Min, sensor.Unit),
                         FormatReading(sensor.Max, sensor.Unit));
-                return;
             }
-            for (var index = 0; index < sensors.Count; index++)
+            else
             {
-                var sensor = sensors[index];
-                var row = _grid.Rows[index];
-                row.Cells[0].Value = sensor.Hardware;
-                row.Cells[1].Value = sensor.Sensor;
-                row.Cells[2].Value = sensor.SensorType;
-                row.Cells[3].Value = FormatReading(sensor.Value, sensor.Unit);
-                row.Cells[4].Value = FormatReading(sensor.Min, sensor.Unit);
-                row.Cells[5].Value = FormatReading(sensor.Max, sensor.Unit);
+                for (var index = 0; index < sensors.Count; index++)
+                {
+                    var sensor = sensors[index];
+                    var row = _grid.Rows[index];
+                    row.Cells[0].Value = sensor.Hardware;
+                    row.Cells[1].Value = sensor.Sensor;
+                    row.Cells[2].Value = sensor.SensorType;
+                    row.Cells[3].Value = FormatReading(sensor.Value, sensor.Unit);
+                    row.Cells[4].Value = FormatReading(sensor.Min, sensor.Unit);
+                    row.Cells[5].Value = FormatReading(sensor.Max, sensor.Unit);
+                }
             }
+            if (_grid.SortedColumn is not null)
+                _grid.Sort(_grid.SortedColumn, _grid.SortOrder == SortOrder.Descending ? ListSortDirection.Descending : ListSortDirection.Ascending);
         }
 
         /// <summary>
