@@ -82,11 +82,12 @@ public sealed class PerformanceChart : UserControl
             g.DrawLine(rule, chart.Left, y, chart.Right, y);
             g.DrawString(((i * max) / 4).ToString("0"), Theme.BodyFont, text, new PointF(18, y - 8));
         }
+        using var centered = new StringFormat { Alignment = StringAlignment.Center };
         for (var i = 0; i < sessions.Count; i++)
         {
             var x = PointX(chart, sessions.Count, i);
             g.DrawLine(rule, x, chart.Top, x, chart.Bottom);
-            g.DrawString(sessions[i].StartTime.ToString("M/d"), Theme.BodyFont, text, new RectangleF(x - 30, chart.Bottom + 5, 60, 20), new StringFormat { Alignment = StringAlignment.Center });
+            g.DrawString(sessions[i].StartTime.ToString("M/d"), Theme.BodyFont, text, new RectangleF(x - 30, chart.Bottom + 5, 60, 20), centered);
         }
     }
 
@@ -128,7 +129,9 @@ public sealed class PerformanceChart : UserControl
         using var positive = new SolidBrush(Theme.Good);
         using var negative = new SolidBrush(Theme.Bad);
         using var violet = new SolidBrush(Theme.Violet);
-        g.FillRectangle(new SolidBrush(Theme.Accent), 18, top, 18, 4);
+        using var accent = new SolidBrush(Theme.Accent);
+        using var primary = new SolidBrush(Theme.Text);
+        g.FillRectangle(accent, 18, top, 18, 4);
         g.DrawString("Average FPS", Theme.BodyFont, secondary, 42, top - 6);
         g.FillRectangle(violet, 150, top, 18, 4);
         g.DrawString("1% low", Theme.BodyFont, secondary, 174, top - 6);
@@ -139,7 +142,7 @@ public sealed class PerformanceChart : UserControl
         // Zero falls into the first format section, so it shows as +0.0 in the positive colour.
         g.DrawString($"NET CHANGE {change:+0.0;-0.0}%", Theme.HeaderFont, change >= 0 ? positive : negative, 300, top - 8);
 
-        g.DrawString("WHAT IS LIMITING PERFORMANCE", Theme.HeaderFont, new SolidBrush(Theme.Text), 18, top + 28);
+        g.DrawString("WHAT IS LIMITING PERFORMANCE", Theme.HeaderFont, primary, 18, top + 28);
         if (causes.Count == 0)
         {
             g.DrawString("No measured bottleneck detected in recent sessions.", Theme.BodyFont, secondary, 18, top + 54);
@@ -153,7 +156,8 @@ public sealed class PerformanceChart : UserControl
         foreach (var cause in causes)
         {
             var card = new Rectangle(x, top + 50, width - 12, 46);
-            g.FillRectangle(new SolidBrush(Theme.Surface), card);
+            using var surface = new SolidBrush(Theme.Surface);
+            g.FillRectangle(surface, card);
             // CPU-bound cards get the warning border.
             using var border = new Pen(cause.Key.Contains("CPU", StringComparison.OrdinalIgnoreCase) ? Theme.Warn : Theme.Border);
             g.DrawRectangle(border, card);
