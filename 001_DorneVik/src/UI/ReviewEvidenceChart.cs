@@ -65,9 +65,9 @@ public sealed class ReviewEvidenceChart : Control
                 JsonElement root = document.RootElement;
                 if (root.TryGetProperty("samples", out JsonElement samples))
                 {
-                    // Samples without a visible property are skipped.
+                    // Samples whose visible property is missing or not true are skipped.
                     foreach (JsonElement item in samples.EnumerateArray()
-                        .Where(item => item.TryGetProperty("visible", out JsonElement visible) && visible.GetBoolean()))
+                        .Where(item => item.TryGetProperty("visible", out JsonElement visible) && visible.ValueKind == JsonValueKind.True))
                     {
                         _points.Add(new EvidencePoint { TimestampMs = Number(item, "timestamp_ms"), X = Number(item, "x"),
                             Y = Number(item, "y"), Speed = Number(item, "speed"), Confidence = Number(item, "confidence") });
@@ -98,7 +98,7 @@ public sealed class ReviewEvidenceChart : Control
     }
 
     /// <summary>
-    /// Groups the array items by one string property, counting a missing or null value as
+    /// Groups the array items by one string property, counting a missing, null or non-string value as
     /// "unknown". Keeps the six largest groups and returns each label, shortened by Short, with its
     /// count. Returns empty when the file or array is missing or reading fails.
     /// </summary>
@@ -117,7 +117,7 @@ public sealed class ReviewEvidenceChart : Control
                 return [];
             }
             return items.EnumerateArray()
-                .GroupBy(item => item.TryGetProperty(property, out JsonElement value) ? value.GetString() ?? "unknown" : "unknown")
+                .GroupBy(item => item.TryGetProperty(property, out JsonElement value) && value.ValueKind == JsonValueKind.String ? value.GetString() ?? "unknown" : "unknown")
                 .OrderByDescending(group => group.Count()).Take(6)
                 .Select(group => (Short(group.Key), (double)group.Count()))
                 .ToList();
@@ -146,7 +146,7 @@ public sealed class ReviewEvidenceChart : Control
                 return [];
             }
             return items.EnumerateArray()
-                .GroupBy(item => item.TryGetProperty("kind", out JsonElement value) ? value.GetString() ?? "audio" : "audio")
+                .GroupBy(item => item.TryGetProperty("kind", out JsonElement value) && value.ValueKind == JsonValueKind.String ? value.GetString() ?? "audio" : "audio")
                 .OrderByDescending(group => group.Count()).Take(4)
                 .Select(group => ("AUDIO " + Short(group.Key), (double)group.Count()))
                 .ToList();
