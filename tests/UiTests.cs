@@ -114,12 +114,24 @@ public class UiTests
 
         UiThread.Run(() =>
         {
-            using (var viewer = new ReviewReportViewer(directory, analysis.ReportPath!, () => { }))
+            using (var viewer = new ReviewReportViewer(directory, analysis.ReportPath!, () => { }, suggestionsOverride: true))
             {
                 viewer.Show();
                 Application.DoEvents();
                 Assert.Equal(30, Field<string[]>(viewer, "_frames").Length);
                 Assert.Contains(AllControls(viewer).OfType<RichTextBox>(), box => box.Text.Contains("median delay"));
+                Assert.Equal("SUGGESTIONS ON", Field<Button>(viewer, "_suggestionsToggle").Text);
+            }
+
+            // A damaged frame and evidence values of another JSON kind still open the review.
+            File.WriteAllText(Path.Combine(directory, "frames", "frame-00000001.jpg"), "not a picture");
+            File.WriteAllText(Path.Combine(directory, "analysis", "world-path.json"), "{\"samples\":[{\"visible\":1,\"timestamp_ms\":0}]}");
+            File.WriteAllText(Path.Combine(directory, "analysis", "visible-events.json"), "{\"events\":[{\"event_type\":3}]}");
+            using (var damaged = new ReviewReportViewer(directory, analysis.ReportPath!, () => { }))
+            {
+                damaged.Show();
+                Application.DoEvents();
+                Assert.Equal("FRAME ERROR", Field<Button>(damaged, "_playPause").Text);
             }
 
             var empty = Directory.CreateDirectory(Path.Combine(root, "empty")).FullName;

@@ -351,6 +351,9 @@ public sealed class ReviewReportViewer : Form
         // visible.
         _coachPanel.Visible = _suggestionsOverride ?? LoadSuggestionsPreference();
         RefreshSuggestionButton();
+        // Visible reads false until the window is shown, so the toggle and the lanes beside the
+        // sidebar are set again once it is.
+        Shown += (_, _) => { RefreshSuggestionButton(); PositionVideoCoaching(); PositionVideoLanes(); };
         Resize += (_, _) =>
         {
             // The sidebar takes 36% of the width, held between 300 and 500. At 1420 px that is
@@ -533,11 +536,13 @@ public sealed class ReviewReportViewer : Form
     }
 
     /// <summary>
-    /// KeyPreview is on, so these shortcuts work whichever child control has focus. Handled keys
-    /// suppress the key press so child controls do not also react.
+    /// KeyPreview is on, so these shortcuts work whichever child control has focus, except that a
+    /// focused text box (the editable report) keeps Space, Left, Right and S for typing. Handled
+    /// keys suppress the key press so child controls do not also react.
     /// </summary>
     private void HandleKeyboard(object? sender, KeyEventArgs e)
     {
+        if (ActiveControl is TextBoxBase && e.KeyCode is Keys.Space or Keys.Left or Keys.Right or Keys.S) return;
         if (e.KeyCode == Keys.Space) { TogglePlayback(); e.SuppressKeyPress = true; }
         else if (e.KeyCode == Keys.Left && _frames.Length > 0) { SeekBy(-10); e.SuppressKeyPress = true; }
         else if (e.KeyCode == Keys.Right && _frames.Length > 0) { SeekBy(10); e.SuppressKeyPress = true; }
@@ -659,10 +664,11 @@ public sealed class ReviewReportViewer : Form
             previousSuggestedVideo?.Dispose();
             _time.Text = $"{(index + 1):N0} / {_frames.Length:N0}  //  {elapsedMs / 1000.0:0.0}s";
         }
-        catch (IOException)
+        catch (Exception ex) when (ex is IOException or OutOfMemoryException)
         {
             _playing = false;
             _playback.Stop();
+            _audioOutput?.Pause();
             _playPause.Text = "FRAME ERROR";
         }
         UpdateMomentExplanation(elapsedMs);
@@ -1062,7 +1068,7 @@ public sealed class ReviewReportViewer : Form
     }
 
     /// <summary>
-    /// Shows a fixed hint chosen by whether the event text starts with REVIEW, only when
+    /// Shows a fixed hint chosen by whether the event text starts with WORKED, only when
     /// suggestions are on and the text differs from the last tip. Restarting the timer gives it a
     /// full 4.5 s.
     /// </summary>
@@ -1070,7 +1076,7 @@ public sealed class ReviewReportViewer : Form
     {
         if (!_coachPanel.Visible || string.Equals(tip, _lastTip, StringComparison.Ordinal)) return;
         _lastTip = tip;
-        _tipPopup.Text = "QUICK TIP  //  " + (tip.StartsWith("REVIEW", StringComparison.OrdinalIgnoreCase)
+        _tipPopup.Text = "QUICK TIP  //  " + (!tip.StartsWith("WORKED", StringComparison.OrdinalIgnoreCase)
             ? "Pause here, compare the ghost replay, then rehearse one correction."
             : "This action matches a verified successful context. Replay the same route and timing.");
         PositionTipPopup();
@@ -1210,7 +1216,7 @@ public sealed class ReviewReportViewer : Form
                     var previous = "";
                     foreach (var item in samples.EnumerateArray())
                     {
-                        if (!(item.TryGetProperty("visible", out var visible) && visible.GetBoolean())) continue;
+                        if (!(item.TryGetProperty("visible", out var visible) && visible.ValueKind == JsonValueKind.True)) continue;
                         var time = Number(item, "timestamp_ms");
                         var zone = String(item, "zone");
                         if (zone.Equals(previous, StringComparison.OrdinalIgnoreCase)) continue;
@@ -1259,7 +1265,7 @@ public sealed class ReviewReportViewer : Form
             }
             return tracks;
         }
-        catch (Exception ex) when (ex is JsonException or IOException) { return new(); }
+        catch (Exception ex) when (ex is JsonException or IOException or KeyNotFoundException) { return new(); }
     }
 
     /// <summary>
@@ -1370,7 +1376,7 @@ public sealed class ReviewReportViewer : Form
             }
             return markers;
         }
-        catch (Exception ex) when (ex is JsonException or IOException) { return new(); }
+        catch (Exception ex) when (ex is JsonException or IOException or KeyNotFoundException) { return new(); }
     }
     /// <summary>
     /// Builds the map and mode text for the sidebar intro from the detection file, using the first
@@ -1409,7 +1415,7 @@ public sealed class ReviewReportViewer : Form
             var samples = document.RootElement.GetProperty("samples").GetInt32();
             return $"{tier} development level ({samples} reviewed encounters)";
         }
-        catch (Exception ex) when (ex is JsonException or IOException) { return "development level unavailable"; }
+        catch (Exception ex) when (ex is JsonException or IOException or KeyNotFoundException) { return "development level unavailable"; }
     }
 
     /// <summary>
