@@ -105,7 +105,7 @@ internal sealed class SessionHistoryChart : Control
             lows.Add(new PointF(x, lowY));
             if (slot >= 34)
                 TextRenderer.DrawText(graphics, point.Started.ToString("M/d"), Theme.SmallFont,
-                    new Rectangle((int)(x - slot / 2f), plot.Bottom + 4, (int)slot, 16), Theme.TextDim, TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix);
+                    new Rectangle((int)(x - slot / 2f), plot.Bottom + 2, (int)slot, 14), Theme.TextDim, TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix);
         }
 
         // DrawLines needs at least two points, so a single session shows only its dot.
@@ -113,7 +113,7 @@ internal sealed class SessionHistoryChart : Control
         foreach (PointF point in lows) graphics.FillEllipse(lowBrush, point.X - 3, point.Y - 3, 6, 6);
         var latest = _points[^1];
         TextRenderer.DrawText(graphics, $"Latest: {latest.Game}  •  {latest.Average:0} avg / {latest.OnePercentLow:0} low  •  {FormatDuration(latest.Duration)}",
-            Theme.SmallFont, new Rectangle(14, Height - 24, Width - 28, 18), Theme.Text,
+            Theme.SmallFont, new Rectangle(14, Height - 18, Width - 28, 16), Theme.Text,
             TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis);
     }
 
