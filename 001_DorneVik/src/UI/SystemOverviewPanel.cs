@@ -211,12 +211,12 @@ public sealed class SystemOverviewPanel : Control
     }
 
     /// <summary>
-    /// Draws one card filling the visible clip area, inset by 22 pixels, with a title line and a
+    /// Draws one card filling the client area, inset by 22 pixels, with a title line and a
     /// word-wrapped message up to 80 pixels tall.
     /// </summary>
-    private static void DrawMessage(Graphics graphics, string title, string copy)
+    private void DrawMessage(Graphics graphics, string title, string copy)
     {
-        var bounds = Rectangle.Round(graphics.VisibleClipBounds);
+        var bounds = ClientRectangle;
         bounds.Inflate(-22, -22);
         DrawCard(graphics, bounds);
         TextRenderer.DrawText(graphics, title, Theme.TitleFont,
@@ -228,8 +228,8 @@ public sealed class SystemOverviewPanel : Control
     }
 
     /// <summary>
-    /// Card layout from the top: label, value in the accent colour, detail, then a score bar 24
-    /// pixels above the bottom edge.
+    /// Card layout from the top: label, value in the accent colour, detail, footnote, then a score
+    /// bar 24 pixels above the bottom edge.
     /// </summary>
     private static void DrawSummaryCard(Graphics graphics, Rectangle bounds, SummaryCard card, int index)
     {
@@ -247,7 +247,8 @@ public sealed class SystemOverviewPanel : Control
         graphics.FillRectangle(accent, bounds.Left, bounds.Top, 4, bounds.Height);
         DrawText(graphics, card.Label, Theme.HeaderFont, bounds.Left + 16, bounds.Top + 12, bounds.Width - 32, 18, Theme.TextDim);
         DrawText(graphics, card.Value, Theme.TitleFont, bounds.Left + 16, bounds.Top + 36, bounds.Width - 32, 30, color);
-        DrawText(graphics, card.Detail, Theme.BodyFont, bounds.Left + 16, bounds.Top + 69, bounds.Width - 32, 38, Theme.Text);
+        DrawText(graphics, card.Detail, Theme.BodyFont, bounds.Left + 16, bounds.Top + 69, bounds.Width - 32, 20, Theme.Text);
+        DrawText(graphics, card.Footnote, Theme.BodyFont, bounds.Left + 16, bounds.Top + 89, bounds.Width - 32, 20, Theme.TextDim);
         DrawBar(graphics, new Rectangle(bounds.Left + 16, bounds.Bottom - 24, bounds.Width - 32, 7), card.Score, color);
     }
 
