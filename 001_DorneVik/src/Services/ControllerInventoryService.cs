@@ -38,7 +38,8 @@ public sealed class ControllerInventoryService
         {
             const string query = "SELECT Name, DeviceID, Manufacturer, Service, Status FROM Win32_PnPEntity";
             using var searcher = new ManagementObjectSearcher(query);
-            foreach (ManagementObject mo in searcher.Get())
+            using var results = searcher.Get();
+            foreach (ManagementObject mo in results)
             {
                 using (mo)
                 {
@@ -166,7 +167,8 @@ public sealed class ControllerInventoryService
         {
             const string query = "SELECT DeviceID, DriverVersion, DriverDate, IsSigned FROM Win32_PnPSignedDriver";
             using var searcher = new ManagementObjectSearcher(query);
-            foreach (ManagementObject mo in searcher.Get())
+            using var results = searcher.Get();
+            foreach (ManagementObject mo in results)
             {
                 using (mo)
                 {
