@@ -1248,11 +1248,10 @@ public sealed class TrayApplicationContext : ApplicationContext
         try
         {
             // Finding/report paths are non-executable data. Let Windows resolve them via
-            // its registered shell handlers instead of making DorneVik the process owner.
+            // its registered shell handlers instead of making DorneVik the process owner. A null
+            // process means an already running handler took the request.
             var startInfo = new ProcessStartInfo(target) { UseShellExecute = true };
             using var process = Process.Start(startInfo);
-            if (process is null)
-                throw new InvalidOperationException("Windows did not start a process or shell handler.");
         }
         catch (Exception ex)
         {

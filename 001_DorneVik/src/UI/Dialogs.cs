@@ -301,9 +301,9 @@ public sealed class LicenseForm : Form
         _account.ActiveLinkColor = Theme.Violet;
         _account.AutoSize = true;
         _account.Margin = new Padding(0, 12, 0, 2);
-        // Opens the account page through the Windows shell. A null process is treated as a
-        // failure, so every way of not opening ends in the same warning box, which includes the
-        // exception message.
+        // Opens the account page through the Windows shell. A null process means an already
+        // running browser took the request; every way of not opening ends in the same warning
+        // box, which includes the exception message.
         _account.Click += (_, _) =>
         {
             try
@@ -312,10 +312,6 @@ public sealed class LicenseForm : Form
                 { UseShellExecute = true };
 
                 using var process = System.Diagnostics.Process.Start(psi);
-
-                if (process is null)
-                    throw new InvalidOperationException(
-                        "Windows did not open the account page.");
             }
             catch (Exception ex)
             {
