@@ -149,9 +149,8 @@ public sealed class FleetIntelligenceService
         var stack = session.GamingStack;
         var benchmark = session.FinalBenchmarkSummary;
         // Local helpers look up a component metric by exact name, and a missing metric yields 0.
-        // Despite the Cpu prefix they are also used for the GPU, VRAM and RAM readings.
-        double CpuMax(string name) => Metric(benchmark, name)?.Maximum ?? 0;
-        double CpuAverage(string name) => Metric(benchmark, name)?.Average ?? 0;
+        double MetricMax(string name) => Metric(benchmark, name)?.Maximum ?? 0;
+        double MetricAverage(string name) => Metric(benchmark, name)?.Average ?? 0;
         var id = GetAnonymousId();
         return new FleetBenchmarkSubmission
         {
@@ -170,9 +169,9 @@ public sealed class FleetIntelligenceService
             PointOnePercentLowFps = session.FinalFpsStats.PointOnePercentLowFps, P95FrameTimeMs = session.FinalFpsStats.P95FrameTimeMs,
             P99FrameTimeMs = session.FinalFpsStats.P99FrameTimeMs, MaxFrameTimeMs = session.FinalFpsStats.MaxFrameTimeMs,
             StutterFramePercent = session.FinalFpsStats.StutterFramePercent,
-            CpuLoadPercent = CpuAverage("CPU utilization"), CpuTempMaxC = CpuMax("CPU temperature"), CpuPowerMaxWatts = CpuMax("CPU power"),
-            GpuLoadPercent = CpuAverage("GPU utilization"), GpuTempMaxC = CpuMax("GPU temperature"), GpuPowerMaxWatts = CpuMax("GPU power"),
-            VramMaxMb = CpuMax("VRAM used"), RamMaxGb = CpuMax("System RAM used"), PrimaryLimiter = Limit(benchmark.PrimaryLimiter, 80)
+            CpuLoadPercent = MetricAverage("CPU utilization"), CpuTempMaxC = MetricMax("CPU temperature"), CpuPowerMaxWatts = MetricMax("CPU power"),
+            GpuLoadPercent = MetricAverage("GPU utilization"), GpuTempMaxC = MetricMax("GPU temperature"), GpuPowerMaxWatts = MetricMax("GPU power"),
+            VramMaxMb = MetricMax("VRAM used"), RamMaxGb = MetricMax("System RAM used"), PrimaryLimiter = Limit(benchmark.PrimaryLimiter, 80)
         };
     }
 
