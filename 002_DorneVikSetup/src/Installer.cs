@@ -364,11 +364,7 @@ internal static class ResilientFileOps
 /// </summary>
 public static class SetupActionLog
 {
-    /// <summary>
-    /// This field hides System.IO.Path inside the class, which is why the calls below spell out the
-    /// namespace.
-    /// </summary>
-    private static readonly string Path = System.IO.Path.Combine(
+    private static readonly string LogPath = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DorneVik", "user-actions.jsonl");
 
     private static readonly object Sync = new();
@@ -379,7 +375,7 @@ public static class SetupActionLog
         {
             // Created on every call, so logging still works if the folder was removed between
             // events.
-            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Path)!);
+            Directory.CreateDirectory(Path.GetDirectoryName(LogPath)!);
             // Details are cut to 2000 characters; the anonymous type's property names become the
             // JSON keys.
             var entry = new { timestamp = DateTimeOffset.Now, action, phase, details = details is null ? null : details[..Math.Min(details.Length, 2000)] };
@@ -389,9 +385,9 @@ public static class SetupActionLog
             {
                 // At 5,000,000 bytes the file is renamed to
                 // user-actions.jsonl.yyyyMMdd-HHmmss.jsonl, and this entry starts a new file.
-                if (File.Exists(Path) && new FileInfo(Path).Length >= 5_000_000)
-                    File.Move(Path, Path + $".{DateTime.Now:yyyyMMdd-HHmmss}.jsonl");
-                File.AppendAllText(Path, System.Text.Json.JsonSerializer.Serialize(entry) + Environment.NewLine);
+                if (File.Exists(LogPath) && new FileInfo(LogPath).Length >= 5_000_000)
+                    File.Move(LogPath, LogPath + $".{DateTime.Now:yyyyMMdd-HHmmss}.jsonl");
+                File.AppendAllText(LogPath, System.Text.Json.JsonSerializer.Serialize(entry) + Environment.NewLine);
             }
         }
         catch { }   // a logging failure must never disturb the user's action
