@@ -1075,7 +1075,7 @@ public sealed class TrayApplicationContext : ApplicationContext
         if (GameProcessCache.Count > 256)
             GameProcessCache.Clear();
         return GameProcessCache.GetOrAdd((game.ProcessId, processId),
-            key => MatchesGameProcess(game, key.Item2));
+            key => MatchesGameProcess(game, key.CandidateProcessId));
     }
 
     /// <summary>

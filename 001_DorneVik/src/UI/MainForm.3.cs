@@ -201,9 +201,8 @@ public sealed partial class MainForm : Form
         // The using declaration disposes the dialog when the method returns, on every path.
         using var dialog = new FolderBrowserDialog { Description = "Choose a folder that contains DorneVik recordings. All capture folders below it will be added and remain writable.", UseDescriptionForTitle = true, ShowNewFolderButton = true };
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
-        // Item1 reports success, and Item2 carries the message shown when adding the folder fails.
         var result = _addCaptureRoot(dialog.SelectedPath);
-        if (!result.Item1) { MessageBox.Show(this, "The recording folder could not be added.\n\n" + result.Item2, "Recording folder unavailable", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
+        if (!result.Success) { MessageBox.Show(this, "The recording folder could not be added.\n\n" + result.Message, "Recording folder unavailable", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
         // Both capture lists are refreshed so the new folder's recordings appear on every tab
         // before the log entry and confirmation.
         RefreshWorkflowCaptures(); RefreshReviewCaptureList(); _actionLog.Record("review-recording", "folder-added", dialog.SelectedPath);
