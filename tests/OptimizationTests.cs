@@ -30,7 +30,7 @@ public class OptimizationTests : IDisposable
 
     public void Dispose() => Directory.Delete(_data, true);
 
-    private static Tweak T(string id) => TweakCatalog.All.First(t => t.Id == id);
+    private static Tweak TweakById(string id) => TweakCatalog.All.First(t => t.Id == id);
 
     private static object? Value(RegistryKey hive, string key, string name)
     {
@@ -46,11 +46,11 @@ public class OptimizationTests : IDisposable
         using (var key = Registry.CurrentUser.CreateSubKey(DirectXKey)) key.SetValue("DirectXUserGlobalSettings", "VRROptimizeEnable=0;");
         var engine = new OptimizationEngine(_data);
 
-        Assert.Null(engine.Apply(T("windowed-optimizations-on")));
+        Assert.Null(engine.Apply(TweakById("windowed-optimizations-on")));
         Assert.Equal("VRROptimizeEnable=0;SwapEffectUpgradeEnable=1;", Value(Registry.CurrentUser, DirectXKey, "DirectXUserGlobalSettings"));
         Assert.True(new OptimizationEngine(_data).WasAppliedByUs("windowed-optimizations-on"));
 
-        Assert.Null(engine.Revert(T("windowed-optimizations-on")));
+        Assert.Null(engine.Revert(TweakById("windowed-optimizations-on")));
         Assert.Equal("VRROptimizeEnable=0;", Value(Registry.CurrentUser, DirectXKey, "DirectXUserGlobalSettings"));
         Assert.DoesNotContain("windowed-optimizations-on", Journal);
     }
@@ -59,18 +59,18 @@ public class OptimizationTests : IDisposable
     public void TurnOff_SetsTheOffStateOrRefusesAWindowsDefault()
     {
         var engine = new OptimizationEngine(_data);
-        Assert.Equal(TweakState.Applied, engine.GetState(T("game-mode-on")));
-        Assert.Null(engine.Disable(T("game-mode-on")));
+        Assert.Equal(TweakState.Applied, engine.GetState(TweakById("game-mode-on")));
+        Assert.Null(engine.Disable(TweakById("game-mode-on")));
         Assert.Equal(0, Value(Registry.CurrentUser, GameBarKey, "AutoGameModeEnabled"));
-        Assert.Equal(TweakState.NotApplied, engine.GetState(T("game-mode-on")));
-        Assert.Contains("Windows default", engine.Disable(T("mpo-leave-default")));
+        Assert.Equal(TweakState.NotApplied, engine.GetState(TweakById("game-mode-on")));
+        Assert.Contains("Windows default", engine.Disable(TweakById("mpo-leave-default")));
     }
 
     [Fact]
     public void ProTweakIsRefusedOnFree_AndHvciAlways()
     {
         var engine = new OptimizationEngine(_data);
-        Assert.Contains("requires DorneVik Pro", engine.Apply(T("hags-on")));
+        Assert.Contains("requires DorneVik Pro", engine.Apply(TweakById("hags-on")));
         Assert.Null(Value(Registry.LocalMachine, HagsKey, "HwSchMode"));
 
         var (applied, errors, _) = engine.ApplyPreset(engine.Presets.First(p => p.Name == "Safe Essentials"));
@@ -78,7 +78,7 @@ public class OptimizationTests : IDisposable
         Assert.Contains("Hardware-accelerated GPU scheduling: DorneVik Pro required", errors);
 
         engine.LicenseTier = LicenseTier.Elite;
-        Assert.StartsWith("Blocked by DorneVik safety policy", engine.Apply(T("vbs-hvci-off")));
+        Assert.StartsWith("Blocked by DorneVik safety policy", engine.Apply(TweakById("vbs-hvci-off")));
         Assert.Null(Value(Registry.LocalMachine, HvciKey, "Enabled"));
         Assert.DoesNotContain("vbs-hvci-off", Journal);
     }
@@ -95,7 +95,7 @@ public class OptimizationTests : IDisposable
         Assert.Empty(errors);
         Assert.Equal(preset.TweakIds.Count, applied);
         Assert.True(needsRestart);
-        Assert.All(preset.TweakIds, id => Assert.Equal(TweakState.Applied, engine.GetState(T(id))));
+        Assert.All(preset.TweakIds, id => Assert.Equal(TweakState.Applied, engine.GetState(TweakById(id))));
         Assert.Contains("usb-selective-suspend-off", preset.TweakIds);
         Assert.Equal(2, Value(Registry.LocalMachine, HagsKey, "HwSchMode"));
     }
@@ -107,14 +107,14 @@ public class OptimizationTests : IDisposable
         var engine = new OptimizationEngine(_data) { LicenseTier = LicenseTier.Pro };
         var ids = new[] { "hags-on", "ultimate-performance-plan", "usb-selective-suspend-off", "dynamic-tick-off", "memory-compression-off" };
         foreach (var id in ids)
-            Assert.Null(engine.Apply(T(id)));
+            Assert.Null(engine.Apply(TweakById(id)));
 
         var restarted = new OptimizationEngine(_data) { LicenseTier = LicenseTier.Pro };
         var (reverted, errors) = restarted.RestoreDefaults();
         Assert.Empty(errors);
         Assert.Equal(ids.Length, reverted);
         Assert.Null(Value(Registry.LocalMachine, HagsKey, "HwSchMode"));
-        Assert.All(ids, id => Assert.Equal(TweakState.NotApplied, restarted.GetState(T(id))));
+        Assert.All(ids, id => Assert.Equal(TweakState.NotApplied, restarted.GetState(TweakById(id))));
         Assert.Equal("[]", Journal.Trim());
     }
 
@@ -142,13 +142,13 @@ public class OptimizationTests : IDisposable
         // Game Mode is already on by default, so the frame-pacing gap selects windowed optimizations.
         var result = coach.StartExperiment(Session("baseline01", start, 120, 60));
         Assert.True(result.Started, result.Message);
-        Assert.Equal(TweakState.Applied, engine.GetState(T("windowed-optimizations-on")));
+        Assert.Equal(TweakState.Applied, engine.GetState(TweakById("windowed-optimizations-on")));
         Assert.False(coach.StartExperiment(Session("baseline02", start, 120, 60)).Started);
 
         var retest = Session("retest001", start.AddMinutes(10), 121, retestLow);
         coach.RecordCompletedSession(retest);
         Assert.Equal(kept, retest.Comparison!.ChangesRetained);
-        Assert.Equal(kept ? TweakState.Applied : TweakState.NotApplied, engine.GetState(T("windowed-optimizations-on")));
+        Assert.Equal(kept ? TweakState.Applied : TweakState.NotApplied, engine.GetState(TweakById("windowed-optimizations-on")));
         Assert.Equal(kept ? Array.Empty<string>() : new[] { "Optimizations for windowed games" }, retest.Comparison.RolledBackActions);
         Assert.False(File.Exists(Path.Combine(_data, "optimization-experiment.json")));
         Assert.Contains("Optimization Retest", File.ReadAllText(Directory.GetFiles(reports.ReportsDirectory, "arena_*_retest00.html").Single()));
