@@ -557,7 +557,7 @@ public sealed partial class MainForm : Form
                 body.AddRange(scan.CollectionWarnings.Select(item => "  - " + item));
             }
 
-            BeginInvoke((Action)(() =>
+            BeginInvoke(() =>
             {
                 UseWaitCursor = false;
                 var text = new TextBox
@@ -577,18 +577,18 @@ public sealed partial class MainForm : Form
                 Theme.ApplyWindowChrome(viewer);
                 viewer.Controls.Add(text);
                 viewer.ShowDialog(this);
-            }));
+            });
         }
         catch (Exception ex)
         {
             // Errors from the scan or from formatting reach the user through this posted message
             // box, and the wait cursor is cleared there as well.
-            BeginInvoke((Action)(() =>
+            BeginInvoke(() =>
             {
                 UseWaitCursor = false;
                 MessageBox.Show(this, "The deep system check could not finish.\n\n" + ex.Message, "System check failed",
                     MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            }));
+            });
         }
         finally
         {
