@@ -424,8 +424,7 @@ public sealed partial class MainForm : Form
         // any progress dialog opens.
         if (capture.IsMw4)
         {
-            var verification = _reviewVerificationOptions(capture);
-            if (!TryVerifyMapAndMode(capture, verification)) return;
+            if (!TryVerifyMapAndMode(capture, _reviewVerificationOptions(capture))) return;
         }
         // The using declaration disposes the dialog when the method exits. The finally block
         // closes it first if it has not already been disposed.

@@ -460,8 +460,7 @@ public sealed partial class MainForm : Form
             return false;
         }
 
-        var stats = _fpsStats();
-        return stats.CurrentFps >= 1.0;
+        return _fpsStats().CurrentFps >= 1.0;
     }
 
     private static string TierLabel(Licensing.LicenseTier tier)

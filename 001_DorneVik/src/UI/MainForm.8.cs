@@ -477,8 +477,7 @@ public sealed partial class MainForm : Form
             settings.Position = OverlayPosition.BottomRight;
             SaveOverlaySettings(settings);
         });
-        var location = Cursor.Position;
-        menu.Show(location);
+        menu.Show(Cursor.Position);
     }
 
     /// <summary>
