@@ -1,7 +1,7 @@
 /*
- * Stand-in for the Windows Runtime screen capture that GraphicsCaptureFrameSource and MediaService
- * use (Windows.Graphics.Capture with its Direct3D 11 frame pool, Windows.Graphics.SizeInt32, the
- * DirectX pixel format and device, the borderless-capture access request, CsWinRT's
+ * Stand-in for the Windows Runtime screen capture that GraphicsCaptureFrameSource and
+ * GameplayFrameSource use (Windows.Graphics.Capture with its Direct3D 11 frame pool,
+ * Windows.Graphics.SizeInt32, the DirectX pixel format and device, the borderless-capture access request, CsWinRT's
  * MarshalInterface and the AsTask bridge), which no net48 package serves. It holds only the members
  * the code calls. There is no Windows Runtime on this machine: GraphicsCaptureSession.IsSupported()
  * is false, so the recorder takes its GDI frame source, and every member that would need the
