@@ -620,7 +620,7 @@ th{color:#7d2ae8}.muted{color:#646c7e}.good{color:#009382}.bad{color:#d33a50}.wa
 
     // ---------------------------------------------------------------- HTML
 
-    private static string BuildHtml(GameSession s)
+    private static string BuildHtml(GameSession session)
     {
         // Renders the full single-file session report: a plain-language hero section, metric
         // tiles, sparklines and next steps. Every technical table sits inside a collapsed details
@@ -635,7 +635,7 @@ th{color:#7d2ae8}.muted{color:#646c7e}.good{color:#009382}.bad{color:#d33a50}.wa
         Raw($$"""
             <!DOCTYPE html>
             <html lang="en"><head><meta charset="utf-8">
-            <title>DorneVik Report - {{Esc(s.GameName)}}</title>
+            <title>DorneVik Report - {{Esc(session.GameName)}}</title>
             <style>
               :root { color-scheme: light; }
               body { font-family: 'Segoe UI', sans-serif; background: #f6f7fb; color: #1f2430; margin: 0; padding: 2rem; line-height: 1.55; }
@@ -672,9 +672,9 @@ th{color:#7d2ae8}.muted{color:#646c7e}.good{color:#009382}.bad{color:#d33a50}.wa
 
         Raw("<div class=\"hero\">");
         Raw("<div class=\"eyebrow\">DorneVik / easy session report</div>");
-        Raw($"<h1>{Esc(s.GameName)}</h1>");
-        Raw($"<p class=\"sub\">{s.StartTime:f} &middot; Duration {s.Duration:hh\\:mm\\:ss} &middot; {Esc(s.ProcessName)}</p>");
-        Raw($"<p class=\"summary\">{Esc(BuildSimpleSummary(s))}</p>");
+        Raw($"<h1>{Esc(session.GameName)}</h1>");
+        Raw($"<p class=\"sub\">{session.StartTime:f} &middot; Duration {session.Duration:hh\\:mm\\:ss} &middot; {Esc(session.ProcessName)}</p>");
+        Raw($"<p class=\"summary\">{Esc(BuildSimpleSummary(session))}</p>");
         // The copy button has no inline handler; the script at the end of the page attaches one by
         // its id, so the id here and in that script must match.
         Raw("<div class=\"actions\"><button type=\"button\" id=\"copy-results\">COPY MY RESULTS</button>");
@@ -682,41 +682,41 @@ th{color:#7d2ae8}.muted{color:#646c7e}.good{color:#009382}.bad{color:#d33a50}.wa
         // copy-status is an aria-live region that the copy script writes into, so screen readers
         // announce the result.
         Raw("<p id=\"copy-status\" class=\"sub\" aria-live=\"polite\"></p></div>");
-        var copyText = BuildCopyText(s);
+        var copyText = BuildCopyText(session);
         // Serializing the plain string with System.Text.Json produces a quoted JavaScript string
         // literal. Quotes, line breaks and HTML-sensitive characters such as < are escaped, which
         // lets it sit directly inside the script block at the end of the page.
         var encodedCopyText = JsonSerializer.Serialize(copyText);
 
-        var fps = s.FinalFpsStats;
+        var fps = session.FinalFpsStats;
         Raw("<div class=\"metric-grid\">");
         // Each tile shows "--" when there is no data. Thresholds pick the colour: average FPS of
         // 60 or more and a 1% low of 45 or more count as good, ping under 60 ms is good, and any
         // recommendation turns the last tile to warn.
         Raw(MetricHtml("Average speed", fps.FrameCount > 0 ? $"{fps.AverageFps:0}" : "--", "Higher FPS usually feels smoother.", fps.AverageFps >= 60 ? "good" : "warn"));
         Raw(MetricHtml("Lowest moments", fps.FrameCount > 0 ? $"{fps.OnePercentLowFps:0} FPS" : "--", "This shows how the game behaves during its roughest 1% of frames.", fps.OnePercentLowFps >= 45 ? "good" : "warn"));
-        Raw(MetricHtml("Connection", s.FinalNetworkStats.SampleCount > 0 ? $"{s.FinalNetworkStats.AveragePingMs:0} ms" : "--", "Lower ping means less waiting between you and the game server.", s.FinalNetworkStats.AveragePingMs < 60 ? "good" : "warn"));
-        Raw(MetricHtml("Action items", s.Recommendations.Count.ToString(), s.Recommendations.Count == 0 ? "Nothing needs your attention." : "Start with the first recommendation below.", s.Recommendations.Count == 0 ? "good" : "warn"));
+        Raw(MetricHtml("Connection", session.FinalNetworkStats.SampleCount > 0 ? $"{session.FinalNetworkStats.AveragePingMs:0} ms" : "--", "Lower ping means less waiting between you and the game server.", session.FinalNetworkStats.AveragePingMs < 60 ? "good" : "warn"));
+        Raw(MetricHtml("Action items", session.Recommendations.Count.ToString(), session.Recommendations.Count == 0 ? "Nothing needs your attention." : "Start with the first recommendation below.", session.Recommendations.Count == 0 ? "good" : "warn"));
         Raw("</div>");
 
         Raw("<h2>How your PC handled this game</h2><div class=\"chart-grid\">");
         // The sparklines plot the FPS samples and the per-snapshot CPU, GPU and RAM load; the load
         // values are cast to double to fit SparklineHtml's parameter type.
-        Raw(SparklineHtml("Frames per second", s.FpsSamples, "#51daff", "A steadier, higher line means smoother gameplay."));
-        Raw(SparklineHtml("CPU use", s.HardwareSamples.Select(h => (double)h.CpuLoadPercent), "#a479ff", "Near 100% can mean the processor is holding the game back."));
-        Raw(SparklineHtml("Graphics use", s.HardwareSamples.Select(h => (double)h.GpuLoadPercent), "#36d399", "Around 80-100% is normal when graphics settings are demanding."));
-        Raw(SparklineHtml("Memory use", s.HardwareSamples.Select(h => (double)h.RamLoadPercent), "#fbbf24", "A line close to 100% can cause stutters and slow loading."));
+        Raw(SparklineHtml("Frames per second", session.FpsSamples, "#51daff", "A steadier, higher line means smoother gameplay."));
+        Raw(SparklineHtml("CPU use", session.HardwareSamples.Select(h => (double)h.CpuLoadPercent), "#a479ff", "Near 100% can mean the processor is holding the game back."));
+        Raw(SparklineHtml("Graphics use", session.HardwareSamples.Select(h => (double)h.GpuLoadPercent), "#36d399", "Around 80-100% is normal when graphics settings are demanding."));
+        Raw(SparklineHtml("Memory use", session.HardwareSamples.Select(h => (double)h.RamLoadPercent), "#fbbf24", "A line close to 100% can cause stutters and slow loading."));
         Raw("</div>");
 
         Raw("<h2>What to do next</h2><div class=\"card\">");
         // Only the first six recommendations become numbered steps, counted from 1; the full list
         // appears again under Recommendations inside the technical details.
-        foreach (var (item, index) in s.Recommendations.Take(6).Select((value, index) => (value, index)))
+        foreach (var (item, index) in session.Recommendations.Take(6).Select((value, index) => (value, index)))
         {
             Raw($"<div class=\"step\"><span class=\"step-number\">{index + 1}</span>");
             Raw($"<div>{Esc(item)}</div></div>");
         }
-        if (s.Recommendations.Count == 0) Raw("<p class=\"good\">No changes are recommended after this session.</p>");
+        if (session.Recommendations.Count == 0) Raw("<p class=\"good\">No changes are recommended after this session.</p>");
         Raw("</div>");
 
         // Everything from here to the closing details tag is collapsed by default in the browser.
@@ -726,17 +726,17 @@ th{color:#7d2ae8}.muted{color:#646c7e}.good{color:#009382}.bad{color:#d33a50}.wa
         // callers pass raw text.
         void Row(string label, string value) => Raw($"<tr><td>{Esc(label)}</td><td>{Esc(value)}</td></tr>");
         // An empty launcher string is shown as Unknown.
-        Row("Launcher", s.GamingStack.Launcher.Length > 0 ? s.GamingStack.Launcher : "Unknown");
-        Row("GPU / driver", s.GamingStack.GpuVendor + " / " + s.GamingStack.GpuDriver);
-        Row("Display mode", $"{s.GamingStack.DisplayWidth}x{s.GamingStack.DisplayHeight} @ {s.GamingStack.DisplayRefreshHz} Hz");
-        Row("Windows Game Mode", s.GamingStack.GameModeEnabled ? "Enabled" : "Disabled");
-        Row("HAGS", s.GamingStack.HagsEnabled ? "Enabled" : "Disabled/unknown");
-        Row("HDR", s.GamingStack.HdrActive ? "Active" : "Off");
+        Row("Launcher", session.GamingStack.Launcher.Length > 0 ? session.GamingStack.Launcher : "Unknown");
+        Row("GPU / driver", session.GamingStack.GpuVendor + " / " + session.GamingStack.GpuDriver);
+        Row("Display mode", $"{session.GamingStack.DisplayWidth}x{session.GamingStack.DisplayHeight} @ {session.GamingStack.DisplayRefreshHz} Hz");
+        Row("Windows Game Mode", session.GamingStack.GameModeEnabled ? "Enabled" : "Disabled");
+        Row("HAGS", session.GamingStack.HagsEnabled ? "Enabled" : "Disabled/unknown");
+        Row("HDR", session.GamingStack.HdrActive ? "Active" : "Off");
         Raw("</table></div>");
 
         // The retest section exists only when the session carries a comparison with an earlier
         // run.
-        var comparison = s.Comparison;
+        var comparison = session.Comparison;
         if (comparison != null)
         {
             Raw("<h2>Optimization Retest</h2><div class=\"card\">");
@@ -773,7 +773,7 @@ th{color:#7d2ae8}.muted{color:#646c7e}.good{color:#009382}.bad{color:#d33a50}.wa
         Raw("<h2>Controller / Input Context</h2><div class=\"card\"><table>");
         // The end-of-session list is used whenever it has any entries, even if none of them are
         // connected; only otherwise is the start list used. Only connected pads are shown.
-        var controllers = (s.ControllersAtEnd.Count > 0 ? s.ControllersAtEnd : s.ControllersAtStart)
+        var controllers = (session.ControllersAtEnd.Count > 0 ? session.ControllersAtEnd : session.ControllersAtStart)
             .Where(c => c.Connected).ToList();
         if (controllers.Count == 0) Row("Controllers", "No connected XInput controller detected during the captured session.");
         foreach (var c in controllers)
@@ -782,7 +782,7 @@ th{color:#7d2ae8}.muted{color:#646c7e}.good{color:#009382}.bad{color:#d33a50}.wa
         // Every detected controller device is listed, whether or not it is connected through
         // XInput. The driver date is added in brackets only when present, and the boolean flags go
         // through YesNo and Signature.
-        foreach (var controller in s.DetectedControllers)
+        foreach (var controller in session.DetectedControllers)
             Row(controller.Name, $"{controller.Vendor}, {controller.ConnectionType}, driver {controller.Driver} " +
                 $"{controller.DriverVersion}" + (controller.DriverDate is { } date ? $" ({date:yyyy-MM-dd})" : "") +
                 $", status {controller.DeviceStatus}, signature {Signature(controller.DriverSigned)}, " +
@@ -791,16 +791,16 @@ th{color:#7d2ae8}.muted{color:#646c7e}.good{color:#009382}.bad{color:#d33a50}.wa
                 $"touchpad {YesNo(controller.SupportsTouchpad)}; {controller.RecommendedMode}");
         // Summary rows appear only when input transitions were recorded. Actions are counted
         // case-sensitively, and the 20 most frequent are listed with their counts.
-        if (s.ControllerInputTimeline.Count > 0)
+        if (session.ControllerInputTimeline.Count > 0)
         {
-            var topActions = s.ControllerInputTimeline.SelectMany(sample => sample.Actions)
+            var topActions = session.ControllerInputTimeline.SelectMany(sample => sample.Actions)
                 .GroupBy(action => action, StringComparer.Ordinal)
                 .OrderByDescending(group => group.Count())
                 .Take(20)
                 .ToList();
             // The first figure counts timeline samples and the second counts every action across
             // them, so one sample with three actions adds 1 and 3.
-            Row("Controller input transitions", $"{s.ControllerInputTimeline.Count:N0} local packet changes; {s.ControllerInputTimeline.SelectMany(sample => sample.Actions).Count():N0} button/stick/trigger actions");
+            Row("Controller input transitions", $"{session.ControllerInputTimeline.Count:N0} local packet changes; {session.ControllerInputTimeline.SelectMany(sample => sample.Actions).Count():N0} button/stick/trigger actions");
             if (topActions.Count > 0)
                 Row("Most frequent controller actions", string.Join(", ", topActions.Select(group => $"{group.Key} ({group.Count():N0})")));
             Row("Research export", "The companion controller-input.csv uses session-relative timestamps and can be aligned with an offline video using --action-offset-ms.");
@@ -829,7 +829,7 @@ th{color:#7d2ae8}.muted{color:#646c7e}.good{color:#009382}.bad{color:#d33a50}.wa
         else Row("FPS capture", "No present events captured (app must run as administrator for ETW FPS capture).");
         Raw("</table></div>");
 
-        var benchmark = s.FinalBenchmarkSummary;
+        var benchmark = session.FinalBenchmarkSummary;
         // All benchmark sections are skipped when the summary has no samples.
         if (benchmark.SampleCount > 0)
         {
@@ -883,7 +883,7 @@ th{color:#7d2ae8}.muted{color:#646c7e}.good{color:#009382}.bad{color:#d33a50}.wa
         }
 
         // The fleet sections appear only when a comparison with other runs is attached.
-        var fleet = s.FleetComparison;
+        var fleet = session.FleetComparison;
         if (fleet != null)
         {
             Raw("<h2>Anonymous Global Position</h2><div class=\"card\"><table>");
@@ -916,11 +916,11 @@ th{color:#7d2ae8}.muted{color:#646c7e}.good{color:#009382}.bad{color:#d33a50}.wa
 
         // Tuning events are shown in stored order, with their UTC timestamps converted to local
         // time in the long time pattern.
-        if (s.AdaptiveTuningEvents.Count > 0)
+        if (session.AdaptiveTuningEvents.Count > 0)
         {
             Raw("<h2>Dynamic Live Tuning Timeline</h2><div class=\"card\"><table>");
             Raw("<tr><th>Time</th><th>Condition</th><th>Network</th><th>Safe next-menu action</th></tr>");
-            foreach (var tuning in s.AdaptiveTuningEvents)
+            foreach (var tuning in session.AdaptiveTuningEvents)
             {
                 Raw("<tr>");
                 Raw($"<td>{tuning.TimestampUtc.ToLocalTime():T}</td>");
@@ -934,29 +934,29 @@ th{color:#7d2ae8}.muted{color:#646c7e}.good{color:#009382}.bad{color:#d33a50}.wa
 
         // Every Average and Max call below depends on this count check, because they throw on an
         // empty list.
-        if (s.HardwareSamples.Count > 0)
+        if (session.HardwareSamples.Count > 0)
         {
             Raw("<h2>Hardware During Session</h2><div class=\"card\"><table>");
-            Row("CPU load avg / max", $"{s.HardwareSamples.Average(x => x.CpuLoadPercent):0}% / {s.HardwareSamples.Max(x => x.CpuLoadPercent):0}%");
-            Row("CPU temp avg / max", $"{s.HardwareSamples.Average(x => x.CpuTempC):0} C / {s.HardwareSamples.Max(x => x.CpuTempC):0} C");
-            Row("GPU load avg / max", $"{s.HardwareSamples.Average(x => x.GpuLoadPercent):0}% / {s.HardwareSamples.Max(x => x.GpuLoadPercent):0}%");
-            Row("GPU temp avg / max", $"{s.HardwareSamples.Average(x => x.GpuTempC):0} C / {s.HardwareSamples.Max(x => x.GpuTempC):0} C");
-            Row("GPU hotspot max", $"{s.HardwareSamples.Max(x => x.GpuHotspotTempC):0} C");
-            Row("CPU / GPU clocks max", $"{s.HardwareSamples.Max(x => x.CpuClockMhz):0} / {s.HardwareSamples.Max(x => x.GpuCoreClockMhz):0} MHz");
-            Row("GPU memory clock max", $"{s.HardwareSamples.Max(x => x.GpuMemoryClockMhz):0} MHz");
-            Row("CPU power max", $"{s.HardwareSamples.Max(x => x.CpuPowerWatts):0} W");
-            Row("GPU power max", $"{s.HardwareSamples.Max(x => x.GpuPowerWatts):0} W");
-            Row("Fan speed max", $"CPU {s.HardwareSamples.Max(x => x.CpuFanRpm):0}, GPU {s.HardwareSamples.Max(x => x.GpuFanRpm):0}, case {s.HardwareSamples.Max(x => x.SystemFanRpm):0}, pump {s.HardwareSamples.Max(x => x.PumpRpm):0} RPM");
-            Row("Motherboard / storage temp max", $"{s.HardwareSamples.Max(x => x.MotherboardTempC):0} / {s.HardwareSamples.Max(x => x.StorageTempC):0} C");
-            Row("VRAM used max", $"{s.HardwareSamples.Max(x => x.GpuVramUsedMb):0} MB");
-            Row("RAM used max", $"{s.HardwareSamples.Max(x => x.RamUsedGb):0.0} GB ({s.HardwareSamples.Max(x => x.RamLoadPercent):0}%)");
-            Row("Storage activity max", $"{s.HardwareSamples.Max(x => x.StorageActivityPercent):0}%");
-            Row("Storage throughput max", $"{s.HardwareSamples.Max(x => x.StorageReadMBps):0.0} MB/s read / {s.HardwareSamples.Max(x => x.StorageWriteMBps):0.0} MB/s write");
+            Row("CPU load avg / max", $"{session.HardwareSamples.Average(x => x.CpuLoadPercent):0}% / {session.HardwareSamples.Max(x => x.CpuLoadPercent):0}%");
+            Row("CPU temp avg / max", $"{session.HardwareSamples.Average(x => x.CpuTempC):0} C / {session.HardwareSamples.Max(x => x.CpuTempC):0} C");
+            Row("GPU load avg / max", $"{session.HardwareSamples.Average(x => x.GpuLoadPercent):0}% / {session.HardwareSamples.Max(x => x.GpuLoadPercent):0}%");
+            Row("GPU temp avg / max", $"{session.HardwareSamples.Average(x => x.GpuTempC):0} C / {session.HardwareSamples.Max(x => x.GpuTempC):0} C");
+            Row("GPU hotspot max", $"{session.HardwareSamples.Max(x => x.GpuHotspotTempC):0} C");
+            Row("CPU / GPU clocks max", $"{session.HardwareSamples.Max(x => x.CpuClockMhz):0} / {session.HardwareSamples.Max(x => x.GpuCoreClockMhz):0} MHz");
+            Row("GPU memory clock max", $"{session.HardwareSamples.Max(x => x.GpuMemoryClockMhz):0} MHz");
+            Row("CPU power max", $"{session.HardwareSamples.Max(x => x.CpuPowerWatts):0} W");
+            Row("GPU power max", $"{session.HardwareSamples.Max(x => x.GpuPowerWatts):0} W");
+            Row("Fan speed max", $"CPU {session.HardwareSamples.Max(x => x.CpuFanRpm):0}, GPU {session.HardwareSamples.Max(x => x.GpuFanRpm):0}, case {session.HardwareSamples.Max(x => x.SystemFanRpm):0}, pump {session.HardwareSamples.Max(x => x.PumpRpm):0} RPM");
+            Row("Motherboard / storage temp max", $"{session.HardwareSamples.Max(x => x.MotherboardTempC):0} / {session.HardwareSamples.Max(x => x.StorageTempC):0} C");
+            Row("VRAM used max", $"{session.HardwareSamples.Max(x => x.GpuVramUsedMb):0} MB");
+            Row("RAM used max", $"{session.HardwareSamples.Max(x => x.RamUsedGb):0.0} GB ({session.HardwareSamples.Max(x => x.RamLoadPercent):0}%)");
+            Row("Storage activity max", $"{session.HardwareSamples.Max(x => x.StorageActivityPercent):0}%");
+            Row("Storage throughput max", $"{session.HardwareSamples.Max(x => x.StorageReadMBps):0.0} MB/s read / {session.HardwareSamples.Max(x => x.StorageWriteMBps):0.0} MB/s write");
             Raw("</table></div>");
 
             // Raw sensor readings come from the last snapshot only; LastOrDefault with ?? [] gives
             // an empty list when there is no snapshot.
-            var latestSensors = s.HardwareSamples.LastOrDefault()?.Sensors ?? [];
+            var latestSensors = session.HardwareSamples.LastOrDefault()?.Sensors ?? [];
             if (latestSensors.Count > 0)
             {
                 Raw("<h2>Latest Raw Sensor Readings</h2><div class=\"card\"><table>");
@@ -976,23 +976,23 @@ th{color:#7d2ae8}.muted{color:#646c7e}.good{color:#009382}.bad{color:#d33a50}.wa
         }
 
         Raw("<h2>Network During Session</h2><div class=\"card\"><table>");
-        if (s.FinalNetworkStats.SampleCount > 0)
+        if (session.FinalNetworkStats.SampleCount > 0)
         {
             // Ping colour bands are under 30 ms good, under 60 ms warn, otherwise bad, so 45 ms is
             // warn. This row is written with Raw so the class can be placed on the value cell.
-            var nClass = s.FinalNetworkStats.AveragePingMs < 30 ? "good" :
-                         s.FinalNetworkStats.AveragePingMs < 60 ? "warn" : "bad";
-            Raw($"<tr><td>Average ping</td><td class=\"{nClass}\">{s.FinalNetworkStats.AveragePingMs:0.0} ms</td></tr>");
-            Row("Min / max ping", $"{s.FinalNetworkStats.MinPingMs:0} / {s.FinalNetworkStats.MaxPingMs:0} ms");
-            Row("Jitter", $"{s.FinalNetworkStats.JitterMs:0.0} ms");
+            var nClass = session.FinalNetworkStats.AveragePingMs < 30 ? "good" :
+                         session.FinalNetworkStats.AveragePingMs < 60 ? "warn" : "bad";
+            Raw($"<tr><td>Average ping</td><td class=\"{nClass}\">{session.FinalNetworkStats.AveragePingMs:0.0} ms</td></tr>");
+            Row("Min / max ping", $"{session.FinalNetworkStats.MinPingMs:0} / {session.FinalNetworkStats.MaxPingMs:0} ms");
+            Row("Jitter", $"{session.FinalNetworkStats.JitterMs:0.0} ms");
             // The "0.#" format drops a trailing zero, so 3 shows as "3%" and 2.5 as "2.5%".
-            Row("Packet loss", $"{s.FinalNetworkStats.PacketLossPercent:0.#}%");
-            Row("Samples", s.FinalNetworkStats.SampleCount.ToString());
+            Row("Packet loss", $"{session.FinalNetworkStats.PacketLossPercent:0.#}%");
+            Row("Samples", session.FinalNetworkStats.SampleCount.ToString());
         }
         else Row("Network", "No probes recorded.");
         Raw("</table></div>");
 
-        var portSamples = s.NetworkPortSamples;
+        var portSamples = session.NetworkPortSamples;
         if (portSamples.Count > 0)
         {
             // The process and listening tables describe only the latest port sample; only the peak
@@ -1041,10 +1041,10 @@ th{color:#7d2ae8}.muted{color:#646c7e}.good{color:#009382}.bad{color:#d33a50}.wa
             Raw("</table></div>");
         }
 
-        if (s.SystemDiagnostics.Count > 0)
+        if (session.SystemDiagnostics.Count > 0)
         {
             // Only the last diagnostic snapshot is reported.
-            var diagnostic = s.SystemDiagnostics[^1];
+            var diagnostic = session.SystemDiagnostics[^1];
             var resources = diagnostic.Resources;
             Raw("<h2>Deep System Diagnostics</h2><div class=\"card\"><table>");
             Row("Captured", diagnostic.CapturedAt.ToString("f"));
@@ -1159,17 +1159,17 @@ th{color:#7d2ae8}.muted{color:#646c7e}.good{color:#009382}.bad{color:#d33a50}.wa
 
         // The bottleneck and recommendation lists still sit inside the collapsed details block,
         // which closes right after them.
-        if (s.BottlenecksDetected.Count > 0)
+        if (session.BottlenecksDetected.Count > 0)
         {
             Raw("<h2>Bottlenecks Detected</h2><div class=\"card\"><ul>");
-            foreach (var b in s.BottlenecksDetected) Raw($"<li class=\"warn\">{Esc(b)}</li>");
+            foreach (var b in session.BottlenecksDetected) Raw($"<li class=\"warn\">{Esc(b)}</li>");
             Raw("</ul></div>");
         }
 
         Raw("<h2>Recommendations</h2><div class=\"card\"><ul>");
-        foreach (var r in s.Recommendations) Raw($"<li>{Esc(r)}</li>");
+        foreach (var r in session.Recommendations) Raw($"<li>{Esc(r)}</li>");
         // An empty recommendation list still gets one list item, so the card is never blank.
-        if (s.Recommendations.Count == 0) Raw("<li class=\"good\">No further action needed.</li>");
+        if (session.Recommendations.Count == 0) Raw("<li class=\"good\">No further action needed.</li>");
         Raw("</ul></div>");
         Raw("</details>");
 
