@@ -318,7 +318,7 @@ public sealed partial class MainForm : Form
         NetworkPortSnapshot? np = _networkPorts();
         // Missing hardware or port snapshots are sent to the panel as zeros, so the gauges drop to
         // empty instead of keeping stale values.
-        _liveTelemetryPanel?.SetData(
+        _gamesTelemetryPanel?.SetData(
             (float)fps.CurrentFps,
             hw?.CpuLoadPercent ?? 0f,
             hw?.CpuTempC ?? 0f,

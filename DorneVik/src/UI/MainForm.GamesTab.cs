@@ -80,7 +80,7 @@ public sealed partial class MainForm : Form
             _simpleSessionStatus.Width = Math.Max(250, header.ClientSize.Width - 140);
         };
 
-        _liveTelemetryPanel = new LiveTelemetryPanel
+        _gamesTelemetryPanel = new LiveTelemetryPanel
         {
             Dock = DockStyle.Top,
             Height = 154,
@@ -118,7 +118,7 @@ public sealed partial class MainForm : Form
 
         page.Controls.Add(_licensedGamesTabs);
         page.Controls.Add(suggestions);
-        page.Controls.Add(_liveTelemetryPanel);
+        page.Controls.Add(_gamesTelemetryPanel);
         page.Controls.Add(header);
         // Rebuilds the game rows each time the tab is entered, so a selection made in the picker
         // window shows up.

@@ -182,7 +182,7 @@ public sealed partial class MainForm : Form
     private TextBox _simpleSuggestionsText = null!;
     private Label _simpleSuggestionsTitle = null!;
     private Button _gameSuggestionButton = null!;
-    private LiveTelemetryPanel _liveTelemetryPanel = null!;
+    private LiveTelemetryPanel _gamesTelemetryPanel = null!;
     private LiveTelemetryPanel _overviewTelemetryPanel = null!;
     private LiveTelemetryPanel _telemetryPageLivePanel = null!;
     private SensorMatrixPanel _overviewSensors = null!;
