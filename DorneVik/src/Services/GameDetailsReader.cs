@@ -112,9 +112,9 @@ public static class GameDetailsReader
             else
             {
                 var remaining = sizeBudgetEnds - DateTime.UtcNow;
-                // Stamped before the walk so that a walk which times out on its own full budget still
-                // counts as attempted and is not retried for a week; a walk clipped by the pass
-                // budget is left unstamped so it is measured again next refresh.
+                // Stamped before the walk so that a walk which times out on its own full budget
+                // still counts as attempted and is not retried for a week; a walk clipped by the
+                // pass budget is left unstamped so it is measured again next refresh.
                 game.SizeAttemptedAt = remaining < SizeWalkBudget ? null : DateTime.Now;
                 // Caps the walk at whatever is left of the pass; with 1.2 s remaining the walk
                 // gets 1.2 s rather than the full 3 s.

@@ -360,8 +360,8 @@ public sealed class HardwareMonitorService : IDisposable
             if (!_open || _computer is null) return;
             try
             {
-                // The finally block clears the flag even if Close throws, so later Reads return empty
-                // snapshots and a repeated Dispose returns early.
+                // The finally block clears the flag even if Close throws, so later Reads return
+                // empty snapshots and a repeated Dispose returns early.
                 _computer.Close();
             }
             finally

@@ -49,11 +49,10 @@ public sealed class OverlaySettingsService
         {
             try
             {
-                // A missing or unreadable file yields an empty list, which ExportLayouts then
-                // treats as the stored content; SaveLayout and ImportLayouts use ReadStoredLayouts,
-                // which throws on an unreadable file instead.
-                return !File.Exists(_layoutsPath) ? []
-                    : JsonSerializer.Deserialize<List<SavedOverlayLayout>>(File.ReadAllText(_layoutsPath)) ?? [];
+                // Here a missing or unreadable file yields an empty list, which ExportLayouts then
+                // treats as the stored content. SaveLayout and ImportLayouts call ReadStoredLayouts
+                // directly, so an unreadable file throws there instead of being written over.
+                return ReadStoredLayouts();
             }
             catch (JsonException)
             {

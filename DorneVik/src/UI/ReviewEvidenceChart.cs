@@ -98,9 +98,9 @@ public sealed class ReviewEvidenceChart : Control
     }
 
     /// <summary>
-    /// Groups the array items by one string property, counting a missing, null or non-string value as
-    /// "unknown". Keeps the six largest groups and returns each label, shortened by Short, with its
-    /// count. Returns empty when the file or array is missing or reading fails.
+    /// Groups the array items by one string property, counting a missing, null or non-string value
+    /// as "unknown". Keeps the six largest groups and returns each label, shortened by Short, with
+    /// its count. Returns empty when the file or array is missing or reading fails.
     /// </summary>
     private static IEnumerable<(string Label, double Value)> CountLabels(string path, string arrayName, string property)
     {
