@@ -37,7 +37,10 @@ public class AdvisoryTests
         var weak = capability.Analyze(Weak());
         Assert.Equal(CapabilityLevel.Limited, weak.OverallLevel);
         Assert.Equal("System memory", weak.LimitingComponent);
-        Assert.Equal(CapabilityLevel.Enthusiast, capability.Analyze(Strong()).OverallLevel);
+        var strong = capability.Analyze(Strong());
+        Assert.Equal(CapabilityLevel.Enthusiast, strong.OverallLevel);
+        Assert.StartsWith("Likely", strong.Targets.Single(t => t.Name == "Modern AAA / 1440p").Expectation);
+        Assert.StartsWith("Realistic", strong.Targets.Single(t => t.Name == "Modern AAA / 4K").Expectation);
 
         var ranking = new HardwareCompetitiveRankingService();
         var weakRank = ranking.Rank(Weak());

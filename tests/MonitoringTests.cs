@@ -159,7 +159,7 @@ public class MonitoringTests
     {
         using var telemetry = new BenchmarkTelemetryService();
         int pid = Environment.ProcessId;
-        telemetry.Capture(pid, null, new FpsStats());
+        Assert.False(telemetry.Capture(pid, null, new FpsStats()).ProcessRateMetricsAvailable);
         var file = Path.GetTempFileName();
         try
         {
@@ -175,6 +175,11 @@ public class MonitoringTests
             Assert.True(sample.ProcessWorkingSetMb > 0);
             Assert.Equal(42, sample.CpuLoadPercent);
             Assert.Equal(60, sample.CurrentFps);
+
+            // A game that has exited gives a sample without process metrics.
+            using var exited = Process.Start("true");
+            exited.WaitForExit();
+            Assert.False(telemetry.Capture(exited.Id, null, new FpsStats()).ProcessMetricsAvailable);
         }
         finally
         {

@@ -80,9 +80,10 @@ public sealed class BenchmarkTelemetryService : IDisposable
             try
             {
                 using var process = Process.GetProcessById(processId);
-                // On the first sample for this process the baseline is taken now, so the CPU and
-                // I/O rates from this call cover almost no time.
-                if (_baseline is null)
+                // On the first sample for this process the baseline is taken now. Rates from this
+                // call would cover almost no time, so it carries none.
+                var firstSample = _baseline is null;
+                if (firstSample)
                 {
                     _baseline = CreateBaseline(process, now);
                     sample.ProcessMetricsAvailable = true;
@@ -93,10 +94,10 @@ public sealed class BenchmarkTelemetryService : IDisposable
                 var elapsed = (Stopwatch.GetElapsedTime(_baseline.Timestamp)).TotalSeconds;
                 var cpuTime = process.TotalProcessorTime;
                 var kernelTime = process.PrivilegedProcessorTime;
-                // A CPU or kernel time lower than the baseline, or no elapsed time, cannot give a
-                // valid rate. The baseline restarts and this sample carries no CPU rates, so
-                // ProcessRateMetricsAvailable stays false.
-                if (cpuTime < _baseline.CpuTime || kernelTime < _baseline.KernelCpuTime || elapsed <= 0)
+                // A first sample, a CPU or kernel time lower than the baseline, or no elapsed time
+                // cannot give a valid rate. The baseline restarts and this sample carries no CPU or
+                // I/O rates, so ProcessRateMetricsAvailable stays false.
+                if (firstSample || cpuTime < _baseline.CpuTime || kernelTime < _baseline.KernelCpuTime || elapsed <= 0)
                 {
                     _baseline.Reset(process, now);
                 }
@@ -149,10 +150,11 @@ public sealed class BenchmarkTelemetryService : IDisposable
                     _baseline.Update(now, cpuTime, kernelTime);
                 }
             }
-            catch (Exception ex) when (ex is InvalidOperationException or Win32Exception or NotSupportedException)
+            catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or Win32Exception or NotSupportedException)
             {
-                // Only these exception types are recorded. The sample is marked as lacking process
-                // metrics, and GPU capture still runs below.
+                // Only these exception types are recorded; ArgumentException is a process that has
+                // exited or never ran. The sample is marked as lacking process metrics, and GPU
+                // capture still runs below.
                 LastError = ex.GetBaseException().Message;
                 sample.ProcessMetricsAvailable = false;
             }
@@ -182,14 +184,6 @@ public sealed class BenchmarkTelemetryService : IDisposable
         if (!_gpuCountersAvailable) return;
         try
         {
-            // Counter instances are re-enumerated at most every five seconds. This picks up
-            // engines the process opens later without paying for enumeration on every sample.
-            if (now >= _nextCounterRefresh)
-            {
-                RefreshGpuCounters(processId);
-                _nextCounterRefresh = now.AddSeconds(5);
-            }
-
             // Utilization is summed over every engine instance of the process and then clamped to
             // 100; DefaultIfEmpty gives 0 when no counters exist. Memory counters report bytes and
             // are converted to MB.
@@ -199,6 +193,17 @@ public sealed class BenchmarkTelemetryService : IDisposable
             sample.ProcessSharedGpuMemoryMb = _sharedMemoryCounters.Select(ReadCounter).DefaultIfEmpty().Sum() / 1048576d;
             // Reported as available only when at least one counter matched the process.
             sample.GpuProcessMetricsAvailable = _gpuEngineCounters.Count > 0 || _dedicatedMemoryCounters.Count > 0 || _sharedMemoryCounters.Count > 0;
+
+            // Counter instances are re-enumerated at most every five seconds. This picks up
+            // engines the process opens later without paying for enumeration on every sample.
+            // The rebuild follows the reads, so a rebuilt counter is first read at the next
+            // capture and its rate covers the interval since this one; the first sample for a
+            // process therefore has no GPU figures.
+            if (now >= _nextCounterRefresh)
+            {
+                RefreshGpuCounters(processId);
+                _nextCounterRefresh = now.AddSeconds(5);
+            }
         }
         catch (Exception ex) when (ex is Win32Exception or InvalidOperationException or PlatformNotSupportedException)
         {

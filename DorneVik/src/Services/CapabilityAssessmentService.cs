@@ -36,12 +36,14 @@ public sealed class CapabilityAssessmentService
                 _ => "This PC has hard platform limits. Optimization can improve stability and responsiveness, but cannot make unsuitable hardware reach modern performance targets."
             }
         };
-        // Each target passes its own playable and strong thresholds. With the total of 10 above,
-        // the esports target (9, 13) gets the middle text and the other targets the lowest.
+        // Each target passes its own playable and strong thresholds. The total reaches at most 14
+        // (the weaker of CPU and GPU 8, memory 3, storage 3), so 1440p is playable from Mainstream
+        // and strong at Enthusiast, and 4K gets at most the middle text. With the total of 10
+        // above, the esports target (9, 13) gets the middle text and the other targets the lowest.
         assessment.Targets.Add(new() { Name = "Competitive esports / 1080p", Expectation = Expectation(score, 9, 13), RecommendedSettings = "Medium or low detail, disable expensive post effects, prioritize a stable uncapped frame rate.", Confidence = Confidence(hardware) });
-        assessment.Targets.Add(new() { Name = "Modern AAA / 1080p", Expectation = Expectation(score, 12, 16), RecommendedSettings = "Start with medium, then lower shadows, volumetrics, ray tracing and resolution scale first.", Confidence = Confidence(hardware) });
-        assessment.Targets.Add(new() { Name = "Modern AAA / 1440p", Expectation = Expectation(score, 15, 18), RecommendedSettings = "Use upscaling when available; target 60 FPS before increasing visual effects.", Confidence = Confidence(hardware) });
-        assessment.Targets.Add(new() { Name = "Modern AAA / 4K", Expectation = Expectation(score, 19, 21), RecommendedSettings = "Favor quality upscaling, low ray tracing, and a 60 FPS target unless the GPU is a high-end model.", Confidence = Confidence(hardware) });
+        assessment.Targets.Add(new() { Name = "Modern AAA / 1080p", Expectation = Expectation(score, 12, 14), RecommendedSettings = "Start with medium, then lower shadows, volumetrics, ray tracing and resolution scale first.", Confidence = Confidence(hardware) });
+        assessment.Targets.Add(new() { Name = "Modern AAA / 1440p", Expectation = Expectation(score, 13, 14), RecommendedSettings = "Use upscaling when available; target 60 FPS before increasing visual effects.", Confidence = Confidence(hardware) });
+        assessment.Targets.Add(new() { Name = "Modern AAA / 4K", Expectation = Expectation(score, 14, 15), RecommendedSettings = "Favor quality upscaling, low ray tracing, and a 60 FPS target unless the GPU is a high-end model.", Confidence = Confidence(hardware) });
         // A RAM or VRAM size of 0 is treated as unknown and adds no limit.
         if (hardware.RamTotalGb > 0 && hardware.RamTotalGb < 16) assessment.Limits.Add("Under 16 GB RAM can cause paging and traversal stutter in current games.");
         if (hardware.RamSticks == 1) assessment.Limits.Add("One memory module limits memory bandwidth and CPU-bound frame times.");
